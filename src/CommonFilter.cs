@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Xml.Serialization;
+using zenvoTo;
 
 /// <summary>
 /// Reads a supplier's cached search result, drops itineraries that fail the same-airline or

@@ -9,6 +9,7 @@ using Travelport.UniversalApi.Connection.CSharp;
 using System.Web;
 using System.Xml;
 using Core.Common;
+using zenvoTo;
 
 public class GetSpecialJourneyFare
 {

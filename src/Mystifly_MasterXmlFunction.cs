@@ -5,6 +5,7 @@ using System.Data;
 using System.Linq;
 using System.Web.Caching;
 using System.Web;
+using zenvoTo;
 
 public class Mystifly_MasterXmlFunction
 {

@@ -6,7 +6,7 @@ using System.Web;
 using System.Xml;
 using System.Data;
 using Core.Common;
-using travelPortAPI;
+using zenvoTo;
 
 public class Sabre_MasterXmlFunction
 {

@@ -8,6 +8,7 @@ using System.ServiceModel;
 using System.Threading;
 using System.Web;
 using System.Xml;
+using zenvoTo;
 
 public class SunsineAPI_MasterXmlFunction
 {

@@ -8,12 +8,11 @@ using System.Xml;
 using System.Xml.Linq;
 using System.IO;
 using System.Text.RegularExpressions;
-using Momondo;
 using System.Globalization;
 
 using Travelport.UniversalApi.Connection.CSharp;
 using System.Web;
-using WriteLog;
+using zenvoTo;
 
 /// <summary>
 /// This class keeps per-search state in fields shared by all of its methods, so one instance serves

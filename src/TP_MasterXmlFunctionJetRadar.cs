@@ -1,4 +1,5 @@
 using System; using System.Configuration; using System.Data; using System.Collections.Generic; using System.Linq; using System.Web; using System.Xml; using System.Xml.Linq; using System.Security.Cryptography.X509Certificates; using System.Net; using System.IO; using System.Threading; using System.Collections; using System.Text; using Travelport.UniversalApi.Connection.CSharp;
+using zenvoTo;
 
 /// <summary>
 /// Summary description for  TP_MasterXmlFunctionJetRadar

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
+using zenvoTo;
 
 /// <summary>
 /// Builds the metasearch itinerary XML from a flight search response. It applies markup, stored

@@ -13,6 +13,7 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using System.Xml.XPath;
 using Travelport.UniversalApi.Connection.CSharp;
+using zenvoTo;
 
 public class TP_MasterXmlFunctionMulti
 {

@@ -4,6 +4,7 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
+using zenvoTo;
 
     /// <summary>
     /// Builds Travelport air LowFareSearchReq XML files on disk. Branch and provider come from app

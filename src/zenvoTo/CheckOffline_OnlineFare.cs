@@ -6,7 +6,6 @@ using System.Linq;
 using System.Web;
 using Travelport.UniversalApi.Connection.CSharp;
 using System.Xml;
-using Travelport.UniversalApi.Schemas.Common.Common_v43_0;
 
 namespace zenvoTo
 {

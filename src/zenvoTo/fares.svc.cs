@@ -9,8 +9,6 @@ using System.Collections;
 using System.Web;
 using System.Linq;
 using System.Xml.Linq;
-using zenvoTo.metaProvider.metaSearch;
-using zenvoTo.gimmonix;
 using System.Collections.Generic;
 using zenvoTo.meta_ExternalClick;
 using System.Web.Configuration;

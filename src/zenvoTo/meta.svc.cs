@@ -1,7 +1,5 @@
 using zenvoTo.function.metaProvider;
 using zenvoTo.meta_ExternalClick;
-using zenvoTo.TS_02Decompress;
-using sabre;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,8 +14,6 @@ using System.Text;
 using System.Web;
 using System.Xml;
 using System.Xml.Linq;
-using static zenvoTo.TS_AirPrice.TS_AirPriceDecompress;
-using static zenvoTo.TS_FareRules.TS_FareRules;
 
 namespace zenvoTo
 {
