@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 if ! mysqladmin ping --silent 2>/dev/null; then
   (service mariadb start || service mysql start) >/dev/null
 fi
-mysql -e "CREATE DATABASE IF NOT EXISTS zenvoto;
+mysql -e "CREATE DATABASE IF NOT EXISTS zenvoto CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
   CREATE USER IF NOT EXISTS 'zenvoto'@'127.0.0.1' IDENTIFIED BY 'zenvoto';
   CREATE USER IF NOT EXISTS 'zenvoto'@'localhost' IDENTIFIED BY 'zenvoto';
   GRANT ALL ON zenvoto.* TO 'zenvoto'@'127.0.0.1';
