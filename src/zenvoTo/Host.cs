@@ -68,6 +68,8 @@ namespace zenvoTo
                 string address = "http://127.0.0.1:" + port + "/" + services[i, 1];
                 WebServiceHost host = new WebServiceHost(serviceType, new Uri(address));
                 host.Description.Behaviors.Add(new SessionContextBehavior());
+                // a new service object for every call, as IIS gives a service without session
+                host.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.PerCall;
                 host.Open();
                 hosts.Add(host);
                 addresses.Add(address);
