@@ -1472,7 +1472,7 @@ public class GetSpecialJourneyFare
 
     #region GDS TP Approach Objects
     Travelport.UniversalApi.Connection.CSharp.Connection tpConnection = new Travelport.UniversalApi.Connection.CSharp.Connection();
-    string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+    string tpUri = System.Configuration.ConfigurationManager.AppSettings["tpUrl"];
     string gdsProvider = "1P";
     string targetBranch = "TARGET_BRANCH";
     bool isFareVisible = true;

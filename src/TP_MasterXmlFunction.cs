@@ -237,9 +237,7 @@ public class TP_MasterXmlFunction
                 {
                     xMLResponse.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                     XmlDocument doc = new XmlDocument();
-                    // This reload reads "W_Res" while the save writes "W_res". The two names
-                    // resolve to the same file only on a case-insensitive file system.
-                    doc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                    doc.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                     XmlNode errnode = doc.SelectSingleNode("//faultstring");
                     flightBookingRes = errnode.InnerText;
                     if (re == 0)

@@ -88,7 +88,7 @@ public class TP_MasterXmlFunctionJetRadar
         /// Every request sent through tpConnection goes to this endpoint; the constructor builds
         /// the Uri from it.
         /// </summary>
-        string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+        string tpUri = System.Configuration.ConfigurationManager.AppSettings["tpUrl"];
         string gdsProvider = "1P";
         string targetBranch = "YOUR_TARGET_BRANCH";
 
@@ -287,7 +287,7 @@ public class TP_MasterXmlFunctionJetRadar
                         {
                             xmlRes.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                             XmlDocument xmlDocErrorGet = new XmlDocument();
-                            xmlDocErrorGet.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                            xmlDocErrorGet.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                             XmlNode nodeError = xmlDocErrorGet.SelectSingleNode("//faultstring");
                             flightBookingRes = nodeError.InnerText;
 

@@ -45,7 +45,7 @@ public class TP_MasterXmlFunctionMeta
     int adtCount = 0, chdCount = 0, infCount = 0;
     string xmlNameSuffix = "";
     Markup_Function markup_function = new Markup_Function();
-    string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+    string tpUri = System.Configuration.ConfigurationManager.AppSettings["tpUrl"];
     string gdsProvider = "1P";
     string targetBranch = "YOUR_TARGET_BRANCH";
     CheckOffline_OnlineFare offlineToOnline = new CheckOffline_OnlineFare();
@@ -220,7 +220,7 @@ public class TP_MasterXmlFunctionMeta
                 {// when did not find the response
                     xResponse.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                     XmlDocument xDocResponse = new XmlDocument();
-                    xDocResponse.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                    xDocResponse.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
                     System.Xml.XmlNode node = xDocResponse.SelectSingleNode("//faultstring");
                     // The fault text becomes the method's return value if the retry also fails.
                     flightBookingRes = node.InnerText;

@@ -184,9 +184,7 @@ public class TP_MasterXmlFunctionMulti
                     xdVresponse.Save(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
 
                     XmlDocument vResponseForFaultstring = new XmlDocument();
-                    // The reload uses "W_Res" while the save uses "W_res". The two match only on a
-                    // case-insensitive file system.
-                    vResponseForFaultstring.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_Res" + xmlNameSuffix + ".xml");
+                    vResponseForFaultstring.Load(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + journeyType + "W_res" + xmlNameSuffix + ".xml");
 
                     XmlNode root = vResponseForFaultstring.SelectSingleNode("//faultstring");
                     flightBookingRes = root.InnerText;
@@ -989,7 +987,7 @@ public class TP_MasterXmlFunctionMulti
 
     decimal adtOfflineFare = 0, chdOfflineFare = 0, infOfflineFare = 0;
     bool isOnlineFare = true;
-    string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+    string tpUri = System.Configuration.ConfigurationManager.AppSettings["tpUrl"];
     string gdsProvider = "1P";
     string targetBranch = "YOUR_TARGET_BRANCH";
     CheckOffline_OnlineFare offlineToOnline = new CheckOffline_OnlineFare();

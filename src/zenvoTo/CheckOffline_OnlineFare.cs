@@ -36,7 +36,7 @@ namespace zenvoTo
         #region "property for GDS faregetting"
 
         private Connection tpConnection = new Connection();
-        private string tpUri = "https://emea.universal-api.travelport.com/B2BGateway/connect/uAPI/AirService";
+        private string tpUri = System.Configuration.ConfigurationManager.AppSettings["tpUrl"];
         private string gdsProvider = "1P";
         private string targetBranch = "TARGET_BRANCH_PLACEHOLDER";
         DataSet dataset = new DataSet();
