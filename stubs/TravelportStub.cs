@@ -69,7 +69,7 @@ public static class TravelportStub
         // Per leg: origin, destination, date, cabin; per option (0 direct, 1 via hub): segments.
         var options = new List<Seg>[2] { new List<Seg>(), new List<Seg>() };
         var legCabins = new List<string>();
-        string firstCabin = null, home = homeCarrier[airports[Airport(Code(legs[0], "SearchOrigin"))].Country];
+        string home = homeCarrier[airports[Airport(Code(legs[0], "SearchOrigin"))].Country];
         for (int g = 0; g < legs.Count; g++)
         {
             string from = Airport(Code(legs[g], "SearchOrigin")), to = Airport(Code(legs[g], "SearchDestination"));
@@ -79,9 +79,7 @@ public static class TravelportStub
                 throw new Exception("Invalid PreferredTime '" + time + "'");
             if (date < DateTime.Today) throw new Exception("DEPARTURE DATE IS IN THE PAST");
             string cabin = Named(legs[g], "CabinClass").Select(c => (string)c.Attribute("Type")).FirstOrDefault();
-            cabin = string.IsNullOrEmpty(cabin) ? (firstCabin ?? "Economy") : cabin;
-            firstCabin ??= cabin;
-            legCabins.Add(cabin);
+            legCabins.Add(cabin = string.IsNullOrEmpty(cabin) ? legCabins.FirstOrDefault() ?? "Economy" : cabin);
             string hub = hubs.Where(h => airports[h].City != airports[from].City && airports[h].City != airports[to].City)
                 .OrderBy(h => Miles(from, h) + Miles(h, to)).First();
             string direct = permitted.Count > 0 ? permitted[0] : home;
