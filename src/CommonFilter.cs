@@ -105,7 +105,7 @@ public class CommonFilter
             {
                 // SG reads a different file name from the other suppliers, and its itineraries are
                 // matched by the "index" column further down instead of by ItineraryDetails_Id.
-                dsMasterXml.ReadXml(xmlPath + "/MasterAirDetails_TP.xml");
+                dsMasterXml.ReadXml(xmlPath + "/MasterAirDetails_SG.xml");
             }
 
 
@@ -170,7 +170,7 @@ public class CommonFilter
                         {
                             var queryondepItineraryDetails =
                                  from x in dsMasterXml.Tables["ItineraryDetails"].AsEnumerable()
-                                 where x.Table.Columns.Contains("index") && !x.IsNull("index") && x.Field<string>("index") == "SG"+grou.ToString()
+                                 where x.Table.Columns.Contains("index") && !x.IsNull("index") && x.Field<string>("index") == "sg_"+grou.ToString()
                                  select x;
                             dtItineraryDetails = queryondepItineraryDetails.CopyToDataTable();
                         }

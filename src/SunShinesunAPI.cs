@@ -37,7 +37,7 @@ public class SunShinesunAPI
             days = (DateTime.Parse(RetDt) - DateTime.Parse(DepDt)).TotalDays;
         }
 
-        string path = "http://203.0.113.10:8119/Search/SearchOffers.dll";
+        string path = System.Configuration.ConfigurationManager.AppSettings["sunshineUrl"];
         string agtId = "YOUR_AGENT_ID";
         string queryString = string.Empty;
 
