@@ -335,6 +335,7 @@ public class SG_Result
                     // negative span gives negative parts.
                     string departDuration = string.Format("{0}h {1}m", (int)dur.TotalHours, dur.Minutes);
 
+                    xtw.WriteElementString("DepStopDurationColor", "1");
                     xtw.WriteElementString("DepartDuration", departDuration);
                     string returnDuration = "";
 
@@ -510,7 +511,7 @@ public class SG_Result
 
     /// <summary>
     /// Segment Ids restart at 0 for each call, so depart and return rows both start at Id 0. The
-    /// element names carry the prefix, except the terminal, TravelTime and Equipment elements.
+    /// element names carry the prefix, except the terminal, TravelTime, Equipment and BookingCode elements.
     /// </summary>
     private void WriteFlightSegment(XmlTextWriter writer, string elementName,
        List<FlightSegment> segments, string prefix)
@@ -554,6 +555,7 @@ public class SG_Result
                 writer.WriteElementString("TravelTime", "0");
             }
             writer.WriteElementString("Equipment", "NA");
+            writer.WriteElementString("BookingCode", "");
 
             writer.WriteEndElement();
         }
