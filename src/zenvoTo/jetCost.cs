@@ -178,11 +178,11 @@ namespace zenvoTo
                                     journeyType = "R";
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
-                                Sabre_BFM_MasterXmlFunction sabreApi = new Sabre_BFM_MasterXmlFunction();
+                                Sabre_MasterXmlFunction sabreApi = new Sabre_MasterXmlFunction();
 
-                                sabreFlightBookingRes = sabreApi.getSabre_BFM_MasterXmlFunction(DepartDate, ReturnDate, DepartCode, ArrivalCode,
-                             CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType,
-                             xmlPath, userHit, marketingMedia, accountNo);
+                                sabreFlightBookingRes = sabreApi.getSabreMasterXmlFunction(userHit, "SB", DepartCode, ArrivalCode,
+                             DepartDate, ReturnDate, AdtCount, ChdCount, Infcount, CabinCode, journeyType,
+                             xmlPath, marketingMedia);
 
 
 

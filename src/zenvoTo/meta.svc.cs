@@ -194,8 +194,8 @@ namespace zenvoTo
                                     ReturnDate = DateTime.Parse(hashSearchDetails["retDate"].ToString()).ToString("yyyy-MM-dd");
                                 }
 
-                                Sabre_BFM_MasterXmlFunction Sabre_BFM_MasterXmlFunction1 = new Sabre_BFM_MasterXmlFunction();
-                                sabreFlightBookingRes = Sabre_BFM_MasterXmlFunction1.getSabre_BFM_MasterXmlFunction(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                Sabre_MasterXmlFunction Sabre_MasterXmlFunction1 = new Sabre_MasterXmlFunction();
+                                sabreFlightBookingRes = Sabre_MasterXmlFunction1.getSabreMasterXmlFunction(userHit, "SB", DepartCode, ArrivalCode, DepartDate, ReturnDate, AdtCount, ChdCount, Infcount, CabinCode, journeyType, xmlPath, marketingMedia);
                             }
 
 
