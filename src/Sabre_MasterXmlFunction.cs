@@ -574,6 +574,7 @@ public class Sabre_MasterXmlFunction
 
                             // create a depart Node: 
                             momondoAirlineCode = dsDepartItinerary.Tables["OperatingAirline"].Rows[0]["Code"].ToString();
+                            masterWriter.WriteElementString("AirlineCode", momondoAirlineCode);
                             string momondoDepSegmentStr = "";
 
                             // A failure inside this block is swallowed. Elements already opened
@@ -673,6 +674,7 @@ public class Sabre_MasterXmlFunction
                                         masterWriter.WriteStartElement("TravelTime");
                                         masterWriter.WriteString(dsDepartItinerary.Tables["FlightSegment"].Rows[index]["ElapsedTime"].ToString());
                                         masterWriter.WriteEndElement();
+                                        masterWriter.WriteElementString("Equipment", dsDepartItinerary.Tables["Equipment"].Rows[index]["AirEquipType"].ToString());
                                         if (dsDepartItinerary.Tables["FlightSegment"].Columns.Contains("ResBookDesigCode"))
                                         {
                                             // create a depart Node: <BookingCode>
@@ -843,6 +845,7 @@ public class Sabre_MasterXmlFunction
                                             masterWriter.WriteStartElement("TravelTime");
                                             masterWriter.WriteString(dsReturnItinerary.Tables["FlightSegment"].Rows[index]["ElapsedTime"].ToString());
                                             masterWriter.WriteEndElement();
+                                            masterWriter.WriteElementString("Equipment", dsReturnItinerary.Tables["Equipment"].Rows[index]["AirEquipType"].ToString());
                                             if (dsReturnItinerary.Tables["FlightSegment"].Columns.Contains("ResBookDesigCode"))
                                             {
                                                 // create a return Node: <BookingCode>
