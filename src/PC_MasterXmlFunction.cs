@@ -61,7 +61,7 @@ public class PC_MasterXmlFunction
                     bool any = paxCount[p] != 0;
                     details.Add(new XElement(pax + "Count", any ? paxCount[p].ToString() : null), new XElement(pax + "BaseFare", any ? fares[p].Element("BaseFare").Value : null),
                         new XElement("Row" + pax + "BaseFare", any ? fares[p].Element("BaseFare").Value : null), new XElement(pax + "TaxFees", any ? fares[p].Element("Tax").Value : null),
-                        new XElement(pax + "MiscFees", any ? paxMarkup[p].ToString() : null));
+                        new XElement(pax + "MiscFees", any ? paxMarkup[p].ToString(CultureInfo.InvariantCulture) : null));
                 }
                 details.Add(new XElement("TotAmount", rowTotal + markupTotal), new XElement("RowTotAmount", rowTotal), new XElement("TotAmountMarkup", rowTotal + markupTotal),
                     new XElement("markupAmt", markupTotal), new XElement("AirlineCode", carrier), new XElement("DepartAirlineCode", carrier),
