@@ -354,7 +354,7 @@ public class CabinetAPI
         {
             try
             {
-                string url = "https://apihub.aerticket-it.de/api/v1/" + actionType;
+                string url = System.Configuration.ConfigurationManager.AppSettings["cabinetUrl"] + actionType;
                 HttpWebRequest httpWReq = (HttpWebRequest)WebRequest.Create(url);
                 httpWReq.ContentType = "application/json";
                 httpWReq.Accept = "application/json";

@@ -64,7 +64,7 @@ public class GallanoAPI
 
         try
         {
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://api.gallano.co.uk/api/" + actionType);
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["gallanoUrl"] + actionType);
             httpWebRequest.ContentType = "application/json-patch+json";
             httpWebRequest.Method = "POST";
 

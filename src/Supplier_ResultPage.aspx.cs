@@ -26,6 +26,9 @@ public class SG_Result
         public string DestinationTerminal;
         public string TravelTime;
         public string Equipment;
+        public string BookingCode;
+        public string Carrier;
+        public string TicketCarrier;
     }
 
     bool IsFlaxiDate;
@@ -512,7 +515,7 @@ public class SG_Result
     /// Segment Ids restart at 0 for each call, so depart and return rows both start at Id 0. The
     /// element names carry the prefix, except the terminal, TravelTime and Equipment elements.
     /// </summary>
-    private void WriteFlightSegment(XmlTextWriter writer, string elementName,
+    internal static void WriteFlightSegment(XmlTextWriter writer, string elementName,
        List<FlightSegment> segments, string prefix)
     {
         for (int i = 0; i < segments.Count; i++)
@@ -554,6 +557,8 @@ public class SG_Result
                 writer.WriteElementString("TravelTime", "0");
             }
             writer.WriteElementString("Equipment", "NA");
+            if (s.BookingCode != null) writer.WriteElementString("BookingCode", s.BookingCode);
+            if (s.Carrier != null) { writer.WriteElementString("Carrier", s.Carrier); writer.WriteElementString("TicketCarrier", s.TicketCarrier); }
 
             writer.WriteEndElement();
         }
