@@ -68,6 +68,7 @@ namespace zenvoTo
                 string address = "http://127.0.0.1:" + port + "/" + services[i, 1];
                 WebServiceHost host = new WebServiceHost(serviceType, new Uri(address));
                 host.Description.Behaviors.Add(new SessionContextBehavior());
+                host.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.PerCall;
                 host.Open();
                 hosts.Add(host);
                 addresses.Add(address);
