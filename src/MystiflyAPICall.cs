@@ -172,7 +172,7 @@ public class MystiflyAPICall
         try
         {
             //Create web request for API url 
-            var _url = ("https://restapidemo.myfarebox.com/api/" + actionType);
+            var _url = (System.Configuration.ConfigurationManager.AppSettings["mystiflyUrl"] + actionType);
             var _postData = requestData;
             var request = (HttpWebRequest)WebRequest.Create(_url);
             request.ContentType = "application/json-patch+json";

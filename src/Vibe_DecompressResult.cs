@@ -85,7 +85,7 @@ using System.Xml;
             string result = null;
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www.masterfarevfr.co.uk/api/v13/" + api);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["vibeUrl"] + api);
                 request.Accept = "application/xml";
                 request.Headers.Add("requestXml", requestXML);
                 String encoded = System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("API_USER:API_KEY"));
@@ -114,7 +114,7 @@ using System.Xml;
             HttpWebResponse response;
             System.Text.Encoding encoding = System.Text.Encoding.GetEncoding("utf-8");
             ASCIIEncoding asciiEncoding = new ASCIIEncoding();
-            request = (HttpWebRequest)WebRequest.Create("https://www.masterfarevfr.co.uk/api/v13/" + destinationUrl);
+            request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["vibeUrl"] + destinationUrl);
             String encoded1 = System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("API_USER:API_KEY"));
             request.Headers.Add("Authorization", "Basic " + encoded1);
             request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
