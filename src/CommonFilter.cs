@@ -349,7 +349,8 @@ public class CommonFilter
                             // The offline fares are returned through ref into fields. If the call
                             // leaves them unchanged, values from an earlier itinerary stay in
                             // place.
-                            isOnlineFare = chkOffAndOnfare.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, OffAirlineCode, int.Parse(StopCount.ToString()), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, ReturnAirlineCode, int.Parse(RetStopCount.ToString()), accountNo, BookingCode1, BookingCode, returnDt, xmlPath);
+                            string offCabinCode = cabinCode == "BIZ" ? "J" : cabinCode == "ECO" ? "Y" : cabinCode == "FST" ? "F" : cabinCode == "FLX" ? "P" : cabinCode;
+                            isOnlineFare = chkOffAndOnfare.ConvertOffline_Online(departCode, arrivalCode, departDt, offCabinCode, OffAirlineCode, int.Parse(StopCount.ToString()), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, ReturnAirlineCode, int.Parse(RetStopCount.ToString()), accountNo, BookingCode1, BookingCode, returnDt, xmlPath);
                         }
                         //Online
                         //Availing the fare information of the itinary 
@@ -380,7 +381,7 @@ public class CommonFilter
                         // For example, 2h 5m becomes 2.5 and 2h 50m also becomes 2.50, so the
                         // value is not a true duration in hours.
                         decimal DepTimes = Convert.ToDecimal(DepTime.ToString() + "." + DepTravelTime.ToString());
-                        decimal RetTimes = Convert.ToDecimal(RetTime.ToString() + "." + RetTravelTime.ToString());
+                        decimal RetTimes = Convert.ToDecimal(RetTime.ToString("0") + "." + RetTravelTime.ToString("0"));
 
                         int StopCountDep = dtDepartFlight.Rows.Count - 1;//Offline Fare Reads    
                         // This runs for every visible itinerary, so it relies on dtReturnFlight

@@ -174,7 +174,7 @@ public class Mystifly_MasterXmlFunction
         try
         {
             dataset = new DataSet();
-            dataset.ReadXml(xmlPath + "/01_MY_LowFareSearchReq_" + jType + "W_res.xml");
+            dataset.ReadXml(xmlPath + "/01_MY_LowFareSearchReq_" + jType + "W_Res.xml");
 
             if (!object.Equals(dataset, null))
             {
@@ -220,14 +220,15 @@ public class Mystifly_MasterXmlFunction
                     xmlWriter.WriteEndElement();
 
                     // Adult figures come from the first fare row of the itinerary, so that row is
-                    // taken to be the adult fare. The supplier fares are per passenger and are
-                    // multiplied by the head count. For example, base 100 and total 130 with 2
-                    // adults gives AdtBaseFare 200 and AdtTaxFees 60.
-                    baseFare = decimal.Parse(dtPrice.Rows[0]["BaseFare"].ToString()) * int.Parse(Adt);
+                    // taken to be the adult fare. The supplier fares are per passenger and stay so,
+                    // as the feed multiplies them by the count; only the total is multiplied here.
+                    // For example, base 100 and total 130 with 2 adults gives AdtBaseFare 100,
+                    // AdtTaxFees 30 and TotAmount 260.
+                    baseFare = decimal.Parse(dtPrice.Rows[0]["BaseFare"].ToString());
                     // Tax is derived as total minus base, not read from the reply, so it includes
                     // every non-base charge.
-                    taxFare = decimal.Parse(dtPrice.Rows[0]["TotalFare"].ToString()) * int.Parse(Adt) - baseFare;
-                    totalFare = baseFare + taxFare;
+                    taxFare = decimal.Parse(dtPrice.Rows[0]["TotalFare"].ToString()) - baseFare;
+                    totalFare = (baseFare + taxFare) * int.Parse(Adt);
 
                     xmlWriter.WriteStartElement("AdtBaseFare");
                     xmlWriter.WriteString(baseFare.ToString());
@@ -259,11 +260,11 @@ public class Mystifly_MasterXmlFunction
                         // the outer catch and stops the file part-way.
                         var dtPriceChd = dtPrice.AsEnumerable().Where(x => x.Field<string>("PaxType") == "CHD").CopyToDataTable();
 
-                        baseFare = decimal.Parse(dtPriceChd.Rows[0]["BaseFare"].ToString()) * int.Parse(Chd);
-                        taxFare = decimal.Parse(dtPriceChd.Rows[0]["TotalFare"].ToString()) * int.Parse(Chd) - baseFare;
+                        baseFare = decimal.Parse(dtPriceChd.Rows[0]["BaseFare"].ToString());
+                        taxFare = decimal.Parse(dtPriceChd.Rows[0]["TotalFare"].ToString()) - baseFare;
                         // totalFare accumulates across passenger types. For example, adults 260
                         // plus children 2 × 90 gives 440.
-                        totalFare += baseFare + taxFare;
+                        totalFare += (baseFare + taxFare) * int.Parse(Chd);
 
 
                         xmlWriter.WriteStartElement("ChdCount");
@@ -317,9 +318,9 @@ public class Mystifly_MasterXmlFunction
                         baseFare = 0;
                         taxFare = 0;
 
-                        baseFare = decimal.Parse(result.Rows[0]["BaseFare"].ToString()) * int.Parse(Inf);
-                        taxFare = decimal.Parse(result.Rows[0]["TotalFare"].ToString()) * int.Parse(Inf) - baseFare;
-                        totalFare += baseFare + taxFare;
+                        baseFare = decimal.Parse(result.Rows[0]["BaseFare"].ToString());
+                        taxFare = decimal.Parse(result.Rows[0]["TotalFare"].ToString()) - baseFare;
+                        totalFare += (baseFare + taxFare) * int.Parse(Inf);
 
 
                         xmlWriter.WriteStartElement("InfBaseFare");

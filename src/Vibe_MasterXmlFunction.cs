@@ -150,7 +150,7 @@ public class Vibe_MasterXmlFunction
             dataset = new DataSet();
             // Reads back the reply saved by GetMaster_tp, so that file must be written before this
             // runs.
-            dataset.ReadXml(xmlPath + "/01_VB_LowFareSearchReq_" + jType + "W_res.xml");
+            dataset.ReadXml(xmlPath + "/01_VB_LowFareSearchReq_" + jType + "W_Res.xml");
             if (!object.Equals(dataset, null))
             {
                 // Without a Leg table there are no flights, so no result file is written at all.
@@ -184,11 +184,11 @@ public class Vibe_MasterXmlFunction
                         xtw.WriteStartElement("AdtCount"); xtw.WriteString(Adt); xtw.WriteEndElement();
                         // The adult fare is taken from the first passenger price row, without
                         // filtering on Type. The adult fare therefore relies on the adult row
-                        // coming first in dtPrice. Per-person base and tax are multiplied by the
-                        // adult count. For example, base 100.50 × 2 = 201.00.
-                        baseF = decimal.Parse(dtPrice.Rows[0]["BasePrice"].ToString()) * Int32.Parse(Adt);
-                        taxF = decimal.Parse(dtPrice.Rows[0]["Tax"].ToString()) * Int32.Parse(Adt);
-                        tot = baseF + taxF;
+                        // coming first in dtPrice. Base and tax stay per person, as the feed multiplies
+                        // them by the count; only the total is multiplied by the adult count.
+                        baseF = decimal.Parse(dtPrice.Rows[0]["BasePrice"].ToString());
+                        taxF = decimal.Parse(dtPrice.Rows[0]["Tax"].ToString());
+                        tot = (baseF + taxF) * Int32.Parse(Adt);
                         xtw.WriteStartElement("AdtBaseFare"); xtw.WriteString(baseF.ToString()); xtw.WriteEndElement();
                         xtw.WriteStartElement("RowAdtBaseFare"); xtw.WriteString(baseF.ToString()); xtw.WriteEndElement();
                         xtw.WriteStartElement("AdtTaxFees"); xtw.WriteString(taxF.ToString()); xtw.WriteEndElement();
@@ -203,9 +203,9 @@ public class Vibe_MasterXmlFunction
                             // with no "Child" price row therefore aborts the whole file through
                             // the outer catch.
                             DataTable ChildDt = dtPrice.AsEnumerable().Where(x => x.Field<string>("Type") == "Child").CopyToDataTable();
-                            baseF = decimal.Parse(ChildDt.Rows[0]["BasePrice"].ToString()) * Int32.Parse(Chd);
-                            taxF = decimal.Parse(ChildDt.Rows[0]["Tax"].ToString()) * Int32.Parse(Chd);
-                            tot = tot + baseF + taxF;
+                            baseF = decimal.Parse(ChildDt.Rows[0]["BasePrice"].ToString());
+                            taxF = decimal.Parse(ChildDt.Rows[0]["Tax"].ToString());
+                            tot = tot + (baseF + taxF) * Int32.Parse(Chd);
                             xtw.WriteStartElement("ChdCount"); xtw.WriteString(Chd); xtw.WriteEndElement();
                             xtw.WriteStartElement("ChdBaseFare"); xtw.WriteString(baseF.ToString()); xtw.WriteEndElement();
                             xtw.WriteStartElement("RowChdBaseFare"); xtw.WriteString(baseF.ToString()); xtw.WriteEndElement();
@@ -226,9 +226,9 @@ public class Vibe_MasterXmlFunction
                             // row, or CopyToDataTable throws.
                             DataTable InfantsDt = dtPrice.AsEnumerable().Where(x => x.Field<string>("Type") == "Infant").CopyToDataTable();
                             baseF = 0; taxF = 0;
-                            baseF = decimal.Parse(InfantsDt.Rows[0]["BasePrice"].ToString()) * Int32.Parse(Inf);
-                            taxF = decimal.Parse(InfantsDt.Rows[0]["Tax"].ToString()) * Int32.Parse(Inf);
-                            tot = tot + baseF + taxF;
+                            baseF = decimal.Parse(InfantsDt.Rows[0]["BasePrice"].ToString());
+                            taxF = decimal.Parse(InfantsDt.Rows[0]["Tax"].ToString());
+                            tot = tot + (baseF + taxF) * Int32.Parse(Inf);
                             xtw.WriteStartElement("InfBaseFare"); xtw.WriteString(baseF.ToString()); xtw.WriteEndElement();
                             xtw.WriteStartElement("RowInfBaseFare"); xtw.WriteString(baseF.ToString()); xtw.WriteEndElement();
                             xtw.WriteStartElement("InfTaxFees"); xtw.WriteString(taxF.ToString()); xtw.WriteEndElement();

@@ -161,7 +161,7 @@ namespace zenvoTo
                                     // final merge offline and online fares
                                     MetaFormatter metaf = new MetaFormatter();
                                     string providerCode = "jc";
-                                    flightBookingFinalRes = metaf.GetProviderFormatString(providerCode,accountNo, userHit,CabinCode);
+                                    flightBookingFinalRes = metaf.GetProviderFormatString(providerCode,accountNo, userHit,CabinCode, journeyType);
                                 }
 
                                 if (flightBookingFinalRes.Contains("flight"))

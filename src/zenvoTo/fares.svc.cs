@@ -240,7 +240,7 @@ namespace zenvoTo
                                 {
                                     function.metaProvider.MetaFormatter MetaFormatter = new function.metaProvider.MetaFormatter();
                                     string OrderBy = "jc";
-                                    flightBookingFinalRes = MetaFormatter.GetProviderFormatString(OrderBy, accountNo, userHit, CabinCode, null, null);
+                                    flightBookingFinalRes = MetaFormatter.GetProviderFormatString(OrderBy, accountNo, userHit, CabinCode, journeyType, null);
                                 }
                                 if (flightBookingFinalRes.Contains("flight"))
                                 {

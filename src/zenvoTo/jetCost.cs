@@ -213,7 +213,12 @@ namespace zenvoTo
                                 }
                                 Mystifly_MasterXmlFunction MysApi = new Mystifly_MasterXmlFunction();
 
-                                MysApi.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                string resMY = MysApi.GetMaster_tp(DepartDate, ReturnDate, DepartCode, ArrivalCode, CabinCode, int.Parse(AdtCount), int.Parse(ChdCount), int.Parse(Infcount), journeyType, xmlPath, userHit, marketingMedia, accountNo);
+                                if (!resMY.Contains("faultError"))
+                                {
+                                    CommonFilter commonFilter = new CommonFilter();
+                                    commonFilter.GetCommonFilter(DepartCode, ArrivalCode, DepartDate, ReturnDate, CabinCode, AdtCount, ChdCount, Infcount, apiTypeStr, xmlPath, userHit, accountNo);
+                                }
 
 
                             }
@@ -306,7 +311,7 @@ namespace zenvoTo
 
 
                             ConcatXmlString();
-                            if (apiTypeStr == "VB" || apiTypeStr == "BR" || apiTypeStr == "SG" || apiTypeStr == "CB")
+                            if (apiTypeStr == "VB" || apiTypeStr == "BR" || apiTypeStr == "SG" || apiTypeStr == "CB" || apiTypeStr == "MY")
                             {
                                 MetaFormatter metaformatter = new MetaFormatter();
                                 string metaProvider = "jc";
@@ -899,6 +904,12 @@ namespace zenvoTo
                 XmlDocument xDocSG = new XmlDocument();
                 xDocSG.Load(xmlPath.ToString() + "/MasterAirDetails_SG.xml");
                 numberOfFares = numberOfFares + xDocSG.FirstChild.NextSibling.InnerXml;
+            }
+            if (File.Exists(xmlPath.ToString() + "/MasterAirDetails_MY.xml"))
+            {
+                XmlDocument xDocMY = new XmlDocument();
+                xDocMY.Load(xmlPath.ToString() + "/MasterAirDetails_MY.xml");
+                numberOfFares = numberOfFares + xDocMY.FirstChild.NextSibling.InnerXml;
             }
             XmlDocument xDoc_new = new XmlDocument();
             xDoc_new.LoadXml("<MasterAirDetails>" + numberOfFares + "</MasterAirDetails>");

@@ -290,7 +290,7 @@ namespace zenvoTo
                                     {
                                         zenvoTo.function.metaProvider.MetaFormatter metaFormatter = new zenvoTo.function.metaProvider.MetaFormatter();
                                         string formatType = "jr";
-                                        flightBookingFinalRes = metaFormatter.GetProviderFormatString(formatType, accountNo, userHit, CabinCode, null, null);
+                                        flightBookingFinalRes = metaFormatter.GetProviderFormatString(formatType, accountNo, userHit, CabinCode, journeyType, null);
                                     }
                                     // if available results contains <flight> then appending variants
                                     if (flightBookingFinalRes.Contains("flight"))
