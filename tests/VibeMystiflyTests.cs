@@ -46,7 +46,7 @@ namespace zenvoTo.Tests
             }
         }
 
-        [Fact(Skip = "needs jetRadar.svc and jetCost.cs in the build (excluded until the PC/Gallano/Cabinet/Sabre adapters exist)")]
+        [Fact]
         public void MystiflyRouteAnswersFlightsThroughJetRadarAndJetCost()
         {
             List<XElement> variants = Flights(host.Get("/jetRadar.svc/api/search?from=LHR&to=DEL&date1=" + HostFixture.Day(30) + "&date2=" + HostFixture.Day(37) + "&adults=2&children=1&infants=1&cabin=Y&partner=" + host.Setting("jetRadarPartner") + "&password=" + host.Setting("jetRadarPassword") + "&locale=en&currency=GBP"), "variant");
