@@ -497,7 +497,7 @@ public class TP_MasterXmlFunctionJetRadar
                             CheckOffline_OnlineFare convertOffline_Online = new CheckOffline_OnlineFare();
                             // Returns false when an offline fare applies, and fills the three
                             // offline fares by reference.
-                            isOnlineFare = convertOffline_Online.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, carrCon, int.Parse(carrConUp), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, carrConRet, int.Parse(carrConRetUp), accountNo, null, null,returnDt);
+                            isOnlineFare = convertOffline_Online.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode, carrCon, int.Parse(carrConUp), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, carrConRet, int.Parse(carrConRetUp), accountNo, bookingCode, bookingCodeRet, returnDt, xmlPath);
 
                         }
 

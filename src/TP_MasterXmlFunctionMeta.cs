@@ -1415,7 +1415,7 @@ public class TP_MasterXmlFunctionMeta
                 objXmlPaxTextWriter.WriteEndElement();
                 objXmlPaxTextWriter.WriteEndDocument();
                 objXmlPaxTextWriter.Close();
-
+                momondoFinalMaster = "<Success></Success>";
             }
             // The session is ended once the feed is written, which also drops the "airine" list
             // stored during the search.

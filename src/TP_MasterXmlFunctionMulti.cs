@@ -1114,7 +1114,7 @@ public class TP_MasterXmlFunctionMulti
                         // whether the online fare should be kept.
                         isOnlineFare = offlineFareCheck.ConvertOffline_Online(departCode, arrivalCode, departDt, cabinCode,
                             leadingAirline, int.Parse(depSegCount), ref adtOfflineFare, ref chdOfflineFare,
-                            ref infOfflineFare, Adt, Chd, Inf, fareBasisCode, int.Parse(index), accountNo, xmlPath, null, null, null);
+                            ref infOfflineFare, Adt, Chd, Inf, fareBasisCode, int.Parse(index), accountNo, dtDepartFlight.Rows[0]["BookingCode"].ToString(), null, null, xmlPath);
                     }
 
                     // Distinct fare rule rows across the three columns, so duplicate fare infos

@@ -522,7 +522,7 @@ namespace zenvoTo
                 {
 
                     var itineraries = from xItinerary in xdocRouteList.Descendants("Record")
-                                      where xItinerary.Element("Origin").Value.ToUpper() == DepartCode.ToUpper() && xItinerary.Element("Destination").Value.ToUpper() == ArrivalCode.ToUpper() && ((xdocRouteList.Element("FromDate") != null && xdocRouteList.Element("FromDate").HasElements && string.IsNullOrEmpty(xItinerary.Element("FromDate").Value)) || DateTime.Parse(xItinerary.Element("FromDate").Value) <= DateTime.Parse(DepartDate)) && ((xdocRouteList.Element("ToDate") != null && xdocRouteList.Element("ToDate").HasElements && string.IsNullOrEmpty(xItinerary.Element("ToDate").Value)) || DateTime.Parse(xItinerary.Element("ToDate").Value) >= DateTime.Parse(DepartDate))
+                                      where xItinerary.Element("Origin").Value.ToUpper() == DepartCode.ToUpper() && xItinerary.Element("Destination").Value.ToUpper() == ArrivalCode.ToUpper() && (string.IsNullOrEmpty(xItinerary.Element("FromDate").Value) || DateTime.Parse(xItinerary.Element("FromDate").Value) <= DateTime.Parse(DepartDate)) && (string.IsNullOrEmpty(xItinerary.Element("ToDate").Value) || DateTime.Parse(xItinerary.Element("ToDate").Value) >= DateTime.Parse(DepartDate))
                                       select xItinerary;
 
                     if (itineraries.Any())
