@@ -67,6 +67,8 @@ namespace zenvoTo
                 if (serviceType == null) continue;
                 string address = "http://127.0.0.1:" + port + "/" + services[i, 1];
                 WebServiceHost host = new WebServiceHost(serviceType, new Uri(address));
+                Type contract = Array.Find(serviceType.GetInterfaces(), t => t.IsDefined(typeof(ServiceContractAttribute), false));
+                host.AddServiceEndpoint(contract, new WebHttpBinding(), "").Behaviors.Add(new CallFormatBehavior());
                 host.Description.Behaviors.Add(new SessionContextBehavior());
                 host.Open();
                 hosts.Add(host);
@@ -117,6 +119,38 @@ namespace zenvoTo
         public void AfterInvoke(object correlationState)
         {
             HttpContext.Current = (HttpContext)correlationState;
+        }
+    }
+
+    /// <summary>
+    /// WebHttpBehavior whose reply takes the format a service chose for its call in the operation
+    /// property "WebResponseFormatProperty" (where .NET's OutgoingWebResponseContext.Format keeps
+    /// it; Mono's OutgoingWebResponseContext has no Format).
+    /// </summary>
+    public class CallFormatBehavior : WebHttpBehavior
+    {
+        protected override IDispatchMessageFormatter GetReplyDispatchFormatter(OperationDescription operation, ServiceEndpoint endpoint)
+        {
+            return new CallFormatFormatter(base.GetReplyDispatchFormatter(operation, endpoint), new JsonBehavior().Reply(operation, endpoint));
+        }
+
+        private class JsonBehavior : WebHttpBehavior
+        {
+            public JsonBehavior() { DefaultOutgoingResponseFormat = WebMessageFormat.Json; }
+            public IDispatchMessageFormatter Reply(OperationDescription operation, ServiceEndpoint endpoint) { return GetReplyDispatchFormatter(operation, endpoint); }
+        }
+
+        private class CallFormatFormatter : IDispatchMessageFormatter
+        {
+            private readonly IDispatchMessageFormatter xml, json;
+            public CallFormatFormatter(IDispatchMessageFormatter xml, IDispatchMessageFormatter json) { this.xml = xml; this.json = json; }
+            public void DeserializeRequest(Message message, object[] parameters) { xml.DeserializeRequest(message, parameters); }
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                object format;
+                OperationContext.Current.OutgoingMessageProperties.TryGetValue("WebResponseFormatProperty", out format);
+                return (Equals(format, WebMessageFormat.Json) ? json : xml).SerializeReply(messageVersion, parameters, result);
+            }
         }
     }
 }

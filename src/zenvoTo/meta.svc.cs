@@ -244,12 +244,12 @@ namespace zenvoTo
                             {
                                 if (formatResponse.Equals("json", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    WebOperationContext.Current.OutgoingResponse.Format = WebMessageFormat.Json;
+                                    OperationContext.Current.OutgoingMessageProperties["WebResponseFormatProperty"] = WebMessageFormat.Json;
 
                                 }
                                 else
                                 {
-                                    WebOperationContext.Current.OutgoingResponse.Format = WebMessageFormat.Xml;
+                                    OperationContext.Current.OutgoingMessageProperties["WebResponseFormatProperty"] = WebMessageFormat.Xml;
 
                                 }
                             }
