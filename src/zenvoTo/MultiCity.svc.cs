@@ -343,7 +343,7 @@ namespace zenvoTo
                 hashAirine = HttpContext.Current.Session["airine"] as Hashtable;
                 HttpContext.Current.Session["airine"] = hashAirine;
                 string cabinClass = "";
-                if (CabinCode == "BIZ" || CabinCode == "J")
+                if (CabinCode == "BIZ" || CabinCode == "J" || CabinCode == "C")
                 {
                     cabinClass = "J";
                 }

@@ -1004,7 +1004,7 @@ namespace zenvoTo
                     {
                         metaExternalClick.jType = "O";
                     }
-                    metaExternalClick.websiteId = ConfigurationManager.AppSettings["jetCostAccountNo"].ToString();
+                    metaExternalClick.websiteId = accountNo;
                     metaExternalClick.User_IPadress = GetIP();
                     metaExternalClick.userhit = userHit;
                     metaExternalClick.mode = 'I';

@@ -267,7 +267,7 @@ namespace zenvoTo
                                     {
                                         CheckOffline_OnlineFare chkOffls = new CheckOffline_OnlineFare();
                                         List<string> airlines = null;
-                                        airlines = chkOffls.FindListOfAirlines(DepartCode, ArrivalCode, DepartDate, CabinCode, accountNo);
+                                        airlines = chkOffls.FindListOfAirlines(DepartCode, ArrivalCode, DepartDate, CabinCode == "C" ? "J" : CabinCode, accountNo);
                                         Hashtable hst = new Hashtable();
                                         if (!object.Equals(airlines, null))
                                         {
@@ -625,7 +625,7 @@ namespace zenvoTo
                 hst = HttpContext.Current.Session["airine"] as Hashtable;
                 HttpContext.Current.Session["airine"] = hst;
                 string cabin = "";// J, Y, F,P
-                if (CabinCode == "BIZ" || CabinCode == "J")
+                if (CabinCode == "BIZ" || CabinCode == "J" || CabinCode == "C")
                 {
                     cabin = "J";
                 }
