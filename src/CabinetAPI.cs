@@ -76,13 +76,17 @@ public class CabinetAPI
         {
             CabinetRq.requestPassengerTypeList.Add(new requestPassengerTypeList() { passengerTypeCode = "INF", count = Inf });
         }
+        if (yth > 0)
+        {
+            CabinetRq.requestPassengerTypeList.Add(new requestPassengerTypeList() { passengerTypeCode = "YTH", count = yth });
+        }
         CabinetRq.searchOptions = new searchOptions();
         CabinetRq.searchOptions.cabinClassList = new List<string>();
         CabinetRq.searchOptions.cabinClassList.Add(CabinClass.ToUpper());
-        // At most 50 fares and at most two stops are asked for. Baggage data is not requested.
+        // At most 50 fares and at most two stops (none for direct flights) are asked for. Baggage data is not requested.
         CabinetRq.searchOptions.maxFares = int.Parse("50");
         CabinetRq.searchOptions.needBaggage = false;
-        CabinetRq.searchOptions.maxNumberOfStops = 2;
+        CabinetRq.searchOptions.maxNumberOfStops = IsDirectFlight ? 0 : 2;
         List<ClosedUserGroupTypeList> closedUserGroupTypeList = new List<ClosedUserGroupTypeList>();
         ClosedUserGroupTypeList ug = new ClosedUserGroupTypeList();
         ug.code = "ALL";
@@ -206,9 +210,9 @@ public class CabinetAPI
                 else
                     passenger.passengerTypeCode = "INF";
 
-                // Only the title "MR" maps to MALE. Every other title, including child and infant
-                // rows, maps to FEMALE.
-                passenger.gender = dsReq.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerTitle"].ToString() == "MR" ? "MALE" : "FEMALE";
+                // Only the title "MR", in any case, maps to MALE. Every other title, including child
+                // and infant rows, maps to FEMALE.
+                passenger.gender = dsReq.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerTitle"].ToString().ToUpper() == "MR" ? "MALE" : "FEMALE";
 
                 passenger.dateOfBirth = new DateOfBirth();
                 // When the date of birth is empty, dateOfBirth stays at its default values.
@@ -246,13 +250,15 @@ public class CabinetAPI
                         travelDocument.expiration.month = 12;
                         travelDocument.expiration.year = 2025;
                         travelDocument.type = "IDENTITY_CARD_I";
-                        // This parses the date of birth without the empty check used above, so it
-                        // needs a date of birth to be present.
-                        DateTimeOffset dTraveldoc = DateTimeOffset.Parse(dsReq.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString());
-                        travelDocument.dateOfBirth = new DateOfBirth();
-                        travelDocument.dateOfBirth.day = int.Parse(dTraveldoc.ToString("dd"));
-                        travelDocument.dateOfBirth.month = int.Parse(dTraveldoc.ToString("MM"));
-                        travelDocument.dateOfBirth.year = int.Parse(dTraveldoc.ToString("yyyy"));
+                        // The date of birth is set only when present, as above.
+                        if (!string.IsNullOrEmpty(dsReq.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString()))
+                        {
+                            DateTimeOffset dTraveldoc = DateTimeOffset.Parse(dsReq.Tables["Imp_BookingTripPassenger"].Rows[i]["PassengerDOB"].ToString());
+                            travelDocument.dateOfBirth = new DateOfBirth();
+                            travelDocument.dateOfBirth.day = int.Parse(dTraveldoc.ToString("dd"));
+                            travelDocument.dateOfBirth.month = int.Parse(dTraveldoc.ToString("MM"));
+                            travelDocument.dateOfBirth.year = int.Parse(dTraveldoc.ToString("yyyy"));
+                        }
 
                         passenger.travelDocument = travelDocument;
                     }
@@ -385,9 +391,9 @@ public class CabinetAPI
             }
             catch (WebException ex)
             {
-                // The first WebException restarts the loop with a new request. A second one falls
-                // through to break with returnValue still empty.
-                if (k == 0)
+                // The first WebException restarts the loop with a new request, except for booking
+                // creation. A second one falls through to break with returnValue still empty.
+                if (k == 0 && actionType != "create-booking")
                 {
                     k = 1;
                     continue;
