@@ -121,6 +121,8 @@ public class CommonFilter
                 // The target file is overwritten on every run. A null encoding makes XmlTextWriter
                 // write UTF-8.
                 var xTextMtrw = new XmlTextWriter(xmlPath + "/MasterAirDetails_" + apiType + ".xml", null);
+                try
+                {
                 xTextMtrw.Formatting = System.Xml.Formatting.Indented;
                 xTextMtrw.WriteStartDocument();
 
@@ -220,10 +222,9 @@ public class CommonFilter
                         }
                          else
                         {
-                            // After this, the StopCountRet and ReturnPaxRow loops further down
-                            // dereference a null table. A one-way itinerary in a result that does
-                            // contain a ReturnPaxRow table therefore reaches the outer catch.
-                            dtReturnFlight = null;
+                            // An empty table lets the return checks and loops further down treat
+                            // this itinerary as one-way.
+                            dtReturnFlight = new DataTable();
                             jType = "";
                             BookingCode = "";
                             RetTime = 0.00m;
@@ -252,9 +253,6 @@ public class CommonFilter
                             }
                         }
 
-                        // If dtReturnFlight is null, the exception lands in the empty catch below.
-                        // Any return and BR code-share checks still pending in this try block are
-                        // then skipped for this itinerary.
                         for (int i = 0; i <= dtReturnFlight.Rows.Count - 1; i++)
                         {
                             if (ConfigurationManager.AppSettings["isSameJourneyAirline"] != null)
@@ -414,12 +412,11 @@ public class CommonFilter
                         decimal AdtMarkupMini = 0.00m;
                         decimal TotalBookingFareMarkUpOffLineMini = 0.00m;
 
-                        // The offline base fare used for the comparison below is summed from one
-                        // adult, one child and one infant fare, without multiplying by the
-                        // passenger counts.
+                        // The offline base fare used for the comparison below is each passenger
+                        // type's offline fare times its passenger count.
                         if (!isOnlineFare)
                         {
-                            AdtBaseFareMini = adtOfflineFare;
+                            AdtBaseFareMini = adtOfflineFare * int.Parse(Adt);
                         }
                         AdtMarkupMini = adtMarkup;
                         if (Chd != "0")
@@ -427,7 +424,7 @@ public class CommonFilter
                             AdtMarkupMini = AdtMarkupMini + chdMarkup;
                             if (!isOnlineFare)
                             {
-                                AdtBaseFareMini = AdtBaseFareMini + chdOfflineFare;
+                                AdtBaseFareMini = AdtBaseFareMini + (chdOfflineFare * int.Parse(Chd));
                             }
                         }
                         if (Inf != "0")
@@ -435,7 +432,7 @@ public class CommonFilter
                             AdtMarkupMini = AdtMarkupMini + infMarkup;
                             if (!isOnlineFare)
                             {
-                                AdtBaseFareMini = AdtBaseFareMini + infOfflineFare;
+                                AdtBaseFareMini = AdtBaseFareMini + (infOfflineFare * int.Parse(Inf));
                             }
                         }
                         TotalBookingFareMarkUpOffLineMini = decimal.Parse(dtItineraryDetails.Rows[0]["TotAmount"].ToString()) + AdtMarkupMini;
@@ -910,9 +907,9 @@ public class CommonFilter
                             xTextMtrw.WriteEndElement();
 
                             xTextMtrw.WriteStartElement("BookingCode");
-                            // Unlike the departure loop, this one reads BookingCode with no column
-                            // check, so a return leg table without that column throws.
-                            xTextMtrw.WriteString(dtReturnFlight.Rows[ii]["BookingCode"].ToString());
+                            // As in the departure loop, BookingCode is read only when the column
+                            // exists, because not every supplier sends it.
+                            xTextMtrw.WriteString(dtReturnFlight.Columns.Contains("BookingCode") ? dtReturnFlight.Rows[ii]["BookingCode"].ToString() : "");
                             xTextMtrw.WriteEndElement();
                             xTextMtrw.WriteEndElement();
                         }
@@ -983,7 +980,11 @@ public class CommonFilter
                 xTextMtrw.WriteEndElement();
 
                 xTextMtrw.WriteEndDocument();
-                xTextMtrw.Close();
+                }
+                finally
+                {
+                    xTextMtrw.Close();
+                }
 
             }
 
