@@ -76,9 +76,10 @@ public class GetSpecialJourneyFare
             currencyCode = ConfigurationManager.AppSettings["currencyCode"].ToString();
 
             // The offline fare table is cached in session only when it has rows. An empty result
-            // is therefore queried again on every call, while a non-empty one is reused for the
-            // rest of the session whatever route or date is requested.
-            if (object.Equals(HttpContext.Current.Session["dtofflineDBSpecialfare"], null))
+            // is therefore queried again on every call, while a non-empty one is reused for later
+            // calls with the same search values.
+            string offlineFareKey = DepartCode + "|" + ArrivalCode + "|" + DepartDate + "|" + cabinClassCode + "|" + adtcount + "|" + chdcount + "|" + infcount + "|" + AccountNo;
+            if (object.Equals(HttpContext.Current.Session["dtofflineDBSpecialfare"], null) || !object.Equals(HttpContext.Current.Session["dtofflineDBSpecialfareKey"], offlineFareKey))
             {
                 departCode = DepartCode;
                 arrivalCode = ArrivalCode;
@@ -320,14 +321,13 @@ public class GetSpecialJourneyFare
                                 // minutes, which becomes 2.30.
                                 double minutes = depTravelTime / 60d;
                                 depHoures = decimal.Parse(Math.Truncate(minutes).ToString());
-                                decimal minutes1 = decimal.Parse(minutes.ToString()) - depHoures;
-                                depMins = Math.Floor(minutes1 * 60);
+                                depMins = depTravelTime % 60;
                             }
 
                             // The counter is reset because it is summed again while the segments
                             // are written.
                             depTravelTime = 0;
-                            depTotTime = Convert.ToDecimal(depHoures.ToString() + "." + depMins.ToString());
+                            depTotTime = Convert.ToDecimal(depHoures.ToString() + "." + depMins.ToString("00"));
                             
                             int departStopOverCount = dtDepartFlight.Rows.Count - 1;
                             // dtReturnFlight is never filled here, so this count is -1.
@@ -746,23 +746,23 @@ public class GetSpecialJourneyFare
                             for (int depFlightPaxRow = 0; depFlightPaxRow < dtDepartFlight.Rows.Count; depFlightPaxRow++)
                             {
                                 //Depart flight details start and end point
-                                if (!airlineCodeStr.Contains(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Carrier"].ToString()))
+                                if (!airlineCodeStr.Contains(dtDepartFlight.Rows[depFlightPaxRow]["Carrier"].ToString()))
                                 {
-                                    htAirLineName.Add(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Carrier"].ToString(), commonFunction.GetAirlineCode(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Carrier"].ToString()));
-                                    airlineCodeStr += dtDepartFlight_Segment.Rows[depFlightPaxRow]["Carrier"].ToString() + ",";
+                                    htAirLineName.Add(dtDepartFlight.Rows[depFlightPaxRow]["Carrier"].ToString(), commonFunction.GetAirlineCode(dtDepartFlight.Rows[depFlightPaxRow]["Carrier"].ToString()));
+                                    airlineCodeStr += dtDepartFlight.Rows[depFlightPaxRow]["Carrier"].ToString() + ",";
                                 }
 
                                 // The same one-time lookup rule applies to airport names.
-                                if (!airportCodeStr.Contains(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Origin"].ToString()))
+                                if (!airportCodeStr.Contains(dtDepartFlight.Rows[depFlightPaxRow]["Origin"].ToString()))
                                 {
-                                    htAirportName.Add(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Origin"].ToString(), commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Origin"].ToString()));
-                                    airportCodeStr += dtDepartFlight_Segment.Rows[depFlightPaxRow]["Origin"].ToString() + ",";
+                                    htAirportName.Add(dtDepartFlight.Rows[depFlightPaxRow]["Origin"].ToString(), commonFunction.GetAirportName(dtDepartFlight.Rows[depFlightPaxRow]["Origin"].ToString()));
+                                    airportCodeStr += dtDepartFlight.Rows[depFlightPaxRow]["Origin"].ToString() + ",";
                                 }
 
-                                if (!airportCodeStr.Contains(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Destination"].ToString()))
+                                if (!airportCodeStr.Contains(dtDepartFlight.Rows[depFlightPaxRow]["Destination"].ToString()))
                                 {
-                                    htAirportName.Add(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Destination"].ToString(), commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[depFlightPaxRow]["Destination"].ToString()));
-                                    airportCodeStr += dtDepartFlight_Segment.Rows[depFlightPaxRow]["Destination"].ToString() + ",";
+                                    htAirportName.Add(dtDepartFlight.Rows[depFlightPaxRow]["Destination"].ToString(), commonFunction.GetAirportName(dtDepartFlight.Rows[depFlightPaxRow]["Destination"].ToString()));
+                                    airportCodeStr += dtDepartFlight.Rows[depFlightPaxRow]["Destination"].ToString() + ",";
                                 }
 
                                 oWriter.WriteStartElement("DepartPaxRow");
@@ -773,11 +773,11 @@ public class GetSpecialJourneyFare
                                 oWriter.WriteEndElement();
 
                                 oWriter.WriteStartElement("DepartAirlineName");
-                                oWriter.WriteString(htAirLineName[dtDepartFlight_Segment.Rows[depFlightPaxRow]["Carrier"].ToString()].ToString());
+                                oWriter.WriteString(htAirLineName[dtDepartFlight.Rows[depFlightPaxRow]["Carrier"].ToString()].ToString());
                                 oWriter.WriteEndElement();
 
                                 oWriter.WriteStartElement("DepartDepCityName");
-                                oWriter.WriteString(htAirportName[dtDepartFlight_Segment.Rows[depFlightPaxRow]["Origin"].ToString()].ToString());
+                                oWriter.WriteString(htAirportName[dtDepartFlight.Rows[depFlightPaxRow]["Origin"].ToString()].ToString());
                                 oWriter.WriteEndElement();
 
                                 oWriter.WriteStartElement("DepartDepCityCode");
@@ -800,7 +800,7 @@ public class GetSpecialJourneyFare
                                 oWriter.WriteEndElement();
 
                                 oWriter.WriteStartElement("DepartArrCityName");
-                                oWriter.WriteString(htAirportName[dtDepartFlight_Segment.Rows[depFlightPaxRow]["Destination"].ToString()].ToString());
+                                oWriter.WriteString(htAirportName[dtDepartFlight.Rows[depFlightPaxRow]["Destination"].ToString()].ToString());
                                 oWriter.WriteEndElement();
 
                                 oWriter.WriteStartElement("DepartArrCityCode");
@@ -1058,7 +1058,10 @@ public class GetSpecialJourneyFare
         if (!object.Equals(dtofflineDBfare, null))
         {
             if (dtofflineDBfare.Rows.Count > 0)
+            {
                 HttpContext.Current.Session["dtofflineDBSpecialfare"] = dtofflineDBfare;
+                HttpContext.Current.Session["dtofflineDBSpecialfareKey"] = departCode + "|" + arrivalCode + "|" + departDate + "|" + cabinClass + "|" + adtCount + "|" + chdCount + "|" + infCount + "|" + accountNo;
+            }
         }
     }
 
@@ -1442,8 +1445,8 @@ public class GetSpecialJourneyFare
     }
 
     /// <summary>
-    /// Same as the Momondo entry, but in variant form for "JR". In the "IM" form the variant is
-    /// already closed inside the string, so another closing tag follows it.
+    /// Same as the Momondo entry, but in variant form for "JR". Both forms close the variant
+    /// after the segments.
     /// </summary>
     private void createJetRadarMasterXml(string momondoDepSegmentStr, string momondoRetSegmentStr, string momondoTotAmt, string momondoAirlineCode, string indexId, string marketingMediaXmlfunc, string arrivalCode)
     {
@@ -1455,7 +1458,7 @@ public class GetSpecialJourneyFare
         landingUrlStr = landingUrl + encryptUrlStr;
         if (marketingMediaXmlfunc.ToString() == "IM")
         {
-            momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment></variant>";
+            momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment>";
         }
         else
         {
