@@ -10,7 +10,7 @@ using System.Xml.Serialization;
 /// Every method builds parameters, runs one stored procedure, logs any failure and returns a field.
 /// param, datatable and dataSet live on the instance and are reused across calls. So after a
 /// failure a method returns null if nothing has succeeded yet, otherwise the previous call's
-/// result.
+/// result, except for methods that clear their result field before the call, which return null.
 /// </summary>
 public class MarkupHelper
 {
@@ -84,6 +84,7 @@ public class MarkupHelper
             param[17] = dataBaseReservation.MakeInParameter("@jType", SqlDbType.Char, 1, markup.jType);
             // One procedure covers insert, delete and select. The action is chosen by @type, and
             // @id identifies the row.
+            dataSet = null;
             dataBaseReservation.RunProcedure("MarkupDetails_SelectInsertDelete_temp", param, out dataSet);
         }
         catch (Exception e)
@@ -117,6 +118,7 @@ public class MarkupHelper
             param = new SqlParameter[1];
             param[0] = dataBaseReservation.MakeInParameter("@type", SqlDbType.Char, 1, markup.Type);
 
+            datatable = null;
             dataBaseReservation.RunProcedure("MarkupManage_SelectUpdate", param, out datatable);
         }
         catch (Exception e)
@@ -189,9 +191,10 @@ public class MarkupHelper
             param = new SqlParameter[1];
 
             param[0] = dataBaseReservation.MakeInParameter("@CityCode", SqlDbType.NVarChar, 100, City);
+            datatable = null;
             dataBaseReservation.RunProcedure("Usp_GetCountryCodyByCityCode", param, out datatable);
             // If the procedure returns no rows, Rows[0] throws. If RunProcedure failed, datatable
-            // may be null or stale. Either way the error is caught and logged.
+            // is null. Either way the error is caught and logged.
             countryCode = datatable.Rows[0]["CountryCode"].ToString();
         }
         catch (Exception e)
