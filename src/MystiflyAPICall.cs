@@ -13,6 +13,7 @@ public class MystiflyAPICall
     ExceptionHandler ExceptionHandler = new ExceptionHandler();
     public string GetLowFareSearchRes(string DepDt, string RetDt, string DepartCode, string Arrival, string CabinClass, int Adt, int Chd, int Inf, string jType, string xmlPath, string DepartType, string ReturnType, List<string> DBOfferPermittedAirlineList = null, List<string> prohibitedAirlineCodeList = null, string xmlNameSuffix = "", string currency = null, bool isReturnOneWay = false, string accountNo = null, string Dir = null)
     {
+        SearchResultObj = null;
         try
         {
 
@@ -104,8 +105,8 @@ public class MystiflyAPICall
         }
         catch (Exception ex)
         {
-            // SearchResultObj holds the previous search result when this call failed earlier, so
-            // the log may show a stale reply.
+            // SearchResultObj holds only this call's search reply, if one was received, so
+            // the log never shows a previous call's reply.
             ExceptionHandler.WriteAPIError(ex.StackTrace + "_____" + "__Res__" + SearchResultObj);
         }
         // This is null when no session was obtained or the search call threw before assignment,
