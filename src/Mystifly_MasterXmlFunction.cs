@@ -166,11 +166,12 @@ public class Mystifly_MasterXmlFunction
     /// <summary>
     /// This builds MasterAirDetailsPre_MY.xml from the saved reply, with one ItineraryDetails
     /// element for each priced itinerary, up to the MaxSolutions setting. Any exception ends the
-    /// writing early and is swallowed. The method returns true on every path.
+    /// writing early and is swallowed. The method then returns false, and true otherwise.
     /// </summary>
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
         momondoFinalMaster = "";
+        System.Xml.XmlTextWriter xmlWriter = null;
         try
         {
             dataset = new DataSet();
@@ -194,7 +195,7 @@ public class Mystifly_MasterXmlFunction
 
                 // A null encoding makes XmlTextWriter write UTF-8 with no encoding attribute. The
                 // file name is fixed, so each search overwrites the summary from the one before.
-                System.Xml.XmlTextWriter xmlWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetailsPre_MY.xml", null);
+                xmlWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetailsPre_MY.xml", null);
                 xmlWriter.Formatting = System.Xml.Formatting.Indented;
                 xmlWriter.WriteStartDocument();
 
@@ -614,8 +615,7 @@ public class Mystifly_MasterXmlFunction
                         // "2h 15m".
                         double hrs = depTravelTime / 60d;
                         decimal hrs1 = decimal.Parse(Math.Truncate(hrs).ToString());
-                        decimal decHrs = (decimal.Parse(hrs.ToString()) - hrs1);
-                        decimal minus = Math.Floor(decHrs * 60);
+                        decimal minus = depTravelTime % 60;
 
                         xmlWriter.WriteStartElement("DepartDuration");
                         xmlWriter.WriteString(hrs1.ToString() + "h " + minus.ToString() + "m");
@@ -821,8 +821,7 @@ public class Mystifly_MasterXmlFunction
                         {
                             double hrs = depTravelTime / 60d;
                             decimal hrs1 = decimal.Parse(Math.Truncate(hrs).ToString());
-                            decimal decHrs = (decimal.Parse(hrs.ToString()) - hrs1);
-                            decimal minus = Math.Floor(decHrs * 60);
+                            decimal minus = depTravelTime % 60;
 
                             xmlWriter.WriteStartElement("ReturnDuration");
                             xmlWriter.WriteString(hrs1.ToString() + "h " + minus.ToString() + "m");
@@ -914,13 +913,15 @@ public class Mystifly_MasterXmlFunction
                 xmlWriter.WriteEndElement();
 
                 xmlWriter.WriteEndDocument();
-                // Close flushes the file. An exception before this point leaves the writer open
-                // and the file incomplete.
+                // Close flushes the file. An exception before this point leaves the file
+                // incomplete.
                 xmlWriter.Close();
             }
         }
         catch (Exception ex)
         {
+            if (xmlWriter != null) xmlWriter.Close();
+            return false;
         }
         return true;
     }
