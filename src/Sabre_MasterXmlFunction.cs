@@ -251,6 +251,7 @@ public class Sabre_MasterXmlFunction
     /// </summary>
     private bool getMasterXml(string airLowFareStr, string adt, string chd, string inf, string jType, string cabinCode, string xmlPath, out string momondoFinalMaster,string marketingMediaSBXmlFuction)
     {
+        XmlTextWriter masterWriter = null;
         try
         {
             momondoFinalMaster = "";
@@ -263,7 +264,6 @@ public class Sabre_MasterXmlFunction
             // response with fewer than two children throws, and getMasterXml returns false.
             XmlNodeList itNodes = nodesRoot[1].ChildNodes;
 
-            XmlTextWriter masterWriter;
             // One file is written per searchStr value. A later search with the same searchStr
             // overwrites it.
             masterWriter = new XmlTextWriter(xmlPath + @"/MasterAirDetails_" + searchStrType + ".xml", null);
@@ -1464,6 +1464,8 @@ public class Sabre_MasterXmlFunction
         {
             exceptionHander.WriteApplicationError(e.Source);
             momondoFinalMaster = "";
+            if (masterWriter != null)
+                masterWriter.Close();
             return false;
         }
     }
