@@ -133,7 +133,8 @@ public class SG_Result
         string fareSearchResponse = sunsun.SearchLowFareSearch(DepartCode, ArrivalCode, AirlineCode, DepartDate, ReturnDate, cabinCode, AdtCount, ChdCount, Infcount, Ythcount, xmlPath, journeyType, IsFlaxiDate, IsDirectFlight, PermittedAirlinesCode_loc, CompanyCode, "travelsite.example");
 
         // Any response mentioning "errorCode" skips saving and parsing, and the method then
-        // returns flightBookingRes unchanged, which is null on a fresh instance.
+        // returns the fault message.
+        flightBookingRes = "<faultError>Server error!!</faultError>";
         if (!fareSearchResponse.ToString().Contains("errorCode"))
         {
             // An empty response also skips parsing, so the result is the same as for an error
@@ -172,6 +173,7 @@ public class SG_Result
     string defaultBookingCode = "", string defaultDepartAirlineName = "", string defaultTerminal = "")
     {
         masterXmlPath = "";
+        XmlTextWriter xtw = null;
 
         try
         {
@@ -191,10 +193,9 @@ public class SG_Result
                 string filePath = xmlPath + "/MasterAirDetails_SG.xml";
                 masterXmlPath = filePath;
 
-                // The writer is closed only on the success path; if an exception is thrown
-                // mid-loop, the file handle stays open until finalisation and the file is left
-                // partly written.
-                XmlTextWriter xtw = new XmlTextWriter(filePath, null);
+                // If an exception is thrown mid-loop, the writer is closed in the catch block and
+                // the file is left partly written.
+                xtw = new XmlTextWriter(filePath, null);
                 xtw.Formatting = Formatting.Indented;
                 xtw.WriteStartDocument();
                 xtw.WriteStartElement("MasterDetails");
@@ -458,6 +459,8 @@ public class SG_Result
         }
         catch (Exception ex)
         {
+            if (xtw != null)
+                xtw.Close();
             return false;
         }
 
