@@ -307,6 +307,7 @@ public class TP_MasterXmlFunction
     /// </summary>
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter xmlwriter1 = null;
         try
         {
             dataset = new System.Data.DataSet();
@@ -361,7 +362,7 @@ public class TP_MasterXmlFunction
                 // dtAirPricingSolution is therefore plain numeric text from here on, unlike the
                 // AirPricingInfo amounts, which still carry the prefix.
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
-                XmlTextWriter xmlwriter1 = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                xmlwriter1 = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 xmlwriter1.Formatting = Formatting.Indented;
                 xmlwriter1.WriteStartDocument();
                 xmlwriter1.WriteStartElement("MasterDetails");
@@ -1287,6 +1288,8 @@ public class TP_MasterXmlFunction
             // Any exception in the build returns false with an empty feed. GetMaster_tp turns that
             // into a faultError string.
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + momondoFlightException.StackTrace);
+            if (xmlwriter1 != null)
+                xmlwriter1.Close();
             momondoFinalMaster = "";
             return false;
         }
@@ -1873,11 +1876,15 @@ public class TP_MasterXmlFunction
                                               where s.Field<string>("Airline Code") == htairline[key].ToString()
                                               select s;
 
-                        // When a carrier has no stored rows, dtAirlineDetails keeps the rows of
-                        // the previous carrier. Those rows are then emitted again under this key.
+                        // When a carrier has no stored rows, dtAirlineDetails is emptied, so
+                        // nothing is emitted under this key.
                         if (dtrowAirlineDetails.Any())
                         {
                             dtAirlineDetails = dtrowAirlineDetails.CopyToDataTable();
+                        }
+                        else
+                        {
+                            dtAirlineDetails = dtAirlineDetailsOnlineOffline.Clone();
                         }
                         if (dtAirlineDetails.Rows.Count > 0)
                         {
