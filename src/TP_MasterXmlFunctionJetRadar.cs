@@ -1753,7 +1753,7 @@ public class TP_MasterXmlFunctionJetRadar
             if (marketingMediaXmlfunc.ToString() == "IM")
             {
 
-                momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment></variant>";
+                momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment>";
             }
 
             else
