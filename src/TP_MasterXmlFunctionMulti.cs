@@ -151,7 +151,7 @@ public class TP_MasterXmlFunctionMulti
 
         // The service is called when no carrier restriction was asked for or a carrier list was
         // found, and no saved response exists.
-        if ((object.Equals(isonlyPermittedCarrier, null) || !object.Equals(listAirlines, null)) && !isRS_Exists)
+        if ((isonlyPermittedCarrier != true || !object.Equals(listAirlines, null)) && !isRS_Exists)
         {
             int count = 0;
             // A null reply or a SOAP fault is retried once. The second failure ends the loop with
