@@ -56,14 +56,11 @@ using zenvoTo;
                 markup.AccountNo = accountNo;
                 dtSiteDetail = MarkupHelper.GetDurationTime(markup);
             }
-            // An empty credential lookup keeps the current value. Because these overwrite instance
-            // fields, a later call without accountNo still uses the last account's branch and
-            // provider.
-            if (!string.IsNullOrEmpty(TP_TargetBranch))
-                targetBranch = TP_TargetBranch;
+            // An empty credential lookup falls back to the configured value, so a later call
+            // without accountNo uses the configured branch and provider.
+            targetBranch = !string.IsNullOrEmpty(TP_TargetBranch) ? TP_TargetBranch : System.Configuration.ConfigurationManager.AppSettings["tpTargetBranch"].ToString();
 
-            if (!string.IsNullOrEmpty(TP_Provider))
-                gdsProvider = TP_Provider;
+            gdsProvider = !string.IsNullOrEmpty(TP_Provider) ? TP_Provider : System.Configuration.ConfigurationManager.AppSettings["tpGdsProvider"].ToString();
             XmlTextWriter Writer = new XmlTextWriter(xmlPath.ToString() + "/01_1P_LowFareSearchReq_" + jType + "W_Rq" + xmlNameSuffix + ".xml", null);
             Writer.Formatting = Formatting.Indented;
             Writer.WriteStartDocument();
