@@ -91,11 +91,12 @@ using System.Xml;
                 String encoded = System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("API_USER:API_KEY"));
                 request.Headers.Add("Authorization", "Basic " + encoded);
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     Stream stream = response.GetResponseStream();
-                    result = new StreamReader(stream).ReadToEnd();
+                    using (StreamReader reader = new StreamReader(stream))
+                        result = reader.ReadToEnd();
                 }
             }
             catch (Exception ex)
