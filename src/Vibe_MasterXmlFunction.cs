@@ -259,9 +259,8 @@ public class Vibe_MasterXmlFunction
                         // Stops are counted as legs minus one, so a direct flight reports 0.
                         xtw.WriteStartElement("DepartStopCount"); xtw.WriteString((dtDepartFlight.Rows.Count - 1).ToString()); xtw.WriteEndElement();
                         xtw.WriteStartElement("DepartDepCityCode"); xtw.WriteString(dtDepartFlight.Rows[0]["DepartureAirportCode"].ToString()); xtw.WriteEndElement();
-                        // The arrival city field is filled from the last leg's airport name, not
-                        // its code.
-                        xtw.WriteStartElement("DepartArrCityCode"); xtw.WriteString((dtDepartFlight.Rows[dtDepartFlight.Rows.Count - 1]["DestinationAirportName"].ToString())); xtw.WriteEndElement();
+                        // The arrival city field is filled from the last leg's airport code.
+                        xtw.WriteStartElement("DepartArrCityCode"); xtw.WriteString((dtDepartFlight.Rows[dtDepartFlight.Rows.Count - 1]["DestinationAirportCode"].ToString())); xtw.WriteEndElement();
                         xtw.WriteStartElement("DepartDepDate"); xtw.WriteString(dtDepartFlight.Rows[0]["DepartureTime"].ToString()); xtw.WriteEndElement();
                         xtw.WriteStartElement("DepartArrDate"); xtw.WriteString(dtDepartFlight.Rows[dtDepartFlight.Rows.Count - 1]["ArrivalTime"].ToString()); xtw.WriteEndElement();
                         xtw.WriteStartElement("Equipment"); xtw.WriteEndElement();
@@ -381,19 +380,14 @@ public class Vibe_MasterXmlFunction
                         day = diff1.Days;
                         if (day > 0) { hours = (day * 24) + diff1.Hours; }
                         else { hours = diff1.Hours; }
-                        // The total departure duration adds the elapsed hours from the first
-                        // departure to the last arrival and the layover hours accumulated in
-                        // depLayOverTime. Minutes are handled the same way, by adding the elapsed
-                        // minutes onto depLayOverMinutes.
-                        int departTotalDuration = hours + depLayOverTime;
+                        // The total departure duration is the elapsed time from the first
+                        // departure to the last arrival, which already includes the layovers.
+                        int departTotalDuration = hours;
                         minutes = diff1.Minutes;
-                        depLayOverMinutes = minutes + depLayOverMinutes;
+                        depLayOverMinutes = minutes;
                         string departTotalMin = "";
-                        // This repeats the minute-to-hour carry. Here departTotalDuration is
-                        // replaced with the carried hours plus depLayOverTime, not added to the
-                        // elapsed hours. With elapsed 10 h 50 m and 20 layover minutes, the
-                        // minutes reach 70. That gives 1 hour plus depLayOverTime, with "10" as
-                        // the minute text.
+                        // This repeats the minute-to-hour carry. Any carried hours are added to
+                        // departTotalDuration.
                         if (depLayOverMinutes >= 60)
                         {
                             double placeholderMinsToHourskk = Convert.ToDouble(depLayOverMinutes) / 60;
@@ -401,7 +395,7 @@ public class Vibe_MasterXmlFunction
                             decimal StoreMinsLeftkk = decimal.Parse(placeholderMinsToHourskk.ToString()) - SaveHourskk;
                             decimal StoreMinsValuekk = Math.Floor(StoreMinsLeftkk * 60);
                             departTotalMin = System.Math.Round(StoreMinsValuekk, 2).ToString();
-                            departTotalDuration = (int)(SaveHourskk + depLayOverTime);
+                            departTotalDuration = (int)SaveHourskk + departTotalDuration;
                         }
                         else
                         {
@@ -552,14 +546,15 @@ public class Vibe_MasterXmlFunction
                     xtw.WriteEndElement();
                     xtw.WriteEndDocument();
                     xtw.Close();
+                    momondoFinalMaster = File.ReadAllText(xmlPath + "/MasterAirDetailsPre_VB.xml");
                 }
             }
         }
         catch (Exception)
         {
+            return false;
         }
-        // The method returns true even when an exception was swallowed above. In that case
-        // momondoFinalMaster stays empty.
+        // The method returns true when no exception was raised above.
         return true;
     }
 
