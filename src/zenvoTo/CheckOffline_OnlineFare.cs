@@ -501,12 +501,12 @@ namespace zenvoTo
 
                                     var result = row.FirstOrDefault();
 
-                                    // The live solution total is compared with one adult, one
-                                    // child and one infant stored fare summed. For example, stored
-                                    // 300 + 200 + 50 = 550 against a live total of 520 switches to
-                                    // the live per-type fares. Either way isOnlineFare becomes
-                                    // false.
-                                    if (decimal.Parse(result["totAmount"].ToString()) < (adtfare + chdFare + infFare))
+                                    // The live solution total is compared with the stored fares
+                                    // multiplied by the passenger counts and summed. For example,
+                                    // one of each type stored 300 + 200 + 50 = 550 against a live
+                                    // total of 520 switches to the live per-type fares. Either way
+                                    // isOnlineFare becomes false.
+                                    if (decimal.Parse(result["totAmount"].ToString()) < (adtfare * int.Parse(adt) + chdFare * int.Parse(chd) + infFare * int.Parse(inf)))
                                     {
                                         adtfare = decimal.Parse(result["AdtFare"].ToString());
                                         chdFare = decimal.Parse(result["ChdFare"].ToString());
