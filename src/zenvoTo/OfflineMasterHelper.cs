@@ -13,8 +13,9 @@ namespace zenvoTo
         DatabaseOffline dataBaseOffline;
         Database dataBase;
         /// <summary>
-        /// Holds the result between calls. When a query throws, the method returns this field as it
-        /// stands, which may be an earlier call's table or null.
+        /// Holds the result between calls. When a query throws, the fare, airline-list and
+        /// blocked-airline methods return null; the others return this field as it stands, which
+        /// may be an earlier call's table or null.
         /// </summary>
         DataTable datatable;
         /// <summary>
@@ -77,6 +78,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -109,6 +111,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -172,6 +175,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
