@@ -636,10 +636,7 @@ namespace zenvoTo
             string strIPAddress = "";
             try
             {
-                string strHostName = "";
-                strHostName = System.Net.Dns.GetHostName();
-                System.Net.IPHostEntry ipEntry = System.Net.Dns.GetHostEntry(strHostName);
-                strIPAddress = Convert.ToString(ipEntry.AddressList[1]);
+                strIPAddress = Convert.ToString(HttpContext.Current.Request.UserHostAddress);
 
             }
             catch (Exception e)
