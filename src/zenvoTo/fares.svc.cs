@@ -600,10 +600,10 @@ namespace zenvoTo
                     xmltxtWriter.WriteString(hashSearchDetails["adults"].ToString());
                     xmltxtWriter.WriteEndElement();
                     xmltxtWriter.WriteStartElement("ChdCount");
-                    xmltxtWriter.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    xmltxtWriter.WriteString(ChdCount == "0" ? "" : ChdCount);
                     xmltxtWriter.WriteEndElement();
                     xmltxtWriter.WriteStartElement("InfCount");
-                    xmltxtWriter.WriteString(hashSearchDetails["Infants"].ToString() == "0" ? "" : hashSearchDetails["Infants"].ToString());
+                    xmltxtWriter.WriteString(Infcount == "0" ? "" : Infcount);
                     xmltxtWriter.WriteEndElement();
                     xmltxtWriter.WriteEndElement();
                     xmltxtWriter.WriteEndDocument();
