@@ -91,7 +91,8 @@ namespace zenvoTo.function.metaProvider
                             // retFlag only means the file has a ReturnPaxRow table. It does not
                             // mean this offer has return rows.
                             retFlag = true;
-                            dtRetSegments = dsMasterXml.Tables["ReturnPaxRow"].AsEnumerable().Where(x => x.Field<int>("ItineraryDetails_Id") == int.Parse(dsMasterXml.Tables["ItineraryDetails"].Rows[i]["ItineraryDetails_Id"].ToString())).CopyToDataTable();
+                            var retRows = dsMasterXml.Tables["ReturnPaxRow"].AsEnumerable().Where(x => x.Field<int>("ItineraryDetails_Id") == int.Parse(dsMasterXml.Tables["ItineraryDetails"].Rows[i]["ItineraryDetails_Id"].ToString())).ToList();
+                            dtRetSegments = retRows.Any() ? retRows.CopyToDataTable() : dsMasterXml.Tables["ReturnPaxRow"].Clone();
                         }
 
                         // Line total is the per-person fare times the head count. For example, a
@@ -146,7 +147,8 @@ namespace zenvoTo.function.metaProvider
                                     }
                                 }
                                 // Drops the trailing comma after the last return segment.
-                                retSegmentStr = retSegmentStr.Remove(retSegmentStr.Length - 1);
+                                if (retSegmentStr.Length > 0)
+                                    retSegmentStr = retSegmentStr.Remove(retSegmentStr.Length - 1);
                             }
                             // The last depart segment's arrival code is used as the destination in
                             // the link.
