@@ -530,10 +530,10 @@ return exists1;
                     xmlDoc.WriteString(hashSearchDetails["adults"].ToString());
                     xmlDoc.WriteEndElement();
                     xmlDoc.WriteStartElement("ChdCount");
-                    xmlDoc.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    xmlDoc.WriteString(ChdCount == "0" ? "" : ChdCount);
                     xmlDoc.WriteEndElement();
                     xmlDoc.WriteStartElement("InfCount");
-                    xmlDoc.WriteString(hashSearchDetails["Infants"].ToString() == "0" ? "" : hashSearchDetails["Infants"].ToString());
+                    xmlDoc.WriteString(Infcount == "0" ? "" : Infcount);
                     xmlDoc.WriteEndElement();
                     xmlDoc.WriteEndElement();
                     xmlDoc.WriteEndDocument();
@@ -705,11 +705,7 @@ return exists1;
             string strIPAddress;
             try
             {
-                string strHostName = "";
-
-                strHostName = System.Net.Dns.GetHostName();
-                IPHostEntry iphostentry = System.Net.Dns.GetHostEntry(strHostName);
-                strIPAddress = System.Convert.ToString(iphostentry.AddressList[1]);
+                strIPAddress = System.Convert.ToString(System.Web.HttpContext.Current.Request.UserHostAddress);
 
             }
             catch (Exception e)
@@ -843,8 +839,8 @@ return exists1;
                                     xmlDoc.WriteStartElement("APICode");
                                     xmlDoc.WriteString(dtSiteDetails.Rows[i]["APICode"].ToString());
                                     xmlDoc.WriteEndElement();
+                                    xmlDoc.WriteEndElement();
                                 }
-                                xmlDoc.WriteEndElement();
                             }
                             xmlDoc.WriteStartElement("sePaymentHandlerGateway");
                             xmlDoc.WriteString(dtSiteDetails.Rows[0]["sePaymentHandlerGateway"].ToString() + "/");
