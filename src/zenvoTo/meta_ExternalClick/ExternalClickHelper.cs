@@ -54,7 +54,8 @@ namespace zenvoTo.meta_ExternalClick
             }
             catch (Exception ex)
             {
-                exceptionHandler.WriteDBError(ex.StackTrace);
+                dataSet = null;
+                exceptionHandler.WriteDBError(ex.ToString());
             }
             finally
             {
@@ -84,7 +85,8 @@ namespace zenvoTo.meta_ExternalClick
             }
             catch (Exception ex)
             {
-                exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
+                exceptionHandler.WriteDBError(ex.ToString());
             }
             finally
             {
