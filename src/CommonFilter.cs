@@ -375,11 +375,11 @@ public class CommonFilter
                         }//Offline Fare Reads
                         retTravelTime = 0;
 
-                        // Hours and minutes are joined as the integer part and the decimal part.
-                        // For example, 2h 5m becomes 2.5 and 2h 50m also becomes 2.50, so the
+                        // Hours and two-digit minutes are joined as the integer part and the decimal
+                        // part. For example, 2h 5m becomes 2.05 and 2h 50m becomes 2.50, so the
                         // value is not a true duration in hours.
-                        decimal DepTimes = Convert.ToDecimal(DepTime.ToString() + "." + DepTravelTime.ToString());
-                        decimal RetTimes = Convert.ToDecimal(RetTime.ToString("0") + "." + RetTravelTime.ToString("0"));
+                        decimal DepTimes = Convert.ToDecimal(DepTime.ToString() + "." + DepTravelTime.ToString("00"));
+                        decimal RetTimes = Convert.ToDecimal(RetTime.ToString("0") + "." + RetTravelTime.ToString("00"));
 
                         int StopCountDep = dtDepartFlight.Rows.Count - 1;//Offline Fare Reads    
                         // This runs for every visible itinerary, so it relies on dtReturnFlight

@@ -874,8 +874,7 @@ public class GetSpecialJourneyFare
                                 // For example, 135 minutes is written as "2h 15m".
                                 double minutes = depTravelTime / 60d;
                                 decimal hours = decimal.Parse(Math.Truncate(minutes).ToString());
-                                decimal minutes1 = decimal.Parse(minutes.ToString()) - hours;
-                                decimal minutes2 = Math.Floor(minutes1 * 60);
+                                decimal minutes2 = depTravelTime % 60;
 
                                 oWriter.WriteStartElement("DepartDuration");
                                 oWriter.WriteString(hours.ToString() + "h " + minutes2.ToString() + "m");

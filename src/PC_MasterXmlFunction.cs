@@ -46,8 +46,8 @@ public class PC_MasterXmlFunction
                 int[] paxCount = { AdtCount, ChdCount, Infcount };
                 int depMinutes = depart.Sum(s => (int)s.Element("FlightTime")), retMinutes = ret.Sum(s => (int)s.Element("FlightTime"));
                 // Durations go to the markup as TP_MasterXmlFunction builds them: hours "." minutes.
-                decimal depDuration = decimal.Parse(depMinutes / 60 + "." + depMinutes % 60, CultureInfo.InvariantCulture);
-                decimal retDuration = decimal.Parse(retMinutes / 60 + "." + retMinutes % 60, CultureInfo.InvariantCulture);
+                decimal depDuration = decimal.Parse(depMinutes / 60 + "." + (depMinutes % 60).ToString("00"), CultureInfo.InvariantCulture);
+                decimal retDuration = decimal.Parse(retMinutes / 60 + "." + (retMinutes % 60).ToString("00"), CultureInfo.InvariantCulture);
                 string carrier = (string)depart[0].Element("Carrier");
                 decimal[] paxMarkup = new decimal[3];
                 markup_function.getTotalMarkupWithMarkupType(DepartCode, ArrivalCode, carrier, cabinCode, AdtCount, ChdCount, Infcount, DepartDate, ReturnDate, depDuration, retDuration, ref paxMarkup[0], ref paxMarkup[1], ref paxMarkup[2], accountNo, (string)itinerary.Element("FareType"), countryStr, paxFare[0], paxFare[1], paxFare[2], depart.Length - 1, ret.Length - 1, (string)depart[0].Element("BookingCode"), ret.Length > 0 ? (string)ret[0].Element("BookingCode") : null, null, null, null);

@@ -722,8 +722,7 @@ public class Sabre_MasterXmlFunction
                                             // which gives "2h 15m".
                                             double travelD = travelDuration / 60d;
                                             decimal hours = decimal.Parse(Math.Truncate(travelD).ToString());
-                                            decimal minuteT = decimal.Parse(travelD.ToString()) - hours;
-                                            decimal minutes = Math.Floor(minuteT * 60);
+                                            decimal minutes = travelDuration % 60;
 
                                             // create a depart Node: <DepartDuration>
                                             masterWriter.WriteStartElement("DepartDuration");
@@ -885,8 +884,7 @@ public class Sabre_MasterXmlFunction
                                             {
                                                 double travelD = travelDuration / 60d;
                                                 decimal hours = decimal.Parse(Math.Truncate(travelD).ToString());
-                                                decimal minuteT = decimal.Parse(travelD.ToString()) - hours;
-                                                decimal minutes = Math.Floor(minuteT * 60);
+                                                decimal minutes = travelDuration % 60;
 
                                                 // create a return Node: <ReturnDuration>
                                                 masterWriter.WriteStartElement("ReturnDuration");

@@ -484,30 +484,27 @@ public class TP_MasterXmlFunction
                         if (depTravelTime > 0)
                         {
                             // This converts minutes into an "hours.minutes" decimal. For example,
-                            // 135 minutes gives 2.25, so the hours are 2 and the minutes are
-                            // floor(0.25 × 60) = 15, and depDuration becomes 2.15. The result is
-                            // not 2.25.
+                            // 135 minutes gives 2 hours and the remaining 15 minutes, and
+                            // depDuration becomes 2.15. The result is not 2.25.
                             double total_minutes1 = (depTravelTime) / 60.0;
                             hours1 = decimal.Parse(Math.Truncate(total_minutes1).ToString());
-                            decimal mins1 = (decimal.Parse(total_minutes1.ToString())) - hours1;
-                            minutes1 = Math.Floor(mins1 * 60);
+                            minutes1 = depTravelTime % 60;
                         }
                         depTravelTime = 0;
                         if (retTravelTime > 0)
                         {
                             double total_minutes2 = (retTravelTime) / 60.0;
                             hh2 = decimal.Parse(Math.Truncate(total_minutes2).ToString());
-                            decimal mins2 = (decimal.Parse(total_minutes2.ToString())) - hh2;
-                            mm2 = Math.Floor(mins2 * 60);
+                            mm2 = retTravelTime % 60;
 
 
                         }
                         retTravelTime = 0;
-                        // The duration is built by joining the hours and minutes as text. For 2 h
-                        // 5 m the result is 2.5, the same as for 2 h 50 m. This is the form
+                        // The duration is built by joining the hours and the two-digit minutes as
+                        // text. For 2 h 5 m the result is 2.05. This is the form
                         // getTotalMarkupWithMarkupType receives.
-                        decimal depDuration = Convert.ToDecimal(hours1.ToString() + "." + minutes1.ToString());
-                        decimal retDuration = Convert.ToDecimal(hh2.ToString() + "." + mm2.ToString());
+                        decimal depDuration = Convert.ToDecimal(hours1.ToString() + "." + minutes1.ToString("00"));
+                        decimal retDuration = Convert.ToDecimal(hh2.ToString() + "." + mm2.ToString("00"));
 
                         int tpFareCount = dtDepartFlight.Rows.Count - 1;
                         int tpRetFareCount = dtReturnFlight.Rows.Count - 1;
@@ -932,8 +929,7 @@ public class TP_MasterXmlFunction
                         {
                             double total_minutes1 = (depTravelTime) / 60.0;
                             hours1 = decimal.Parse(Math.Truncate(total_minutes1).ToString());
-                            decimal mins1 = (decimal.Parse(total_minutes1.ToString())) - hours1;
-                            minutes1 = Math.Floor(mins1 * 60);
+                            minutes1 = depTravelTime % 60;
 
                             xmlwriter1.WriteStartElement("DepartDuration");
                             xmlwriter1.WriteString(hours1.ToString() + "h " + minutes1.ToString() + "m");
@@ -1066,8 +1062,7 @@ public class TP_MasterXmlFunction
                             {
                                 double total_minutes2 = (retTravelTime) / 60.0;
                                 hh2 = decimal.Parse(Math.Truncate(total_minutes2).ToString());
-                                decimal mins2 = (decimal.Parse(total_minutes2.ToString())) - hh2;
-                                mm2 = Math.Floor(mins2 * 60);
+                                mm2 = retTravelTime % 60;
 
                                 xmlwriter1.WriteStartElement("ReturnDuration");
                                 xmlwriter1.WriteString(hh2.ToString() + "h " + mm2.ToString() + "m");

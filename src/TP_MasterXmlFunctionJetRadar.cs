@@ -556,8 +556,7 @@ public class TP_MasterXmlFunctionJetRadar
                         {
                             double hourSum = (double)depTravelTime / 60;
                             dHour = decimal.Parse(Math.Truncate(hourSum).ToString());
-                            decimal subtractHrValue = decimal.Parse(hourSum.ToString()) - dHour;
-                            dMin = Math.Floor(subtractHrValue * 60);
+                            dMin = depTravelTime % 60;
                         }
                         // The field is reset so the output loop further down can sum the minutes
                         // again from zero.
@@ -566,14 +565,13 @@ public class TP_MasterXmlFunctionJetRadar
                         {
                             double RethourSum = (double)retTravelTime / 60;
                             retHour = decimal.Parse(Math.Truncate(RethourSum).ToString());
-                            decimal RetsubHrVal = decimal.Parse(RethourSum.ToString()) - retHour;
-                            retMin = Math.Floor(RetsubHrVal * 60);
+                            retMin = retTravelTime % 60;
                         }
                         retTravelTime = 0;
                         // Packs hours and minutes as "hours.minutes" text into a decimal for the
                         // markup rules. For example, 2 h 15 m gives 2.15.
-                        depHourTime = Convert.ToDecimal(dHour.ToString() + "." + dMin.ToString());
-                        retHourTime = Convert.ToDecimal(retHour.ToString() + "." + retMin.ToString());
+                        depHourTime = Convert.ToDecimal(dHour.ToString() + "." + dMin.ToString("00"));
+                        retHourTime = Convert.ToDecimal(retHour.ToString() + "." + retMin.ToString("00"));
 
                         // Connection counts for the markup rules. With no return segments,
                         // retFlightCount is -1.
@@ -1018,8 +1016,7 @@ public class TP_MasterXmlFunctionJetRadar
                         {
                             double hourSum = (double)depTravelTime / 60;
                             decimal DepHour = decimal.Parse(Math.Truncate(hourSum).ToString());
-                            decimal subtractHrValue = decimal.Parse(hourSum.ToString()) - DepHour;
-                            decimal DepMin = Math.Floor(subtractHrValue * 60);
+                            decimal DepMin = depTravelTime % 60;
 
 
                             textWriter.WriteStartElement("DepartDuration");
@@ -1128,8 +1125,7 @@ public class TP_MasterXmlFunctionJetRadar
                             {
                                 double hourSum = (double)retTravelTime / 60;
                                 retHour = decimal.Parse(Math.Truncate(hourSum).ToString());
-                                decimal subtractHrValue = decimal.Parse(hourSum.ToString()) - retHour;
-                                retMin = Math.Floor(subtractHrValue * 60);
+                                retMin = retTravelTime % 60;
 
                                 textWriter.WriteStartElement("ReturnDuration");
                                 textWriter.WriteString(retHour.ToString() + "h " + retMin.ToString() + "m");

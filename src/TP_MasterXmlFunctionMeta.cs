@@ -461,15 +461,11 @@ public class TP_MasterXmlFunctionMeta
                         // Calculate the departure travel time after complete the sum of the DEP Travel time
                         if (depTravelTime > 0)
                         {
-                            // The hours are truncated and the minutes floored. For example, 135
-                            // minutes gives 2.25 hours, so onTC is 2 and onTD is 15.
+                            // The hours are truncated and the minutes are the remainder. For
+                            // example, 135 minutes gives 2.25 hours, so onTC is 2 and onTD is 15.
                             double onlineDuration = depTravelTime / 60.0;
                             onTC = decimal.Parse((Math.Truncate(onlineDuration).ToString()));
-                            // The double goes through ToString before decimal.Parse. This depends
-                            // on the en-GB culture set in the constructor, so the decimal
-                            // separator is a dot.
-                            decimal minus = decimal.Parse(onlineDuration.ToString()) - onTC;
-                            onTD = Math.Floor(minus * 60);
+                            onTD = depTravelTime % 60;
                         }
 
                         depTravelTime = 0;
@@ -478,16 +474,14 @@ public class TP_MasterXmlFunctionMeta
                         {
                             double orDuration = retTravelTime / 60.0;
                             orTC = decimal.Parse((Math.Truncate(orDuration).ToString()));
-                            decimal minus = decimal.Parse(orDuration.ToString()) - orTC;
-                            orTD = Math.Floor(minus * 60);
+                            orTD = retTravelTime % 60;
                         }
                         retTravelTime = 0;
 
-                        // The duration is packed as hours, a dot, then minutes, with no padding on
-                        // the minutes. For example, 125 minutes gives 2 and 5, so the markup
-                        // lookup receives 2.5.
-                        decimal onlineTravelTime = Convert.ToDecimal(onTC.ToString() + "." + onTD.ToString());
-                        decimal orTravelTime = Convert.ToDecimal(orTC.ToString() + "." + orTD.ToString());
+                        // The duration is packed as hours, a dot, then two-digit minutes. For
+                        // example, 125 minutes gives 2 and 5, so the markup lookup receives 2.05.
+                        decimal onlineTravelTime = Convert.ToDecimal(onTC.ToString() + "." + onTD.ToString("00"));
+                        decimal orTravelTime = Convert.ToDecimal(orTC.ToString() + "." + orTD.ToString("00"));
 
                         int depFlInitVal = dtDepartFlight.Rows.Count - 1;
                         int retFlInitVal = dtReturnFlight.Rows.Count - 1;
@@ -1012,8 +1006,7 @@ public class TP_MasterXmlFunctionMeta
                             double dDuration = depTravelTime / 60.0;
                             decimal dDurHr = decimal.Parse((Math.Truncate(dDuration).ToString()));
 
-                            decimal dminus = decimal.Parse(dDuration.ToString()) - dDurHr;
-                            decimal dDurMinutes = Math.Floor(dminus * 60);
+                            decimal dDurMinutes = depTravelTime % 60;
 
                             objXmlPaxTextWriter.WriteStartElement("DepartDuration");
                             objXmlPaxTextWriter.WriteString(dDurHr.ToString() + "h " + dDurMinutes.ToString() + "m");
@@ -1242,8 +1235,7 @@ public class TP_MasterXmlFunctionMeta
                                 double retDuration = retTravelTime / 60.0;
                                 decimal retDurHr = decimal.Parse((Math.Truncate(retDuration).ToString()));
 
-                                decimal dminus = decimal.Parse(retDuration.ToString()) - retDurHr;
-                                decimal dDurMinutes = Math.Floor(dminus * 60);
+                                decimal dDurMinutes = retTravelTime % 60;
 
                                 objXmlPaxTextWriter.WriteStartElement("ReturnDuration");
                                 objXmlPaxTextWriter.WriteString(retDurHr.ToString() + "h " + dDurMinutes.ToString() + "m");

@@ -597,8 +597,7 @@ public class TP_MasterXmlFunctionMulti
                     {
                         double travelhoursDeptTime = depTravelTime / 60.0;
                         decimal wholeNumDeptTimeHrs = decimal.Parse(Math.Truncate(travelhoursDeptTime).ToString());
-                        decimal deptTimeSeconds2 = decimal.Parse(travelhoursDeptTime.ToString()) - wholeNumDeptTimeHrs;
-                        decimal depTimeSecMod = Math.Floor(deptTimeSeconds2 * 60);
+                        decimal depTimeSecMod = depTravelTime % 60;
 
                         writer.WriteStartElement("DepartDuration");
                         writer.WriteString(wholeNumDeptTimeHrs.ToString() + "h " + depTimeSecMod.ToString() + "m");
@@ -753,8 +752,7 @@ public class TP_MasterXmlFunctionMulti
                         {
                             double travelhoursRetTime = retTravelTime / 60.0;
                             decimal wholeNumRetTimeHrs = decimal.Parse(Math.Truncate(travelhoursRetTime).ToString());
-                            decimal retTimeSeconds2 = decimal.Parse(travelhoursRetTime.ToString()) - wholeNumRetTimeHrs;
-                            decimal retTimeSecMod = Math.Floor(retTimeSeconds2 * 60);
+                            decimal retTimeSecMod = retTravelTime % 60;
 
                             writer.WriteStartElement("ReturnDuration");
                             writer.WriteString(wholeNumRetTimeHrs.ToString() + "h " + retTimeSecMod.ToString() + "m");
@@ -1173,8 +1171,7 @@ public class TP_MasterXmlFunctionMulti
                         // are split apart, so 150 gives 2 and 30.
                         double durationHour = depTravelTime / 60.0;
                         durationD = decimal.Parse(Math.Truncate(durationHour).ToString());
-                        decimal durationSeconds = decimal.Parse(durationHour.ToString()) - durationD;
-                        durationM = Math.Floor(durationSeconds * 60);
+                        durationM = depTravelTime % 60;
                     }
 
                     depTravelTime = 0;
@@ -1198,16 +1195,15 @@ public class TP_MasterXmlFunctionMulti
                     {
                         double durationHour = retTravelTime / 60.0;
                         timeDecimalHr = decimal.Parse(Math.Truncate(durationHour).ToString());
-                        decimal durationSeconds = decimal.Parse(durationHour.ToString()) - timeDecimalHr;
-                        timeDecimalMn = Math.Floor(durationSeconds * 60);
+                        timeDecimalMn = retTravelTime % 60;
                     }
                     retTravelTime = 0;
 
                     // Duration is passed on as hours.minutes written as a decimal, not as a
-                    // fraction of an hour. For example, 125 minutes gives 2.5 (2 h 5 m), and 150
+                    // fraction of an hour. For example, 125 minutes gives 2.05 (2 h 5 m), and 150
                     // minutes gives 2.30.
-                    decimal duration = Convert.ToDecimal(durationD.ToString() + "." + durationM.ToString());
-                    decimal returnDuration = Convert.ToDecimal(timeDecimalHr.ToString() + "." + timeDecimalMn.ToString());
+                    decimal duration = Convert.ToDecimal(durationD.ToString() + "." + durationM.ToString("00"));
+                    decimal returnDuration = Convert.ToDecimal(timeDecimalHr.ToString() + "." + timeDecimalMn.ToString("00"));
 
                     // The segment counts passed to the markup lookup are stops, that is segments
                     // minus one. A missing return gives -1.
