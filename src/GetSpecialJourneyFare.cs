@@ -40,6 +40,7 @@ public class GetSpecialJourneyFare
     public string GetSpecialJourneyFareDetail(string DepartCode, string ArrivalCode, string DepartDate, string cabinCode, string adtcount, string chdcount,string infcount,string marketingMediaTPMasterXml,string journeyType,string xmlpath,string AccountNo,string userHit,string Provider = null)
     {
         //Provider = JR or momondo
+        XmlTextWriter oWriter = null;
         try
         {
             // Infants are left out of this count. It is the count compared against PaxCount in the
@@ -256,7 +257,7 @@ public class GetSpecialJourneyFare
 
                         // The itinerary file is overwritten on each call for the same xmlpath and
                         // journey type.
-                        XmlTextWriter oWriter = new XmlTextWriter(xmlpath + "/MasterAirDetails_TP" + jTypeStr + ".xml", null);
+                        oWriter = new XmlTextWriter(xmlpath + "/MasterAirDetails_TP" + jTypeStr + ".xml", null);
                         oWriter.Formatting = Formatting.Indented;
                         oWriter.WriteStartDocument();
                         oWriter.WriteStartElement("MasterDetails");
@@ -1009,8 +1010,8 @@ public class GetSpecialJourneyFare
                             }
                         }
 
-                        // This closes MasterDetails. The writer is closed only on success, so an
-                        // exception leaves the file open until collection.
+                        // This closes MasterDetails. After an exception the catch below closes the
+                        // writer.
                         oWriter.WriteEndElement();
                         oWriter.WriteEndDocument();
                         oWriter.Close();
@@ -1027,6 +1028,8 @@ public class GetSpecialJourneyFare
             // Only the stack trace is logged. The caller gets whatever feed text was built before
             // the failure.
             exceptionHandler.WriteApplicationError(e.StackTrace);
+            if (oWriter != null)
+                oWriter.Close();
         }
         return momondoFinalMaster;
     }

@@ -363,6 +363,7 @@ public class TP_MasterXmlFunctionJetRadar
         /// </summary>
         private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster,string marketingMediaMasterXmlGet,string accountNo)
         {
+            XmlTextWriter textWriter = null;
             try
             {
 
@@ -418,7 +419,7 @@ public class TP_MasterXmlFunctionJetRadar
                     dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
 
                     // Overwrites any earlier master file of the same suffix in xmlPath.
-                    XmlTextWriter textWriter = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                    textWriter = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                     textWriter.Formatting = Formatting.Indented;
                     textWriter.WriteStartDocument();
                     textWriter.WriteStartElement("MasterDetails");
@@ -1350,6 +1351,8 @@ public class TP_MasterXmlFunctionJetRadar
             catch (Exception ex)
             {
                 exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
+                if (textWriter != null)
+                    textWriter.Close();
                 momondoFinalMaster = "";
                 return false;
             }

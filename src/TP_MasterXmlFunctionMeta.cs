@@ -282,6 +282,7 @@ public class TP_MasterXmlFunctionMeta
     /// </summary>
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        System.Xml.XmlTextWriter objXmlPaxTextWriter = null;
         try
         {
             dataset = new System.Data.DataSet();
@@ -336,7 +337,7 @@ public class TP_MasterXmlFunctionMeta
                 // Replaces the text-typed pricing table with its decimal-typed copy. Every later
                 // read of TotalPrice in the loop depends on this swap.
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
-                System.Xml.XmlTextWriter objXmlPaxTextWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                objXmlPaxTextWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 objXmlPaxTextWriter.Formatting = System.Xml.Formatting.Indented;
                 objXmlPaxTextWriter.WriteStartDocument();
                 objXmlPaxTextWriter.WriteStartElement("MasterDetails");
@@ -1417,6 +1418,8 @@ public class TP_MasterXmlFunctionMeta
         catch (System.Exception ex)
         {
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
+            if (objXmlPaxTextWriter != null)
+                objXmlPaxTextWriter.Close();
             // The out value must be set before returning, and an empty result tells the caller
             // that the feed failed.
             momondoFinalMaster = "";

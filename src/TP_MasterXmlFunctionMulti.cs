@@ -256,6 +256,7 @@ public class TP_MasterXmlFunctionMulti
     /// </summary>
     bool getMasterAirDetailsNew(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter writer = null;
         try
         {
             dataset = new DataSet();
@@ -300,7 +301,7 @@ public class TP_MasterXmlFunctionMulti
 
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
 
-                XmlTextWriter writer = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                writer = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 writer.Formatting = System.Xml.Formatting.Indented;
                 writer.WriteStartDocument();
                 writer.WriteStartElement("MasterDetails");
@@ -977,6 +978,8 @@ public class TP_MasterXmlFunctionMulti
         catch (Exception ex)
         {
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
+            if (writer != null)
+                writer.Close();
 
             momondoFinalMaster = "";
             return false;
@@ -1001,6 +1004,7 @@ public class TP_MasterXmlFunctionMulti
     /// </summary>
     bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter writer = null;
         try
         {
             dataset = new DataSet();
@@ -1052,7 +1056,7 @@ public class TP_MasterXmlFunctionMulti
 
                 // The master file is rewritten on every call, once for each name suffix. Normal
                 // and permitted-carrier searches therefore write separate files.
-                XmlTextWriter writer = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                writer = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 writer.Formatting = System.Xml.Formatting.Indented;
                 writer.WriteStartDocument();
                 writer.WriteStartElement("MasterDetails");
@@ -1830,6 +1834,8 @@ public class TP_MasterXmlFunctionMulti
         catch (Exception ex)
         {
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
+            if (writer != null)
+                writer.Close();
 
             momondoFinalMaster = "";
             return false;

@@ -144,6 +144,7 @@ public class Vibe_MasterXmlFunction
     {
         // This empty value is what the caller tests to decide on the server error reply.
         momondoFinalMaster = "";
+        XmlTextWriter xtw = null;
         try
         {
             //loading the dataset for result
@@ -170,7 +171,7 @@ public class Vibe_MasterXmlFunction
                     int result_count = Int32.Parse(ConfigurationManager.AppSettings["MaxSolutions"].ToString()) < dataset.Tables["Flight"].Rows.Count ? Int32.Parse(ConfigurationManager.AppSettings["MaxSolutions"].ToString()) : dataset.Tables["Flight"].Rows.Count;
                     // A null encoding makes XmlTextWriter write UTF-8. The file is overwritten on
                     // every search in the same folder.
-                    XmlTextWriter xtw = new XmlTextWriter(xmlPath + "/MasterAirDetailsPre_VB.xml", null);
+                    xtw = new XmlTextWriter(xmlPath + "/MasterAirDetailsPre_VB.xml", null);
                     xtw.Formatting = Formatting.Indented;
                     xtw.WriteStartDocument();
                     xtw.WriteStartElement("MasterDetails");
@@ -552,6 +553,8 @@ public class Vibe_MasterXmlFunction
         }
         catch (Exception)
         {
+            if (xtw != null)
+                xtw.Close();
             return false;
         }
         // The method returns true when no exception was raised above.
