@@ -205,14 +205,14 @@ public class CommonFunction
         catch (Exception ex)
         {
             exceptionHandler.WriteDBError(ex.StackTrace);
+            datatable = null;
         }
         finally
         {
             // The parameter array is cleared even when the procedure throws.
             this.Reset();
         }
-        // On failure this returns whatever an earlier call left in datatable, or null on a fresh
-        // instance.
+        // On failure this returns null.
         return datatable; 
     }
 
@@ -233,6 +233,7 @@ public class CommonFunction
         catch (Exception ex)
         {
             exceptionHandler.WriteDBError(ex.StackTrace);
+            datatable = null;
         }
         finally
         {

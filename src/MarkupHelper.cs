@@ -8,9 +8,8 @@ using System.Xml.Serialization;
 
 /// <summary>
 /// Every method builds parameters, runs one stored procedure, logs any failure and returns a field.
-/// param, datatable and dataSet live on the instance and are reused across calls. So after a
-/// failure a method returns null if nothing has succeeded yet, otherwise the previous call's
-/// result, except for methods that clear their result field before the call, which return null.
+/// param, datatable and dataSet live on the instance and are reused across calls. Each method
+/// clears its result field before the call, so after a failure it returns null.
 /// </summary>
 public class MarkupHelper
 {
@@ -143,6 +142,7 @@ public class MarkupHelper
             param[1] = dataBaseReservation.MakeInParameter("@CityCode", SqlDbType.NVarChar, 100, CountryCode);
             param[2] = dataBaseReservation.MakeInParameter("websiteId", SqlDbType.NVarChar, 50, websiteId);
 
+            datatable = null;
             dataBaseReservation.RunProcedure("usp_PermittedCountry", param, out datatable);
         }
         catch (Exception e)
@@ -168,6 +168,7 @@ public class MarkupHelper
             param[1] = dataBaseReservation.MakeInParameter("@websiteId", SqlDbType.NVarChar, 50, websiteId);
             param[2] = dataBaseReservation.MakeInParameter("@origin", SqlDbType.Char, 3, origin);
             param[3] = dataBaseReservation.MakeInParameter("@destination", SqlDbType.Char, 3, destination);
+            datatable = null;
             dataBaseReservation.RunProcedure("USP_InsertUpdateDeleteAirline_codeShare", param, out datatable);
 
         }
@@ -221,6 +222,7 @@ public class MarkupHelper
             param = new SqlParameter[2];
             param[0] = dataBaseReservation.MakeInParameter("@SaAccountNo", SqlDbType.NVarChar, 50, siteMaster.Sa_AccountNo);
             param[1] = dataBaseReservation.MakeInParameter("@cabinClass", SqlDbType.Char, 1, siteMaster.CabinClass);
+            datatable = null;
             dataBaseReservation.RunProcedure("GetSiteDetailsBySaAccontNo", param, out datatable);
         }
         catch (Exception e)
@@ -244,6 +246,7 @@ public class MarkupHelper
             param[1] = dataBaseReservation.MakeInParameter("@websiteId", SqlDbType.NVarChar, 50, websiteId);
             // The type is fixed to "S", so only the inbound/outbound airline list for this website
             // is read.
+            datatable = null;
             dataBaseReservation.RunProcedure("USP_Insert_Update_SelectInOutAirline", param, out datatable);
         }
         catch (Exception e)
@@ -271,6 +274,7 @@ public class MarkupHelper
             param[3] = dataBaseReservation.MakeInParameter("@AccountNo", SqlDbType.NVarChar, 30, siteMaster.AccountNo);
             param[4] = dataBaseReservation.MakeInParameter("@Destination_Country", SqlDbType.NVarChar, 30, siteMaster.Destination_Country);
             param[5] = dataBaseReservation.MakeInParameter("@Origin_Country", SqlDbType.NVarChar, 30, siteMaster.Origin_Country);
+            datatable = null;
             dataBaseReservation.RunProcedure("USP_InsertUpdateDeleteJourney_Time", param, out datatable);
         }
         catch (Exception e)

@@ -13,9 +13,7 @@ namespace zenvoTo
         DatabaseOffline dataBaseOffline;
         Database dataBase;
         /// <summary>
-        /// Holds the result between calls. When a query throws, the fare, airline-list and
-        /// blocked-airline methods return null; the others return this field as it stands, which
-        /// may be an earlier call's table or null.
+        /// Holds the result between calls. When a query throws, the method returns null.
         /// </summary>
         DataTable datatable;
         /// <summary>
@@ -145,6 +143,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -200,6 +199,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -224,6 +224,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
