@@ -501,10 +501,7 @@ namespace zenvoTo
             string address = "";
             try
             {
-                string hostName = "";
-                hostName = System.Net.Dns.GetHostName();
-                IPHostEntry ip = System.Net.Dns.GetHostEntry(hostName);
-                address = System.Convert.ToString(ip.AddressList[1]);
+                address = System.Convert.ToString(HttpContext.Current.Request.UserHostAddress);
             }
             catch (Exception)
             {

@@ -799,10 +799,7 @@ namespace zenvoTo
             string ip = "";
             try
             {
-                string hostname = "";
-                hostname = System.Net.Dns.GetHostName();
-                System.Net.IPHostEntry myIPHost = System.Net.Dns.GetHostEntry(hostname);
-                ip = (System.Convert.ToString(myIPHost.AddressList[1]));
+                ip = System.Convert.ToString(HttpContext.Current.Request.UserHostAddress);
             }
             catch (Exception ex)
             {

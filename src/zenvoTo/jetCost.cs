@@ -1040,14 +1040,11 @@ namespace zenvoTo
         }
         private string GetIP()
         {
-            string IP, strHostName;
+            string IP;
             IP = "";
             try
             {
-                strHostName = System.Net.Dns.GetHostName();
-                IPHostEntry ipEntry = System.Net.Dns.GetHostEntry(strHostName);
-
-                IP = Convert.ToString(ipEntry.AddressList[1]);
+                IP = Convert.ToString(HttpContext.Current.Request.UserHostAddress);
             }
             catch (Exception ex)
             {

@@ -855,10 +855,7 @@ namespace zenvoTo
             string ipStr = "";
             try
             {
-                string hostname = "";
-                hostname = Dns.GetHostName();
-                IPHostEntry ipEntry = Dns.GetHostEntry(hostname);
-                ipStr = Convert.ToString(ipEntry.AddressList[1]);
+                ipStr = Convert.ToString(HttpContext.Current.Request.UserHostAddress);
             }
             catch (Exception)
             {
