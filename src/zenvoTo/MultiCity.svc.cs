@@ -382,10 +382,10 @@ namespace zenvoTo
                     textWritterPaxInfo.WriteString(hashSearchDetails["adults"].ToString());
                     textWritterPaxInfo.WriteEndElement();
                     textWritterPaxInfo.WriteStartElement("ChdCount");
-                    textWritterPaxInfo.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    textWritterPaxInfo.WriteString(ChdCount == "0" ? "" : ChdCount);
                     textWritterPaxInfo.WriteEndElement();
                     textWritterPaxInfo.WriteStartElement("InfCount");
-                    textWritterPaxInfo.WriteString(hashSearchDetails["infants"].ToString() == "0" ? "" : hashSearchDetails["infants"].ToString());
+                    textWritterPaxInfo.WriteString(Infcount == "0" ? "" : Infcount);
                     textWritterPaxInfo.WriteEndElement();
                     textWritterPaxInfo.WriteEndElement();
                     textWritterPaxInfo.WriteEndDocument();

@@ -811,10 +811,10 @@ namespace zenvoTo
                     writerOffline.WriteString(hashSearchDetails["adults"].ToString());
                     writerOffline.WriteEndElement();
                     writerOffline.WriteStartElement("ChdCount");
-                    writerOffline.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    writerOffline.WriteString(ChdCount == "0" ? "" : ChdCount);
                     writerOffline.WriteEndElement();
                     writerOffline.WriteStartElement("InfCount");
-                    writerOffline.WriteString(hashSearchDetails["Infants"].ToString() == "0" ? "" : hashSearchDetails["Infants"].ToString());
+                    writerOffline.WriteString(Infcount == "0" ? "" : Infcount);
                     writerOffline.WriteEndElement();
                     writerOffline.WriteEndElement();
                     writerOffline.WriteEndDocument();

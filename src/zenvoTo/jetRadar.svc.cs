@@ -668,10 +668,10 @@ namespace zenvoTo
                     xwriter.WriteString(hashSearchDetails["adults"].ToString());
                     xwriter.WriteEndElement();
                     xwriter.WriteStartElement("ChdCount");
-                    xwriter.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    xwriter.WriteString(ChdCount == "0" ? "" : ChdCount);
                     xwriter.WriteEndElement();
                     xwriter.WriteStartElement("InfCount");
-                    xwriter.WriteString(hashSearchDetails["infants"].ToString() == "0" ? "" : hashSearchDetails["infants"].ToString());
+                    xwriter.WriteString(Infcount == "0" ? "" : Infcount);
                     xwriter.WriteEndElement();
                     xwriter.WriteEndElement();
                     xwriter.WriteEndDocument();
