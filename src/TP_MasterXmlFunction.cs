@@ -201,7 +201,7 @@ public class TP_MasterXmlFunction
             xmlfileexists = true;
 
         // The GDS is skipped when a permitted-carrier search returned no carrier list.
-        if ((isonlyPermittedCarrier == null || !object.Equals(permittedCarriers, null)) && !xmlfileexists)
+        if ((isonlyPermittedCarrier != true || !object.Equals(permittedCarriers, null)) && !xmlfileexists)
         {
             int re = 0;
             // The GDS is tried at most twice. A null response or a SOAP fault on the first attempt

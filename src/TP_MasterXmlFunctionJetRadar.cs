@@ -249,7 +249,7 @@ public class TP_MasterXmlFunctionJetRadar
 
             // Searches only in normal mode, or in permitted-carrier mode when a carrier list was
             // found, and only when no saved response exists.
-            if ((object.Equals(isonlyPermittedCarrier, null) || !object.Equals(onlyPermittedCarrier, null)) && resFileExist == false)
+            if ((isonlyPermittedCarrier != true || !object.Equals(onlyPermittedCarrier, null)) && resFileExist == false)
             {
                 // Allows exactly one retry, both after a null response and after a SOAP fault. A
                 // second failure keeps the last error text in flightBookingRes.

@@ -178,7 +178,7 @@ public class TP_MasterXmlFunctionMeta
         // A live search runs only when there is no cached file and either no offline restriction
         // was asked for or permitted airlines were found. A restricted search that finds no
         // airlines returns null.
-        if ((object.Equals(isonlyPermittedCarrier, null) || !object.Equals(airArr, null)) && !IsOfflineXmlExists)
+        if ((isonlyPermittedCarrier != true || !object.Equals(airArr, null)) && !IsOfflineXmlExists)
         { // it finds in TP search xml
             int callcount = 0;
 
