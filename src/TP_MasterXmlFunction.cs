@@ -844,11 +844,11 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteString(dtDepartFlight.Rows[i]["Carrier"].ToString());
                             xmlwriter1.WriteEndElement();
 
-                            string depAirlineName = commonFunction.GetAirlineCode(dtDepartFlight_Segment.Rows[i]["Carrier"].ToString());
+                            string depAirlineName = commonFunction.GetAirlineCode(dtDepartFlight.Rows[i]["Carrier"].ToString());
                             xmlwriter1.WriteStartElement("DepartAirlineName");
                             xmlwriter1.WriteString(depAirlineName);
                             xmlwriter1.WriteEndElement();
-                            string depCityCodeName = commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[i]["Origin"].ToString());
+                            string depCityCodeName = commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Origin"].ToString());
                             xmlwriter1.WriteStartElement("DepartDepCityName");
                             xmlwriter1.WriteString(depCityCodeName);
                             xmlwriter1.WriteEndElement();
@@ -867,7 +867,7 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteStartElement("DepartDepFlightno");
                             xmlwriter1.WriteString(dtDepartFlight.Rows[i]["FlightNumber"].ToString());
                             xmlwriter1.WriteEndElement();
-                            string arrAirlineName = commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[i]["Destination"].ToString());
+                            string arrAirlineName = commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Destination"].ToString());
                             xmlwriter1.WriteStartElement("DepartArrCityName");
                             xmlwriter1.WriteString(arrAirlineName);
                             xmlwriter1.WriteEndElement();
@@ -953,11 +953,11 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteString(dtReturnFlight.Rows[i]["Carrier"].ToString());
                             xmlwriter1.WriteEndElement();
 
-                            string retAirLineName = commonFunction.GetAirlineCode(dtReturnFlight_Segment.Rows[i]["Carrier"].ToString());
+                            string retAirLineName = commonFunction.GetAirlineCode(dtReturnFlight.Rows[i]["Carrier"].ToString());
                             xmlwriter1.WriteStartElement("ReturnAirlineName");
                             xmlwriter1.WriteString(retAirLineName);
                             xmlwriter1.WriteEndElement();
-                            string retDepCityName = commonFunction.GetAirportName(dtReturnFlight_Segment.Rows[i]["Origin"].ToString());
+                            string retDepCityName = commonFunction.GetAirportName(dtReturnFlight.Rows[i]["Origin"].ToString());
                             xmlwriter1.WriteStartElement("ReturnDepCityName");
                             xmlwriter1.WriteString(retDepCityName);
                             xmlwriter1.WriteEndElement();
@@ -976,7 +976,7 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteStartElement("ReturnDepFlightno");
                             xmlwriter1.WriteString(dtReturnFlight.Rows[i]["FlightNumber"].ToString());
                             xmlwriter1.WriteEndElement();
-                            string retArrAirLineName = commonFunction.GetAirportName(dtReturnFlight_Segment.Rows[i]["Destination"].ToString());
+                            string retArrAirLineName = commonFunction.GetAirportName(dtReturnFlight.Rows[i]["Destination"].ToString());
                             xmlwriter1.WriteStartElement("ReturnArrCityName");
                             xmlwriter1.WriteString(retArrAirLineName);
                             xmlwriter1.WriteEndElement();

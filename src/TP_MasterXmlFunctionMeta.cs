@@ -805,31 +805,31 @@ public class TP_MasterXmlFunctionMeta
                         string arrivalDt = "";
                         // Consider SUM of travel time
                         depTravelTime = 0;
-                        layOverDepart = dtDepartFlight_Segment.Rows.Count;
+                        layOverDepart = dtDepartFlight.Rows.Count;
                         colorStr = "";
                         depLayOverTime = 0;
                         depLayOverMinutes = 0;
-                        // The loop runs over dtDepartFlight rows but reads the same index from
-                        // dtDepartFlight_Segment. The two tables line up only when each air
-                        // segment has exactly one FlightDetails row.
+                        // The loop runs over dtDepartFlight rows and reads only that table, because
+                        // dtDepartFlight_Segment has one row per FlightDetails, two for a segment
+                        // with a technical stop.
                         for (int i = 0; i < dtDepartFlight.Rows.Count; i++)
                         {
-                            if (!airlineCodeStr.Contains(dtDepartFlight_Segment.Rows[i]["Carrier"].ToString()))
+                            if (!airlineCodeStr.Contains(dtDepartFlight.Rows[i]["Carrier"].ToString()))
                             {
-                                htAirLineName.Add(dtDepartFlight_Segment.Rows[i]["Carrier"].ToString(), commonFunction.GetAirlineCode(dtDepartFlight_Segment.Rows[i]["Carrier"].ToString()));
-                                airlineCodeStr = airlineCodeStr + dtDepartFlight_Segment.Rows[i]["Carrier"].ToString() + ",";
+                                htAirLineName.Add(dtDepartFlight.Rows[i]["Carrier"].ToString(), commonFunction.GetAirlineCode(dtDepartFlight.Rows[i]["Carrier"].ToString()));
+                                airlineCodeStr = airlineCodeStr + dtDepartFlight.Rows[i]["Carrier"].ToString() + ",";
                             }
 
-                            if (!airportCodeStr.Contains(dtDepartFlight_Segment.Rows[i]["Origin"].ToString()))
+                            if (!airportCodeStr.Contains(dtDepartFlight.Rows[i]["Origin"].ToString()))
                             {
-                                htAirportName.Add(dtDepartFlight_Segment.Rows[i]["Origin"].ToString(), commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[i]["Origin"].ToString()));
-                                airportCodeStr = airportCodeStr + dtDepartFlight_Segment.Rows[i]["Origin"].ToString() + ",";
+                                htAirportName.Add(dtDepartFlight.Rows[i]["Origin"].ToString(), commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Origin"].ToString()));
+                                airportCodeStr = airportCodeStr + dtDepartFlight.Rows[i]["Origin"].ToString() + ",";
                             }
 
-                            if (!airportCodeStr.Contains(dtDepartFlight_Segment.Rows[i]["Destination"].ToString()))
+                            if (!airportCodeStr.Contains(dtDepartFlight.Rows[i]["Destination"].ToString()))
                             {
-                                htAirportName.Add(dtDepartFlight_Segment.Rows[i]["Destination"].ToString(), commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[i]["Destination"].ToString()));
-                                airportCodeStr = airportCodeStr + dtDepartFlight_Segment.Rows[i]["Destination"].ToString() + ",";
+                                htAirportName.Add(dtDepartFlight.Rows[i]["Destination"].ToString(), commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Destination"].ToString()));
+                                airportCodeStr = airportCodeStr + dtDepartFlight.Rows[i]["Destination"].ToString() + ",";
                             }
 
 
@@ -839,10 +839,10 @@ public class TP_MasterXmlFunctionMeta
                             objXmlPaxTextWriter.WriteString(dtDepartFlight.Rows[i]["Carrier"].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartAirlineName");
-                            objXmlPaxTextWriter.WriteString(htAirLineName[dtDepartFlight_Segment.Rows[i]["Carrier"].ToString()].ToString());
+                            objXmlPaxTextWriter.WriteString(htAirLineName[dtDepartFlight.Rows[i]["Carrier"].ToString()].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartDepCityName");
-                            objXmlPaxTextWriter.WriteString(htAirportName[dtDepartFlight_Segment.Rows[i]["Origin"].ToString()].ToString());
+                            objXmlPaxTextWriter.WriteString(htAirportName[dtDepartFlight.Rows[i]["Origin"].ToString()].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartDepCityCode");
                             objXmlPaxTextWriter.WriteString(dtDepartFlight.Rows[i]["Origin"].ToString());
@@ -859,7 +859,7 @@ public class TP_MasterXmlFunctionMeta
                             objXmlPaxTextWriter.WriteString(dtDepartFlight.Rows[i]["FlightNumber"].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartArrCityName");
-                            objXmlPaxTextWriter.WriteString(htAirportName[dtDepartFlight_Segment.Rows[i]["Destination"].ToString()].ToString());
+                            objXmlPaxTextWriter.WriteString(htAirportName[dtDepartFlight.Rows[i]["Destination"].ToString()].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartArrCityCode");
                             objXmlPaxTextWriter.WriteString(dtDepartFlight.Rows[i]["Destination"].ToString());
@@ -908,8 +908,8 @@ public class TP_MasterXmlFunctionMeta
                             // following segment read Rows[i + 1] and add a layover.
                             if (layOverDepart > 1)
                             {
-                                DateTimeOffset arrivalTime1 = DateTimeOffset.Parse(dtDepartFlight_Segment.Rows[i]["ArrivalTime"].ToString());
-                                DateTimeOffset departureTime1 = DateTimeOffset.Parse(dtDepartFlight_Segment.Rows[i + 1]["DepartureTime"].ToString());
+                                DateTimeOffset arrivalTime1 = DateTimeOffset.Parse(dtDepartFlight.Rows[i]["ArrivalTime"].ToString());
+                                DateTimeOffset departureTime1 = DateTimeOffset.Parse(dtDepartFlight.Rows[i + 1]["DepartureTime"].ToString());
                                 day = 0; hours = 0; minutes = 0;
 
                                 // The gap runs from one segment's arrival to the next segment's
@@ -1028,7 +1028,7 @@ public class TP_MasterXmlFunctionMeta
                         colorStr = "";
                         retLayOverTime = 0;
                         retLayOverMinutes = 0;
-                        layOverReturn = dtReturnFlight_Segment.Rows.Count;
+                        layOverReturn = dtReturnFlight.Rows.Count;
                         for (int i = 0; i < dtReturnFlight.Rows.Count; i++)
                         {
                             if (!airlineCodeStr.Contains(dtReturnFlight.Rows[i]["Carrier"].ToString()))
@@ -1127,8 +1127,8 @@ public class TP_MasterXmlFunctionMeta
                             // Rows[i + 1] stays in range.
                             if (layOverReturn > 1)
                             {
-                                DateTimeOffset arrivalTime1 = DateTimeOffset.Parse(dtReturnFlight_Segment.Rows[i]["ArrivalTime"].ToString());
-                                DateTimeOffset departureTime1 = DateTimeOffset.Parse(dtReturnFlight_Segment.Rows[i + 1]["DepartureTime"].ToString());
+                                DateTimeOffset arrivalTime1 = DateTimeOffset.Parse(dtReturnFlight.Rows[i]["ArrivalTime"].ToString());
+                                DateTimeOffset departureTime1 = DateTimeOffset.Parse(dtReturnFlight.Rows[i + 1]["DepartureTime"].ToString());
                                 day = 0; hours = 0; minutes = 0;
 
                                 TimeSpan diff = departureTime1.Subtract(arrivalTime1);
