@@ -1844,11 +1844,14 @@ public class TP_MasterXmlFunctionJetRadar
                             var entryev = from s in dtoff.AsEnumerable()
                                           where s.Field<string>("Airline Code") == htairline[key].ToString()
                                           select s;
+                            // An airline with no rows empties dtcopy, so nothing is emitted for it.
                             if (entryev.Any())
                             {
-                                // dtcopy keeps its last contents when an airline has no rows, so
-                                // the previous airline's offers are emitted again for it.
                                 dtcopy = entryev.CopyToDataTable();
+                            }
+                            else
+                            {
+                                dtcopy = dtoff.Clone();
                             }
 
                             if (dtcopy.Rows.Count > 0)
