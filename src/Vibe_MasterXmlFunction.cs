@@ -488,9 +488,8 @@ public class Vibe_MasterXmlFunction
                             //Journey duration calculaltion starts here
                             int returnTotalDuration = 0;
                             string returnTotalMin = "";
-                            // Only the minute counter is cleared before the return duration.
-                            // depLayOverTime still holds the return layover hours, including any
-                            // carried hour, and those are added into returnTotalDuration below.
+                            // The return duration is the elapsed time from the first return
+                            // departure to the last arrival, which already includes the layovers.
                             depLayOverMinutes = 0;
                             DateTimeOffset ReturnJourneyDepDate = DateTimeOffset.Parse(dtReturnFlight.Rows[0]["DepartureDate"].ToString() + "T" + dtReturnFlight.Rows[0]["DepartureTime"].ToString());
                             DateTimeOffset ReturnJourneyArrivalDate = DateTimeOffset.Parse(dtReturnFlight.Rows[dtReturnFlight.Rows.Count - 1]["ArrivalDate"].ToString() + "T" + dtReturnFlight.Rows[dtReturnFlight.Rows.Count - 1]["ArrivalTime"].ToString());
@@ -499,7 +498,7 @@ public class Vibe_MasterXmlFunction
                             day = diff2.Days;
                             if (day > 0) { hours = (day * 24) + diff2.Hours; }
                             else { hours = diff2.Hours; }
-                            returnTotalDuration = hours + depLayOverTime;
+                            returnTotalDuration = hours;
                             minutes = diff2.Minutes;
                             depLayOverMinutes = minutes + depLayOverMinutes;
                             if (depLayOverMinutes >= 60)
@@ -509,7 +508,7 @@ public class Vibe_MasterXmlFunction
                                 decimal StoreMinsLeftkk = decimal.Parse(placeholderMinsToHourskk.ToString()) - SaveHourskk;
                                 decimal StoreMinsValuekk = Math.Floor(StoreMinsLeftkk * 60);
                                 returnTotalMin = System.Math.Round(StoreMinsValuekk, 2).ToString();
-                                returnTotalDuration = (int)(SaveHourskk + depLayOverTime);
+                                returnTotalDuration = (int)SaveHourskk + returnTotalDuration;
                             }
                             else
                             {
