@@ -61,9 +61,8 @@ public class Mystifly_MasterXmlFunction
 
     /// <summary>
     /// This runs a low-fare search, saves the raw reply, then writes the per-itinerary summary
-    /// file. It returns "&lt;Success&gt;&lt;/Success&gt;" or a fault element. If the reply is empty
-    /// or does not report success, flightBookingRes is never assigned and the method returns null
-    /// on a new instance.
+    /// file. It returns "&lt;Success&gt;&lt;/Success&gt;" or a fault element, also when the reply is
+    /// empty or does not report success.
     /// </summary>
     public string GetMaster_tp(string DepartDate, string ReturnDate, string DepartCode, string ArrivalCode, string cabinClass, int AdtCount,
        int ChdCount, int Infcount, string journeyType, string xmlPath, string userHit, string marketingMedia, string accountNo,
@@ -137,6 +136,7 @@ public class Mystifly_MasterXmlFunction
         var responseXml = objResFlights.GetLowFareSearchRes(DepartDate, ReturnDate, DepartCode, ArrivalCode, cabinCode, AdtCount, ChdCount, Infcount,
             journeyType, xmlPath, DepartType, ReturnType, airlineCodeList, permittedCarriers, xmlNameSuffix, null, false,accountNo,null);
 
+        flightBookingRes = "<faultError>Server error!!</faultError>";
         if (!string.IsNullOrEmpty(responseXml))
         {
             // Success is detected by a plain substring match on the raw reply, before it is
