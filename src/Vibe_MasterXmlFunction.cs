@@ -106,7 +106,8 @@ public class Vibe_MasterXmlFunction
         DepartXmlDoc.Load(xmlPath + "/01_VB_LowFareSearchReq_" + journeyType + "W_Rq.xml");
         string writetext = decompress_result.postXMLData("search/flight", DepartXmlDoc.OuterXml);
         // A reply containing a fault string or an empty reply skips processing. The method then
-        // returns flightBookingRes unchanged from any earlier call on this instance.
+        // returns the fault message.
+        flightBookingRes = "<faultError>Server error!!</faultError>";
         if (!writetext.ToString().Contains("<faultstring>"))
         {
             if (writetext != "")
