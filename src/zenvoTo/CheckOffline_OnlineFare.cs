@@ -91,10 +91,19 @@ namespace zenvoTo
                 }
 
 
-                // The stored-fare table is fetched once per session. Afterwards either the cached
-                // table is reused, or the "IsOfflineDBfare" flag marks that the database returned
-                // no rows. In the flagged case the session table is null, so the whole stored-fare
-                // block is skipped and the live fare wins.
+                // The stored-fare table is fetched once per session and search values. Afterwards
+                // either the cached table is reused, or the "IsOfflineDBfare" flag marks that the
+                // database returned no rows. In the flagged case the session table is null, so the
+                // whole stored-fare block is skipped and the live fare wins. Other search values
+                // drop what the session holds.
+                string offlineFareKey = depCode + "|" + retCode + "|" + departDt + "|" + cabinCode + "|" + adt + "|" + chd + "|" + inf + "|" + accountNo;
+                if (!object.Equals(HttpContext.Current.Session["dtofflineDBfareKey"], offlineFareKey))
+                {
+                    HttpContext.Current.Session.Remove("dtofflineDBfare");
+                    HttpContext.Current.Session.Remove("IsOfflineDBfare");
+                    HttpContext.Current.Session.Remove("dtGDSReturnData");
+                    HttpContext.Current.Session["dtofflineDBfareKey"] = offlineFareKey;
+                }
                 if (object.Equals(HttpContext.Current.Session["dtofflineDBfare"], null) && HttpContext.Current.Session["IsOfflineDBfare"] == null)
                 {
                     departCode = depCode;
