@@ -45,8 +45,8 @@ using zenvoTo;
             string TP_TargetBranch = string.Empty;
             string TP_Provider = string.Empty;
             // Per-account credentials and the journey-time limit are looked up only when accountNo
-            // is given. Otherwise the configured branch and provider stay in use and dtSiteDetail
-            // keeps its previous value.
+            // is given. Otherwise the configured branch and provider are used and no journey-time
+            // limit is sent.
             if (!string.IsNullOrEmpty(accountNo))
             {
                 TP_TargetBranch = commonFunction.GetWebSiteApiCredential("pcc", "Flight", accountNo).ToString();
@@ -56,6 +56,8 @@ using zenvoTo;
                 markup.AccountNo = accountNo;
                 dtSiteDetail = MarkupHelper.GetDurationTime(markup);
             }
+            else
+                dtSiteDetail = null;
             // An empty credential lookup falls back to the configured value, so a later call
             // without accountNo uses the configured branch and provider.
             targetBranch = !string.IsNullOrEmpty(TP_TargetBranch) ? TP_TargetBranch : System.Configuration.ConfigurationManager.AppSettings["tpTargetBranch"].ToString();
