@@ -83,9 +83,12 @@ namespace zenvoTo.function.metaProvider
                         decimal adtFareTotAmt = 0, chdFareTotAmt = 0, infFareTotAmt = 0,totalAmt=0;
                         bool retFlag = false;
                         DataTable dtDepSegments = new DataTable(), dtRetSegments = new DataTable();
-                        // CopyToDataTable throws when no rows match, so an offer with no depart
-                        // segments ends the whole loop in the catch.
-                        dtDepSegments = dsMasterXml.Tables["DepartPaxRow"].AsEnumerable().Where(x => x.Field<int>("ItineraryDetails_Id") == int.Parse(dsMasterXml.Tables["ItineraryDetails"].Rows[i]["ItineraryDetails_Id"].ToString())).CopyToDataTable();
+                        // An offer with no depart segments, such as a stored-fare summary, has no
+                        // legs to show and is skipped.
+                        var depRows = dsMasterXml.Tables["DepartPaxRow"].AsEnumerable().Where(x => x.Field<int>("ItineraryDetails_Id") == int.Parse(dsMasterXml.Tables["ItineraryDetails"].Rows[i]["ItineraryDetails_Id"].ToString())).ToList();
+                        if (!depRows.Any())
+                            continue;
+                        dtDepSegments = depRows.CopyToDataTable();
                         if (dsMasterXml.Tables.Contains("ReturnPaxRow"))
                         {
                             // retFlag only means the file has a ReturnPaxRow table. It does not
