@@ -79,10 +79,17 @@ namespace zenvoTo.Tests
                 var totals = SupplierTotals("O");
                 Assert.Equal(totals["BA"].Single() + 3 * 10, Price(flights, "BA"));
                 Assert.Equal(totals["EI"].Single(), Price(flights, "EI"));
+                // MAN-CDG flies 1h 15m and 2h 5m (125 minutes); both lie within 2h 30m.
+                host.Sql("INSERT INTO markup_details (Sa_AccountNo, FromCity, ToCity, CabinClass, Markup, MarkupType, DepartDurationCondition, DepartDurationInHours) VALUES ('1001', 'MAN', 'CDG', 'Y', 10, 'F', '<=', 2.30)");
+                flights = Search("origin=MAN&destination=CDG&depDate=" + HostFixture.Day(31) + "&adults=1&Class=ECO");
+                totals = SupplierTotals("O");
+                Assert.Equal(2, flights.Elements("flight").Count());
+                Assert.All(flights.Elements("flight"), f => Assert.Equal(totals[f.Element("marketingAirline").Value].Single() + 10, Price(flights, f.Element("marketingAirline").Value)));
             }
             finally
             {
                 host.Sql("DELETE FROM markup_details WHERE Sa_AccountNo = '1001' AND Airline = 'BA' AND Markup = 10");
+                host.Sql("DELETE FROM markup_details WHERE Sa_AccountNo = '1001' AND FromCity = 'MAN' AND ToCity = 'CDG'");
             }
         }
 

@@ -64,8 +64,16 @@ namespace zenvoTo.Tests
                 Assert.All(both.Elements("flight"), f => Assert.Equal("LHR", f.Elements("segment").Last().Elements("leg").Last().Element("destination").Value));
                 Assert.Equal("2", Scalar("SELECT COUNT(*) FROM external_clicks WHERE DATE(DepartDate) = @p0 AND Origin = 'LHR' AND websiteId = '1001'", D(80)));
                 Assert.Equal("R", Scalar("SELECT jType FROM external_clicks WHERE DATE(DepartDate) = @p0 AND Chd = 1 AND Inf = 1", D(80)));
+                Assert.Equal("127.0.0.1", Scalar("SELECT DISTINCT User_IPadress FROM external_clicks WHERE DATE(DepartDate) = @p0", D(80)));
+                // a Mystifly route with a stored fare, searched without children and infants
+                host.Sql("INSERT INTO offline_fare (AccountNo, AirlineCode, Depart, Destination, CabinClassCode, jType, TravelDateFrom, TravelDateTo, AdtFare) VALUES ('1001', 'AI', 'LHR', 'DEL', 'Y', 'O', @p0, @p0, 150)", D(80));
+                Assert.Equal(2, XElement.Parse(host.Search("fares.svc", "origin=LHR&destination=DEL&depDate=" + D(80) + "&adults=1&Class=ECO")).Elements("flight").Count());
             }
-            finally { ForgetSearches(80); }
+            finally
+            {
+                host.Sql("DELETE FROM offline_fare WHERE AirlineCode = 'AI' AND Destination = 'DEL' AND TravelDateFrom = @p0", D(80));
+                ForgetSearches(80);
+            }
         }
 
         [Fact]

@@ -74,11 +74,17 @@ namespace zenvoTo.Tests
                 List<XElement> after = Flights(host.Search("dCheck.asmx", search));
                 Assert.Equal(95m, Price(after.Single(f => f.Element("marketingAirline").Value == directCarrier)));
                 Assert.Equal(Price(oneStop) + 25, Price(after.Single(f => f.Element("marketingAirline").Value == stopCarrier)));
+                // for two adults a stored fare above one adult's online fare is dearer than the online total
+                string pair = "origin=LHR&destination=DXB&depDate=" + HostFixture.Day(46) + "&adults=2&Class=ECO";
+                decimal online = Price(Flights(host.Search("dCheck.asmx", pair)).Single(f => f.Element("marketingAirline").Value == directCarrier));
+                host.Sql("INSERT INTO offline_fare (AccountNo, AirlineCode, Depart, Destination, CabinClassCode, jType, TravelDateFrom, TravelDateTo, AdtFare) VALUES ('1001', @p0, 'LHR', 'DXB', 'Y', 'O', @p1, @p1, @p2)", directCarrier, HostFixture.Day(46), online / 2 + 10);
+                Assert.Equal(online, Price(Flights(host.Search("dCheck.asmx", pair)).Single(f => f.Element("marketingAirline").Value == directCarrier)));
             }
             finally
             {
                 host.Sql("DELETE FROM markup_details WHERE Sa_AccountNo = '1001' AND Airline = @p0 AND Markup = 25", stopCarrier);
                 host.Sql("DELETE FROM offline_fare WHERE AccountNo = '1001' AND AirlineCode = @p0 AND TravelDateFrom = @p1 AND AdtFare = 95", directCarrier, HostFixture.Day(45));
+                host.Sql("DELETE FROM offline_fare WHERE AccountNo = '1001' AND AirlineCode = @p0 AND TravelDateFrom = @p1", directCarrier, HostFixture.Day(46));
                 host.Sql("DELETE FROM airline_codeshare WHERE websiteId = '1001' AND airlineCode = @p0 AND airlineCode_codeShare = @p1", stopCarrier, secondCarrier);
             }
         }
