@@ -1894,33 +1894,29 @@ public class TP_MasterXmlFunctionJetRadar
                                     // and arrives dayCount_1 days after it. For example, a depart
                                     // date of 10 Mar with counts 1 and 0 gives leg 0 arriving 11
                                     // Mar and leg 1 on 11 Mar.
-                                    DateTime dvalue = Convert.ToDateTime(DepartDate);
+                                    DateTime departLeg0Date = Convert.ToDateTime(DepartDate);
 
-                                    int davalue = 0;
+                                    int departLeg0DayCount = 0;
                                     if (dtcopy.Rows[price]["d_dayCount_0"].ToString() != "")
-                                        davalue = int.Parse(dtcopy.Rows[price]["d_dayCount_0"].ToString());
+                                        departLeg0DayCount = int.Parse(dtcopy.Rows[price]["d_dayCount_0"].ToString());
 
-                                    DateTime darvalue = dvalue.AddDays(davalue);
-                                    DateTime tdvalue;
-                                    tdvalue = darvalue.AddDays(2);
+                                    DateTime departLeg0ArrDate = departLeg0Date.AddDays(departLeg0DayCount);
 
                                     if (!string.IsNullOrEmpty(dtcopy.Rows[price]["d_airline_0"].ToString()))
                                     {
-                                        flightdetaisStr = flightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["d_airline_0"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["d_airline_0"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["d_flightNumber_0"].ToString() + "</number><departure>" + dtcopy.Rows[price]["d_origin_0"].ToString() + "</departure><departureDate>" + dvalue.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["d_departTime_0"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["d_destination_0"].ToString() + "</arrival><arrivalDate>" + darvalue.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["d_arrivalTime_0"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["d_equipment_0"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
+                                        flightdetaisStr = flightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["d_airline_0"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["d_airline_0"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["d_flightNumber_0"].ToString() + "</number><departure>" + dtcopy.Rows[price]["d_origin_0"].ToString() + "</departure><departureDate>" + departLeg0Date.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["d_departTime_0"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["d_destination_0"].ToString() + "</arrival><arrivalDate>" + departLeg0ArrDate.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["d_arrivalTime_0"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["d_equipment_0"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
                                     }
                                     if (!object.Equals(dtcopy.Rows[price]["d_airline_1"], null))
                                     {
                                         if (dtcopy.Rows[price]["d_airline_1"].ToString() != "")
                                         {
-                                            int ddavalue = 0;
+                                            int departLeg1DayCount = 0;
                                             if (dtcopy.Rows[price]["d_dayCount_1"].ToString() != "")
-                                                ddavalue = int.Parse(dtcopy.Rows[price]["d_dayCount_1"].ToString());
+                                                departLeg1DayCount = int.Parse(dtcopy.Rows[price]["d_dayCount_1"].ToString());
 
-                                            DateTime ddvalue = darvalue;
-                                            DateTime drdarvalue = ddvalue.AddDays(ddavalue);
-                                            tdvalue = drdarvalue.AddDays(2);
+                                            DateTime departLeg1ArrDate = departLeg0ArrDate.AddDays(departLeg1DayCount);
 
-                                            flightdetaisStr = flightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["d_airline_1"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["d_airline_1"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["d_flightNumber_1"].ToString() + "</number><departure>" + dtcopy.Rows[price]["d_origin_1"].ToString() + "</departure><departureDate>" + ddvalue.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["d_departTime_1"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["d_destination_1"].ToString() + "</arrival><arrivalDate>" + drdarvalue.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["d_arrivalTime_1"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["d_equipment_1"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
+                                            flightdetaisStr = flightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["d_airline_1"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["d_airline_1"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["d_flightNumber_1"].ToString() + "</number><departure>" + dtcopy.Rows[price]["d_origin_1"].ToString() + "</departure><departureDate>" + departLeg0ArrDate.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["d_departTime_1"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["d_destination_1"].ToString() + "</arrival><arrivalDate>" + departLeg1ArrDate.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["d_arrivalTime_1"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["d_equipment_1"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
                                         }
                                     }
 
@@ -1931,18 +1927,18 @@ public class TP_MasterXmlFunctionJetRadar
                                     // date, only for journey type "R".
                                     if (journeyType == "R")
                                     {
-                                        int aavalue = 0;
+                                        int returnLeg0DayCount = 0;
 
-                                        DateTime avalue = Convert.ToDateTime(returndate);
+                                        DateTime returnLeg0Date = Convert.ToDateTime(returndate);
 
                                         if (dtcopy.Rows[price]["a_dayCount_0"].ToString() != "")
-                                            aavalue = int.Parse(dtcopy.Rows[price]["a_dayCount_0"].ToString());
+                                            returnLeg0DayCount = int.Parse(dtcopy.Rows[price]["a_dayCount_0"].ToString());
 
-                                        DateTime aravalue = avalue.AddDays(aavalue);
+                                        DateTime returnLeg0ArrDate = returnLeg0Date.AddDays(returnLeg0DayCount);
 
                                         if (!string.IsNullOrEmpty(dtcopy.Rows[price]["a_airline_0"].ToString()))
                                         {
-                                            retflightdetaisStr = retflightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["a_airline_0"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["a_airline_0"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["a_flightNumber_0"].ToString() + "</number><departure>" + dtcopy.Rows[price]["a_origin_0"].ToString() + "</departure><departureDate>" + avalue.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["a_departTime_0"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["a_destination_0"].ToString() + "</arrival><arrivalDate>" + aravalue.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["a_arrivalTime_0"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["a_equipment_0"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight> ";
+                                            retflightdetaisStr = retflightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["a_airline_0"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["a_airline_0"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["a_flightNumber_0"].ToString() + "</number><departure>" + dtcopy.Rows[price]["a_origin_0"].ToString() + "</departure><departureDate>" + returnLeg0Date.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["a_departTime_0"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["a_destination_0"].ToString() + "</arrival><arrivalDate>" + returnLeg0ArrDate.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["a_arrivalTime_0"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["a_equipment_0"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight> ";
 
                                         }
                                         if (!object.Equals(dtcopy.Rows[price]["a_airline_1"], null))
@@ -1950,15 +1946,14 @@ public class TP_MasterXmlFunctionJetRadar
                                             if (dtcopy.Rows[price]["a_airline_1"].ToString() != "")
                                             {
 
-                                                int aaavalue = 0;
+                                                int returnLeg1DayCount = 0;
 
-                                                DateTime aaavalu = aravalue;
                                                 if (dtcopy.Rows[price]["a_dayCount_1"].ToString() != "")
-                                                    aaavalue = int.Parse(dtcopy.Rows[price]["a_dayCount_1"].ToString());
+                                                    returnLeg1DayCount = int.Parse(dtcopy.Rows[price]["a_dayCount_1"].ToString());
 
-                                                DateTime aaravalue = aaavalu.AddDays(aaavalue);
+                                                DateTime returnLeg1ArrDate = returnLeg0ArrDate.AddDays(returnLeg1DayCount);
 
-                                                retflightdetaisStr = retflightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["a_airline_1"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["a_airline_1"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["a_flightNumber_1"].ToString() + "</number><departure>" + dtcopy.Rows[price]["a_origin_1"].ToString() + "</departure><departureDate>" + aaavalu.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["a_departTime_1"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["a_destination_1"].ToString() + "</arrival><arrivalDate>" + aaravalue.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["a_arrivalTime_1"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["a_equipment_1"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags> <baggageRecheck>false</baggageRecheck><fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight> ";
+                                                retflightdetaisStr = retflightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["a_airline_1"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["a_airline_1"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["a_flightNumber_1"].ToString() + "</number><departure>" + dtcopy.Rows[price]["a_origin_1"].ToString() + "</departure><departureDate>" + returnLeg0ArrDate.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["a_departTime_1"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["a_destination_1"].ToString() + "</arrival><arrivalDate>" + returnLeg1ArrDate.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["a_arrivalTime_1"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["a_equipment_1"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags> <baggageRecheck>false</baggageRecheck><fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight> ";
                                             }
                                         }
                                     }
