@@ -867,9 +867,9 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteStartElement("DepartDepFlightno");
                             xmlwriter1.WriteString(dtDepartFlight.Rows[i]["FlightNumber"].ToString());
                             xmlwriter1.WriteEndElement();
-                            string arrAirlineName = commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Destination"].ToString());
+                            string arrCityName = commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Destination"].ToString());
                             xmlwriter1.WriteStartElement("DepartArrCityName");
-                            xmlwriter1.WriteString(arrAirlineName);
+                            xmlwriter1.WriteString(arrCityName);
                             xmlwriter1.WriteEndElement();
 
                             xmlwriter1.WriteStartElement("DepartArrCityCode");
@@ -976,9 +976,9 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteStartElement("ReturnDepFlightno");
                             xmlwriter1.WriteString(dtReturnFlight.Rows[i]["FlightNumber"].ToString());
                             xmlwriter1.WriteEndElement();
-                            string retArrAirLineName = commonFunction.GetAirportName(dtReturnFlight.Rows[i]["Destination"].ToString());
+                            string retArrCityName = commonFunction.GetAirportName(dtReturnFlight.Rows[i]["Destination"].ToString());
                             xmlwriter1.WriteStartElement("ReturnArrCityName");
-                            xmlwriter1.WriteString(retArrAirLineName);
+                            xmlwriter1.WriteString(retArrCityName);
                             xmlwriter1.WriteEndElement();
 
                             xmlwriter1.WriteStartElement("ReturnArrCityCode");

@@ -630,9 +630,9 @@ public class TP_MasterXmlFunctionMulti
                         writer.WriteString(retAirlineStr);
                         writer.WriteEndElement();
 
-                        string retDestinationStr = commonFunction.GetAirportName(dtReturnFlight_Segment.Rows[rSegCount]["Origin"].ToString());
+                        string retCityOriginNameStr = commonFunction.GetAirportName(dtReturnFlight_Segment.Rows[rSegCount]["Origin"].ToString());
                         writer.WriteStartElement("ReturnDepCityName");
-                        writer.WriteString(retDestinationStr);
+                        writer.WriteString(retCityOriginNameStr);
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("ReturnDepCityCode");
