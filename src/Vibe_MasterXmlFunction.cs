@@ -392,12 +392,12 @@ public class Vibe_MasterXmlFunction
                         // departTotalDuration.
                         if (depLayOverMinutes >= 60)
                         {
-                            double placeholderMinsToHourskk = Convert.ToDouble(depLayOverMinutes) / 60;
-                            decimal SaveHourskk = decimal.Parse(Math.Truncate(placeholderMinsToHourskk).ToString());
-                            decimal StoreMinsLeftkk = decimal.Parse(placeholderMinsToHourskk.ToString()) - SaveHourskk;
-                            decimal StoreMinsValuekk = Math.Floor(StoreMinsLeftkk * 60);
-                            departTotalMin = System.Math.Round(StoreMinsValuekk, 2).ToString();
-                            departTotalDuration = (int)SaveHourskk + departTotalDuration;
+                            double totalMinsToHours = Convert.ToDouble(depLayOverMinutes) / 60;
+                            decimal totalSaveHours = decimal.Parse(Math.Truncate(totalMinsToHours).ToString());
+                            decimal totalMinsLeft = decimal.Parse(totalMinsToHours.ToString()) - totalSaveHours;
+                            decimal totalMinsValue = Math.Floor(totalMinsLeft * 60);
+                            departTotalMin = System.Math.Round(totalMinsValue, 2).ToString();
+                            departTotalDuration = (int)totalSaveHours + departTotalDuration;
                         }
                         else
                         {
@@ -504,12 +504,12 @@ public class Vibe_MasterXmlFunction
                             depLayOverMinutes = minutes + depLayOverMinutes;
                             if (depLayOverMinutes >= 60)
                             {
-                                double placeholderMinsToHourskk = Convert.ToDouble(depLayOverMinutes) / 60;
-                                decimal SaveHourskk = decimal.Parse(Math.Truncate(placeholderMinsToHourskk).ToString());
-                                decimal StoreMinsLeftkk = decimal.Parse(placeholderMinsToHourskk.ToString()) - SaveHourskk;
-                                decimal StoreMinsValuekk = Math.Floor(StoreMinsLeftkk * 60);
-                                returnTotalMin = System.Math.Round(StoreMinsValuekk, 2).ToString();
-                                returnTotalDuration = (int)SaveHourskk + returnTotalDuration;
+                                double totalMinsToHours = Convert.ToDouble(depLayOverMinutes) / 60;
+                                decimal totalSaveHours = decimal.Parse(Math.Truncate(totalMinsToHours).ToString());
+                                decimal totalMinsLeft = decimal.Parse(totalMinsToHours.ToString()) - totalSaveHours;
+                                decimal totalMinsValue = Math.Floor(totalMinsLeft * 60);
+                                returnTotalMin = System.Math.Round(totalMinsValue, 2).ToString();
+                                returnTotalDuration = (int)totalSaveHours + returnTotalDuration;
                             }
                             else
                             {
