@@ -544,14 +544,14 @@ public class TP_MasterXmlFunctionMulti
                         // becomes 1 more hour and "35".
                         if (depLayOverMinutes >= 60)
                         {
-                            double minuteDepLayOver = depLayOverMinutes / 60.0;
-                            decimal wholeNumDepMinute = decimal.Parse(Math.Truncate(minuteDepLayOver).ToString());
-                            decimal seconds1 = decimal.Parse(minuteDepLayOver.ToString()) - wholeNumDepMinute;
+                            double layOverInHours = depLayOverMinutes / 60.0;
+                            decimal wholeLayOverHours = decimal.Parse(Math.Truncate(layOverInHours).ToString());
+                            decimal layOverHourFraction = decimal.Parse(layOverInHours.ToString()) - wholeLayOverHours;
 
-                            decimal depMinMod = Math.Floor(seconds1 * 60);
-                            minuteStr = Math.Round(depMinMod, 2).ToString();
+                            decimal leftLayOverMinutes = Math.Floor(layOverHourFraction * 60);
+                            minuteStr = Math.Round(leftLayOverMinutes, 2).ToString();
 
-                            depLayOverTime = (int)wholeNumDepMinute + depLayOverTime;
+                            depLayOverTime = (int)wholeLayOverHours + depLayOverTime;
                         }
                         else
                         {
@@ -716,14 +716,14 @@ public class TP_MasterXmlFunctionMulti
                         string minuteStr;
                         if (retLayOverMinutes >= 60)
                         {
-                            double minuteDepLayOver = retLayOverMinutes / 60.0;
-                            decimal wholeNumDepMinute = decimal.Parse(Math.Truncate(minuteDepLayOver).ToString());
-                            decimal seconds1 = decimal.Parse(minuteDepLayOver.ToString()) - wholeNumDepMinute;
+                            double layOverInHours = retLayOverMinutes / 60.0;
+                            decimal wholeLayOverHours = decimal.Parse(Math.Truncate(layOverInHours).ToString());
+                            decimal layOverHourFraction = decimal.Parse(layOverInHours.ToString()) - wholeLayOverHours;
 
-                            decimal depMinMod = Math.Floor(seconds1 * 60);
-                            minuteStr = Math.Round(depMinMod, 2).ToString();
+                            decimal leftLayOverMinutes = Math.Floor(layOverHourFraction * 60);
+                            minuteStr = Math.Round(leftLayOverMinutes, 2).ToString();
 
-                            retLayOverTime = (int)wholeNumDepMinute + retLayOverTime;
+                            retLayOverTime = (int)wholeLayOverHours + retLayOverTime;
                         }
                         else
                             minuteStr = retLayOverMinutes.ToString();
