@@ -948,14 +948,14 @@ public class TP_MasterXmlFunctionMeta
                             // adds 1 to depLayOverTime and leaves "10" as the minute text.
                             if (depLayOverMinutes >= 60)
                             {
-                                double OdrMin = depLayOverMinutes / 60.0;
-                                decimal OdrMinDecHr = decimal.Parse(Math.Truncate(OdrMin).ToString());
+                                double layOverInHours = depLayOverMinutes / 60.0;
+                                decimal wholeLayOverHours = decimal.Parse(Math.Truncate(layOverInHours).ToString());
 
-                                decimal Odrminus = decimal.Parse(OdrMin.ToString()) - OdrMinDecHr;
-                                decimal OdrmiMinutes = Math.Floor(Odrminus * 60);
-                                minutesSTr = Math.Round(OdrmiMinutes, 2).ToString();
+                                decimal layOverHourFraction = decimal.Parse(layOverInHours.ToString()) - wholeLayOverHours;
+                                decimal leftLayOverMinutes = Math.Floor(layOverHourFraction * 60);
+                                minutesSTr = Math.Round(leftLayOverMinutes, 2).ToString();
 
-                                depLayOverTime = (int)OdrMinDecHr + depLayOverTime;
+                                depLayOverTime = (int)wholeLayOverHours + depLayOverTime;
                             }
                             else
                             {
@@ -1162,14 +1162,14 @@ public class TP_MasterXmlFunctionMeta
                             // leg.
                             if (retLayOverMinutes >= 60)
                             {
-                                double retMin = retLayOverMinutes / 60.0;
-                                decimal retMinDecHr = decimal.Parse(Math.Truncate(retMin).ToString());
+                                double layOverInHours = retLayOverMinutes / 60.0;
+                                decimal wholeLayOverHours = decimal.Parse(Math.Truncate(layOverInHours).ToString());
 
-                                decimal Retminus = decimal.Parse(retMin.ToString()) - retMinDecHr;
-                                decimal RetmiMinutes = Math.Floor(Retminus * 60);
-                                retMinutes = int.Parse(Math.Round(RetmiMinutes, 2).ToString());
+                                decimal layOverHourFraction = decimal.Parse(layOverInHours.ToString()) - wholeLayOverHours;
+                                decimal leftLayOverMinutes = Math.Floor(layOverHourFraction * 60);
+                                retMinutes = int.Parse(Math.Round(leftLayOverMinutes, 2).ToString());
 
-                                retLayOverTime = (int)retMinDecHr + retLayOverTime;
+                                retLayOverTime = (int)wholeLayOverHours + retLayOverTime;
                             }
                             else
                                 retMinutes = retLayOverMinutes;
