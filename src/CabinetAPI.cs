@@ -84,7 +84,7 @@ public class CabinetAPI
         CabinetRq.searchOptions.cabinClassList = new List<string>();
         CabinetRq.searchOptions.cabinClassList.Add(CabinClass.ToUpper());
         // At most 50 fares and at most two stops (none for direct flights) are asked for. Baggage data is not requested.
-        CabinetRq.searchOptions.maxFares = int.Parse("50");
+        CabinetRq.searchOptions.maxFares = 50;
         CabinetRq.searchOptions.needBaggage = false;
         CabinetRq.searchOptions.maxNumberOfStops = IsDirectFlight ? 0 : 2;
         List<ClosedUserGroupTypeList> closedUserGroupTypeList = new List<ClosedUserGroupTypeList>();

@@ -348,7 +348,7 @@ public class CommonFilter
                             // leaves them unchanged, values from an earlier itinerary stay in
                             // place.
                             string offCabinCode = cabinCode == "BIZ" ? "J" : cabinCode == "ECO" ? "Y" : cabinCode == "FST" ? "F" : cabinCode == "FLX" ? "P" : cabinCode;
-                            isOnlineFare = chkOffAndOnfare.ConvertOffline_Online(departCode, arrivalCode, departDt, offCabinCode, OffAirlineCode, int.Parse(StopCount.ToString()), ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, ReturnAirlineCode, int.Parse(RetStopCount.ToString()), accountNo, BookingCode1, BookingCode, returnDt, xmlPath);
+                            isOnlineFare = chkOffAndOnfare.ConvertOffline_Online(departCode, arrivalCode, departDt, offCabinCode, OffAirlineCode, StopCount, ref adtOfflineFare, ref chdOfflineFare, ref infOfflineFare, Adt, Chd, Inf, ReturnAirlineCode, int.Parse(RetStopCount), accountNo, BookingCode1, BookingCode, returnDt, xmlPath);
                         }
                         //Online
                         //Availing the fare information of the itinary 

@@ -584,8 +584,8 @@ public class Mystifly_MasterXmlFunction
 
                             // The rating is "1" up to 4, "2" above 4 up to 8, and "3" above 8. No
                             // layover hours at all also gives "1".
-                            if (appMinsT <= decimal.Parse("4")) layOverColor = "1";
-                            else if (appMinsT > decimal.Parse("4") && appMinsT <= decimal.Parse("8")) layOverColor = "2";
+                            if (appMinsT <= 4) layOverColor = "1";
+                            else if (appMinsT > 4 && appMinsT <= 8) layOverColor = "2";
                             else layOverColor = "3";
                         }
                         else layOverColor = "1";
@@ -794,8 +794,8 @@ public class Mystifly_MasterXmlFunction
                             {
                                 decimal appMinsT = decimal.Parse(depLayOverTime.ToString() + "." + actualMins.ToString());
 
-                                if (appMinsT <= decimal.Parse("4")) layOverColor = "1";
-                                else if (appMinsT > decimal.Parse("4") && appMinsT <= decimal.Parse("8")) layOverColor = "2";
+                                if (appMinsT <= 4) layOverColor = "1";
+                                else if (appMinsT > 4 && appMinsT <= 8) layOverColor = "2";
                                 else layOverColor = "3";
                             }
                             else layOverColor = "1";

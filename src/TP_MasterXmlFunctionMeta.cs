@@ -970,9 +970,9 @@ public class TP_MasterXmlFunctionMeta
                                 // add up to 3h and 70 minutes. That carries to 4h and 10 minutes,
                                 // giving 4.10 and colour "2".
                                 decimal oDuration = decimal.Parse(depLayOverTime.ToString() + "." + minutesSTr.ToString());
-                                if (oDuration <= decimal.Parse("4"))
+                                if (oDuration <= 4)
                                     colorStr = "1";
-                                else if (oDuration > decimal.Parse("4") && oDuration <= decimal.Parse("8"))
+                                else if (oDuration > 4 && oDuration <= 8)
                                     colorStr = "2";
                                 else
                                     colorStr = "3";
@@ -1177,9 +1177,9 @@ public class TP_MasterXmlFunctionMeta
                             if (retLayOverTime != 0)
                             {
                                 decimal rDuration = decimal.Parse(retLayOverTime.ToString() + "." + retMinutes.ToString());
-                                if (rDuration <= decimal.Parse("4"))
+                                if (rDuration <= 4)
                                     colorStr = "1";
-                                else if (rDuration > decimal.Parse("4") && rDuration <= decimal.Parse("8"))
+                                else if (rDuration > 4 && rDuration <= 8)
                                     colorStr = "2";
                                 else
                                     colorStr = "3";

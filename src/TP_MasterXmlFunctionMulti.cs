@@ -566,9 +566,9 @@ public class TP_MasterXmlFunctionMulti
                             // reads as tenths, so 4 h 5 m is 4.5.
                             decimal depLayOverNum = decimal.Parse(depLayOverTime.ToString() + "." + minuteStr.ToString());
 
-                            if (depLayOverNum <= decimal.Parse("4"))
+                            if (depLayOverNum <= 4)
                                 colorStr = "1";
-                            else if (depLayOverNum > decimal.Parse("4") && depLayOverNum <= decimal.Parse("8"))
+                            else if (depLayOverNum > 4 && depLayOverNum <= 8)
                                 colorStr = "2";
                             else
                                 colorStr = "3";
@@ -732,9 +732,9 @@ public class TP_MasterXmlFunctionMulti
                         {
                             decimal retLayOverNum = decimal.Parse(retLayOverTime.ToString() + "." + minuteStr.ToString());
 
-                            if (retLayOverNum <= decimal.Parse("4"))
+                            if (retLayOverNum <= 4)
                                 colorStr = "1";
-                            else if (retLayOverNum > decimal.Parse("4") && retLayOverNum <= decimal.Parse("8"))
+                            else if (retLayOverNum > 4 && retLayOverNum <= 8)
                                 colorStr = "2";
                             else
                                 colorStr = "3";
