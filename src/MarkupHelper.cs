@@ -8,9 +8,8 @@ using System.Xml.Serialization;
 
 /// <summary>
 /// Every method builds parameters, runs one stored procedure, logs any failure and returns a field.
-/// param, datatable and dataSet live on the instance and are reused across calls. So after a
-/// failure a method returns null if nothing has succeeded yet, otherwise the previous call's
-/// result.
+/// param, datatable and dataSet live on the instance and are reused across calls. Each method
+/// clears its result field before the call, so after a failure it returns null.
 /// </summary>
 public class MarkupHelper
 {
@@ -84,6 +83,7 @@ public class MarkupHelper
             param[17] = dataBaseReservation.MakeInParameter("@jType", SqlDbType.Char, 1, markup.jType);
             // One procedure covers insert, delete and select. The action is chosen by @type, and
             // @id identifies the row.
+            dataSet = null;
             dataBaseReservation.RunProcedure("MarkupDetails_SelectInsertDelete_temp", param, out dataSet);
         }
         catch (Exception e)
@@ -117,6 +117,7 @@ public class MarkupHelper
             param = new SqlParameter[1];
             param[0] = dataBaseReservation.MakeInParameter("@type", SqlDbType.Char, 1, markup.Type);
 
+            datatable = null;
             dataBaseReservation.RunProcedure("MarkupManage_SelectUpdate", param, out datatable);
         }
         catch (Exception e)
@@ -141,6 +142,7 @@ public class MarkupHelper
             param[1] = dataBaseReservation.MakeInParameter("@CityCode", SqlDbType.NVarChar, 100, CountryCode);
             param[2] = dataBaseReservation.MakeInParameter("websiteId", SqlDbType.NVarChar, 50, websiteId);
 
+            datatable = null;
             dataBaseReservation.RunProcedure("usp_PermittedCountry", param, out datatable);
         }
         catch (Exception e)
@@ -166,6 +168,7 @@ public class MarkupHelper
             param[1] = dataBaseReservation.MakeInParameter("@websiteId", SqlDbType.NVarChar, 50, websiteId);
             param[2] = dataBaseReservation.MakeInParameter("@origin", SqlDbType.Char, 3, origin);
             param[3] = dataBaseReservation.MakeInParameter("@destination", SqlDbType.Char, 3, destination);
+            datatable = null;
             dataBaseReservation.RunProcedure("USP_InsertUpdateDeleteAirline_codeShare", param, out datatable);
 
         }
@@ -189,9 +192,10 @@ public class MarkupHelper
             param = new SqlParameter[1];
 
             param[0] = dataBaseReservation.MakeInParameter("@CityCode", SqlDbType.NVarChar, 100, City);
+            datatable = null;
             dataBaseReservation.RunProcedure("Usp_GetCountryCodyByCityCode", param, out datatable);
             // If the procedure returns no rows, Rows[0] throws. If RunProcedure failed, datatable
-            // may be null or stale. Either way the error is caught and logged.
+            // is null. Either way the error is caught and logged.
             countryCode = datatable.Rows[0]["CountryCode"].ToString();
         }
         catch (Exception e)
@@ -218,6 +222,7 @@ public class MarkupHelper
             param = new SqlParameter[2];
             param[0] = dataBaseReservation.MakeInParameter("@SaAccountNo", SqlDbType.NVarChar, 50, siteMaster.Sa_AccountNo);
             param[1] = dataBaseReservation.MakeInParameter("@cabinClass", SqlDbType.Char, 1, siteMaster.CabinClass);
+            datatable = null;
             dataBaseReservation.RunProcedure("GetSiteDetailsBySaAccontNo", param, out datatable);
         }
         catch (Exception e)
@@ -241,6 +246,7 @@ public class MarkupHelper
             param[1] = dataBaseReservation.MakeInParameter("@websiteId", SqlDbType.NVarChar, 50, websiteId);
             // The type is fixed to "S", so only the inbound/outbound airline list for this website
             // is read.
+            datatable = null;
             dataBaseReservation.RunProcedure("USP_Insert_Update_SelectInOutAirline", param, out datatable);
         }
         catch (Exception e)
@@ -268,6 +274,7 @@ public class MarkupHelper
             param[3] = dataBaseReservation.MakeInParameter("@AccountNo", SqlDbType.NVarChar, 30, siteMaster.AccountNo);
             param[4] = dataBaseReservation.MakeInParameter("@Destination_Country", SqlDbType.NVarChar, 30, siteMaster.Destination_Country);
             param[5] = dataBaseReservation.MakeInParameter("@Origin_Country", SqlDbType.NVarChar, 30, siteMaster.Origin_Country);
+            datatable = null;
             dataBaseReservation.RunProcedure("USP_InsertUpdateDeleteJourney_Time", param, out datatable);
         }
         catch (Exception e)

@@ -61,9 +61,8 @@ public class Mystifly_MasterXmlFunction
 
     /// <summary>
     /// This runs a low-fare search, saves the raw reply, then writes the per-itinerary summary
-    /// file. It returns "&lt;Success&gt;&lt;/Success&gt;" or a fault element. If the reply is empty
-    /// or does not report success, flightBookingRes is never assigned and the method returns null
-    /// on a new instance.
+    /// file. It returns "&lt;Success&gt;&lt;/Success&gt;" or a fault element, also when the reply is
+    /// empty or does not report success.
     /// </summary>
     public string GetMaster_tp(string DepartDate, string ReturnDate, string DepartCode, string ArrivalCode, string cabinClass, int AdtCount,
        int ChdCount, int Infcount, string journeyType, string xmlPath, string userHit, string marketingMedia, string accountNo,
@@ -137,6 +136,7 @@ public class Mystifly_MasterXmlFunction
         var responseXml = objResFlights.GetLowFareSearchRes(DepartDate, ReturnDate, DepartCode, ArrivalCode, cabinCode, AdtCount, ChdCount, Infcount,
             journeyType, xmlPath, DepartType, ReturnType, airlineCodeList, permittedCarriers, xmlNameSuffix, null, false,accountNo,null);
 
+        flightBookingRes = "<faultError>Server error!!</faultError>";
         if (!string.IsNullOrEmpty(responseXml))
         {
             // Success is detected by a plain substring match on the raw reply, before it is
@@ -166,11 +166,12 @@ public class Mystifly_MasterXmlFunction
     /// <summary>
     /// This builds MasterAirDetailsPre_MY.xml from the saved reply, with one ItineraryDetails
     /// element for each priced itinerary, up to the MaxSolutions setting. Any exception ends the
-    /// writing early and is swallowed. The method returns true on every path.
+    /// writing early and is swallowed. The method then returns false, and true otherwise.
     /// </summary>
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
         momondoFinalMaster = "";
+        System.Xml.XmlTextWriter xmlWriter = null;
         try
         {
             dataset = new DataSet();
@@ -194,7 +195,7 @@ public class Mystifly_MasterXmlFunction
 
                 // A null encoding makes XmlTextWriter write UTF-8 with no encoding attribute. The
                 // file name is fixed, so each search overwrites the summary from the one before.
-                System.Xml.XmlTextWriter xmlWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetailsPre_MY.xml", null);
+                xmlWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetailsPre_MY.xml", null);
                 xmlWriter.Formatting = System.Xml.Formatting.Indented;
                 xmlWriter.WriteStartDocument();
 
@@ -583,8 +584,8 @@ public class Mystifly_MasterXmlFunction
 
                             // The rating is "1" up to 4, "2" above 4 up to 8, and "3" above 8. No
                             // layover hours at all also gives "1".
-                            if (appMinsT <= decimal.Parse("4")) layOverColor = "1";
-                            else if (appMinsT > decimal.Parse("4") && appMinsT <= decimal.Parse("8")) layOverColor = "2";
+                            if (appMinsT <= 4) layOverColor = "1";
+                            else if (appMinsT > 4 && appMinsT <= 8) layOverColor = "2";
                             else layOverColor = "3";
                         }
                         else layOverColor = "1";
@@ -614,8 +615,7 @@ public class Mystifly_MasterXmlFunction
                         // "2h 15m".
                         double hrs = depTravelTime / 60d;
                         decimal hrs1 = decimal.Parse(Math.Truncate(hrs).ToString());
-                        decimal decHrs = (decimal.Parse(hrs.ToString()) - hrs1);
-                        decimal minus = Math.Floor(decHrs * 60);
+                        decimal minus = depTravelTime % 60;
 
                         xmlWriter.WriteStartElement("DepartDuration");
                         xmlWriter.WriteString(hrs1.ToString() + "h " + minus.ToString() + "m");
@@ -794,8 +794,8 @@ public class Mystifly_MasterXmlFunction
                             {
                                 decimal appMinsT = decimal.Parse(depLayOverTime.ToString() + "." + actualMins.ToString());
 
-                                if (appMinsT <= decimal.Parse("4")) layOverColor = "1";
-                                else if (appMinsT > decimal.Parse("4") && appMinsT <= decimal.Parse("8")) layOverColor = "2";
+                                if (appMinsT <= 4) layOverColor = "1";
+                                else if (appMinsT > 4 && appMinsT <= 8) layOverColor = "2";
                                 else layOverColor = "3";
                             }
                             else layOverColor = "1";
@@ -821,8 +821,7 @@ public class Mystifly_MasterXmlFunction
                         {
                             double hrs = depTravelTime / 60d;
                             decimal hrs1 = decimal.Parse(Math.Truncate(hrs).ToString());
-                            decimal decHrs = (decimal.Parse(hrs.ToString()) - hrs1);
-                            decimal minus = Math.Floor(decHrs * 60);
+                            decimal minus = depTravelTime % 60;
 
                             xmlWriter.WriteStartElement("ReturnDuration");
                             xmlWriter.WriteString(hrs1.ToString() + "h " + minus.ToString() + "m");
@@ -914,13 +913,15 @@ public class Mystifly_MasterXmlFunction
                 xmlWriter.WriteEndElement();
 
                 xmlWriter.WriteEndDocument();
-                // Close flushes the file. An exception before this point leaves the writer open
-                // and the file incomplete.
+                // Close flushes the file. An exception before this point leaves the file
+                // incomplete.
                 xmlWriter.Close();
             }
         }
         catch (Exception ex)
         {
+            if (xmlWriter != null) xmlWriter.Close();
+            return false;
         }
         return true;
     }

@@ -201,7 +201,7 @@ public class TP_MasterXmlFunction
             xmlfileexists = true;
 
         // The GDS is skipped when a permitted-carrier search returned no carrier list.
-        if ((isonlyPermittedCarrier == null || !object.Equals(permittedCarriers, null)) && !xmlfileexists)
+        if ((isonlyPermittedCarrier != true || !object.Equals(permittedCarriers, null)) && !xmlfileexists)
         {
             int re = 0;
             // The GDS is tried at most twice. A null response or a SOAP fault on the first attempt
@@ -307,6 +307,7 @@ public class TP_MasterXmlFunction
     /// </summary>
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter xmlwriter1 = null;
         try
         {
             dataset = new System.Data.DataSet();
@@ -361,7 +362,7 @@ public class TP_MasterXmlFunction
                 // dtAirPricingSolution is therefore plain numeric text from here on, unlike the
                 // AirPricingInfo amounts, which still carry the prefix.
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
-                XmlTextWriter xmlwriter1 = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                xmlwriter1 = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 xmlwriter1.Formatting = Formatting.Indented;
                 xmlwriter1.WriteStartDocument();
                 xmlwriter1.WriteStartElement("MasterDetails");
@@ -483,30 +484,27 @@ public class TP_MasterXmlFunction
                         if (depTravelTime > 0)
                         {
                             // This converts minutes into an "hours.minutes" decimal. For example,
-                            // 135 minutes gives 2.25, so the hours are 2 and the minutes are
-                            // floor(0.25 × 60) = 15, and depDuration becomes 2.15. The result is
-                            // not 2.25.
+                            // 135 minutes gives 2 hours and the remaining 15 minutes, and
+                            // depDuration becomes 2.15. The result is not 2.25.
                             double total_minutes1 = (depTravelTime) / 60.0;
                             hours1 = decimal.Parse(Math.Truncate(total_minutes1).ToString());
-                            decimal mins1 = (decimal.Parse(total_minutes1.ToString())) - hours1;
-                            minutes1 = Math.Floor(mins1 * 60);
+                            minutes1 = depTravelTime % 60;
                         }
                         depTravelTime = 0;
                         if (retTravelTime > 0)
                         {
                             double total_minutes2 = (retTravelTime) / 60.0;
                             hh2 = decimal.Parse(Math.Truncate(total_minutes2).ToString());
-                            decimal mins2 = (decimal.Parse(total_minutes2.ToString())) - hh2;
-                            mm2 = Math.Floor(mins2 * 60);
+                            mm2 = retTravelTime % 60;
 
 
                         }
                         retTravelTime = 0;
-                        // The duration is built by joining the hours and minutes as text. For 2 h
-                        // 5 m the result is 2.5, the same as for 2 h 50 m. This is the form
+                        // The duration is built by joining the hours and the two-digit minutes as
+                        // text. For 2 h 5 m the result is 2.05. This is the form
                         // getTotalMarkupWithMarkupType receives.
-                        decimal depDuration = Convert.ToDecimal(hours1.ToString() + "." + minutes1.ToString());
-                        decimal retDuration = Convert.ToDecimal(hh2.ToString() + "." + mm2.ToString());
+                        decimal depDuration = Convert.ToDecimal(hours1.ToString() + "." + minutes1.ToString("00"));
+                        decimal retDuration = Convert.ToDecimal(hh2.ToString() + "." + mm2.ToString("00"));
 
                         int tpFareCount = dtDepartFlight.Rows.Count - 1;
                         int tpRetFareCount = dtReturnFlight.Rows.Count - 1;
@@ -846,11 +844,11 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteString(dtDepartFlight.Rows[i]["Carrier"].ToString());
                             xmlwriter1.WriteEndElement();
 
-                            string depAirlineName = commonFunction.GetAirlineCode(dtDepartFlight_Segment.Rows[i]["Carrier"].ToString());
+                            string depAirlineName = commonFunction.GetAirlineCode(dtDepartFlight.Rows[i]["Carrier"].ToString());
                             xmlwriter1.WriteStartElement("DepartAirlineName");
                             xmlwriter1.WriteString(depAirlineName);
                             xmlwriter1.WriteEndElement();
-                            string depCityCodeName = commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[i]["Origin"].ToString());
+                            string depCityCodeName = commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Origin"].ToString());
                             xmlwriter1.WriteStartElement("DepartDepCityName");
                             xmlwriter1.WriteString(depCityCodeName);
                             xmlwriter1.WriteEndElement();
@@ -869,9 +867,9 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteStartElement("DepartDepFlightno");
                             xmlwriter1.WriteString(dtDepartFlight.Rows[i]["FlightNumber"].ToString());
                             xmlwriter1.WriteEndElement();
-                            string arrAirlineName = commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[i]["Destination"].ToString());
+                            string arrCityName = commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Destination"].ToString());
                             xmlwriter1.WriteStartElement("DepartArrCityName");
-                            xmlwriter1.WriteString(arrAirlineName);
+                            xmlwriter1.WriteString(arrCityName);
                             xmlwriter1.WriteEndElement();
 
                             xmlwriter1.WriteStartElement("DepartArrCityCode");
@@ -931,8 +929,7 @@ public class TP_MasterXmlFunction
                         {
                             double total_minutes1 = (depTravelTime) / 60.0;
                             hours1 = decimal.Parse(Math.Truncate(total_minutes1).ToString());
-                            decimal mins1 = (decimal.Parse(total_minutes1.ToString())) - hours1;
-                            minutes1 = Math.Floor(mins1 * 60);
+                            minutes1 = depTravelTime % 60;
 
                             xmlwriter1.WriteStartElement("DepartDuration");
                             xmlwriter1.WriteString(hours1.ToString() + "h " + minutes1.ToString() + "m");
@@ -956,11 +953,11 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteString(dtReturnFlight.Rows[i]["Carrier"].ToString());
                             xmlwriter1.WriteEndElement();
 
-                            string retAirLineName = commonFunction.GetAirlineCode(dtReturnFlight_Segment.Rows[i]["Carrier"].ToString());
+                            string retAirLineName = commonFunction.GetAirlineCode(dtReturnFlight.Rows[i]["Carrier"].ToString());
                             xmlwriter1.WriteStartElement("ReturnAirlineName");
                             xmlwriter1.WriteString(retAirLineName);
                             xmlwriter1.WriteEndElement();
-                            string retDepCityName = commonFunction.GetAirportName(dtReturnFlight_Segment.Rows[i]["Origin"].ToString());
+                            string retDepCityName = commonFunction.GetAirportName(dtReturnFlight.Rows[i]["Origin"].ToString());
                             xmlwriter1.WriteStartElement("ReturnDepCityName");
                             xmlwriter1.WriteString(retDepCityName);
                             xmlwriter1.WriteEndElement();
@@ -979,9 +976,9 @@ public class TP_MasterXmlFunction
                             xmlwriter1.WriteStartElement("ReturnDepFlightno");
                             xmlwriter1.WriteString(dtReturnFlight.Rows[i]["FlightNumber"].ToString());
                             xmlwriter1.WriteEndElement();
-                            string retArrAirLineName = commonFunction.GetAirportName(dtReturnFlight_Segment.Rows[i]["Destination"].ToString());
+                            string retArrCityName = commonFunction.GetAirportName(dtReturnFlight.Rows[i]["Destination"].ToString());
                             xmlwriter1.WriteStartElement("ReturnArrCityName");
-                            xmlwriter1.WriteString(retArrAirLineName);
+                            xmlwriter1.WriteString(retArrCityName);
                             xmlwriter1.WriteEndElement();
 
                             xmlwriter1.WriteStartElement("ReturnArrCityCode");
@@ -1065,8 +1062,7 @@ public class TP_MasterXmlFunction
                             {
                                 double total_minutes2 = (retTravelTime) / 60.0;
                                 hh2 = decimal.Parse(Math.Truncate(total_minutes2).ToString());
-                                decimal mins2 = (decimal.Parse(total_minutes2.ToString())) - hh2;
-                                mm2 = Math.Floor(mins2 * 60);
+                                mm2 = retTravelTime % 60;
 
                                 xmlwriter1.WriteStartElement("ReturnDuration");
                                 xmlwriter1.WriteString(hh2.ToString() + "h " + mm2.ToString() + "m");
@@ -1287,6 +1283,8 @@ public class TP_MasterXmlFunction
             // Any exception in the build returns false with an empty feed. GetMaster_tp turns that
             // into a faultError string.
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + momondoFlightException.StackTrace);
+            if (xmlwriter1 != null)
+                xmlwriter1.Close();
             momondoFinalMaster = "";
             return false;
         }
@@ -1873,11 +1871,15 @@ public class TP_MasterXmlFunction
                                               where s.Field<string>("Airline Code") == htairline[key].ToString()
                                               select s;
 
-                        // When a carrier has no stored rows, dtAirlineDetails keeps the rows of
-                        // the previous carrier. Those rows are then emitted again under this key.
+                        // When a carrier has no stored rows, dtAirlineDetails is emptied, so
+                        // nothing is emitted under this key.
                         if (dtrowAirlineDetails.Any())
                         {
                             dtAirlineDetails = dtrowAirlineDetails.CopyToDataTable();
+                        }
+                        else
+                        {
+                            dtAirlineDetails = dtAirlineDetailsOnlineOffline.Clone();
                         }
                         if (dtAirlineDetails.Rows.Count > 0)
                         {

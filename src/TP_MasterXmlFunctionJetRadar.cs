@@ -249,7 +249,7 @@ public class TP_MasterXmlFunctionJetRadar
 
             // Searches only in normal mode, or in permitted-carrier mode when a carrier list was
             // found, and only when no saved response exists.
-            if ((object.Equals(isonlyPermittedCarrier, null) || !object.Equals(onlyPermittedCarrier, null)) && resFileExist == false)
+            if ((isonlyPermittedCarrier != true || !object.Equals(onlyPermittedCarrier, null)) && resFileExist == false)
             {
                 // Allows exactly one retry, both after a null response and after a SOAP fault. A
                 // second failure keeps the last error text in flightBookingRes.
@@ -363,6 +363,7 @@ public class TP_MasterXmlFunctionJetRadar
         /// </summary>
         private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster,string marketingMediaMasterXmlGet,string accountNo)
         {
+            XmlTextWriter textWriter = null;
             try
             {
 
@@ -418,7 +419,7 @@ public class TP_MasterXmlFunctionJetRadar
                     dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
 
                     // Overwrites any earlier master file of the same suffix in xmlPath.
-                    XmlTextWriter textWriter = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                    textWriter = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                     textWriter.Formatting = Formatting.Indented;
                     textWriter.WriteStartDocument();
                     textWriter.WriteStartElement("MasterDetails");
@@ -556,8 +557,7 @@ public class TP_MasterXmlFunctionJetRadar
                         {
                             double hourSum = (double)depTravelTime / 60;
                             dHour = decimal.Parse(Math.Truncate(hourSum).ToString());
-                            decimal subtractHrValue = decimal.Parse(hourSum.ToString()) - dHour;
-                            dMin = Math.Floor(subtractHrValue * 60);
+                            dMin = depTravelTime % 60;
                         }
                         // The field is reset so the output loop further down can sum the minutes
                         // again from zero.
@@ -566,14 +566,13 @@ public class TP_MasterXmlFunctionJetRadar
                         {
                             double RethourSum = (double)retTravelTime / 60;
                             retHour = decimal.Parse(Math.Truncate(RethourSum).ToString());
-                            decimal RetsubHrVal = decimal.Parse(RethourSum.ToString()) - retHour;
-                            retMin = Math.Floor(RetsubHrVal * 60);
+                            retMin = retTravelTime % 60;
                         }
                         retTravelTime = 0;
                         // Packs hours and minutes as "hours.minutes" text into a decimal for the
                         // markup rules. For example, 2 h 15 m gives 2.15.
-                        depHourTime = Convert.ToDecimal(dHour.ToString() + "." + dMin.ToString());
-                        retHourTime = Convert.ToDecimal(retHour.ToString() + "." + retMin.ToString());
+                        depHourTime = Convert.ToDecimal(dHour.ToString() + "." + dMin.ToString("00"));
+                        retHourTime = Convert.ToDecimal(retHour.ToString() + "." + retMin.ToString("00"));
 
                         // Connection counts for the markup rules. With no return segments,
                         // retFlightCount is -1.
@@ -1018,8 +1017,7 @@ public class TP_MasterXmlFunctionJetRadar
                         {
                             double hourSum = (double)depTravelTime / 60;
                             decimal DepHour = decimal.Parse(Math.Truncate(hourSum).ToString());
-                            decimal subtractHrValue = decimal.Parse(hourSum.ToString()) - DepHour;
-                            decimal DepMin = Math.Floor(subtractHrValue * 60);
+                            decimal DepMin = depTravelTime % 60;
 
 
                             textWriter.WriteStartElement("DepartDuration");
@@ -1128,8 +1126,7 @@ public class TP_MasterXmlFunctionJetRadar
                             {
                                 double hourSum = (double)retTravelTime / 60;
                                 retHour = decimal.Parse(Math.Truncate(hourSum).ToString());
-                                decimal subtractHrValue = decimal.Parse(hourSum.ToString()) - retHour;
-                                retMin = Math.Floor(subtractHrValue * 60);
+                                retMin = retTravelTime % 60;
 
                                 textWriter.WriteStartElement("ReturnDuration");
                                 textWriter.WriteString(retHour.ToString() + "h " + retMin.ToString() + "m");
@@ -1354,6 +1351,8 @@ public class TP_MasterXmlFunctionJetRadar
             catch (Exception ex)
             {
                 exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
+                if (textWriter != null)
+                    textWriter.Close();
                 momondoFinalMaster = "";
                 return false;
             }
@@ -1753,7 +1752,7 @@ public class TP_MasterXmlFunctionJetRadar
             if (marketingMediaXmlfunc.ToString() == "IM")
             {
 
-                momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment></variant>";
+                momondoMasterXmlStr = momondoMasterXmlStr + "<variant><img>" + ConfigurationManager.AppSettings["companyLogo"].ToString() + "</img><price>" + momondoTotAmt + "</price><currency>" + currencyCode + "</currency><url>" + landingUrlStr + "</url><seats></seats><isCharter>false</isCharter><commission>0</commission><segment>" + momondoDepSegmentStr + "</segment>";
             }
 
             else
@@ -1845,11 +1844,14 @@ public class TP_MasterXmlFunctionJetRadar
                             var entryev = from s in dtoff.AsEnumerable()
                                           where s.Field<string>("Airline Code") == htairline[key].ToString()
                                           select s;
+                            // An airline with no rows empties dtcopy, so nothing is emitted for it.
                             if (entryev.Any())
                             {
-                                // dtcopy keeps its last contents when an airline has no rows, so
-                                // the previous airline's offers are emitted again for it.
                                 dtcopy = entryev.CopyToDataTable();
+                            }
+                            else
+                            {
+                                dtcopy = dtoff.Clone();
                             }
 
                             if (dtcopy.Rows.Count > 0)
@@ -1892,33 +1894,29 @@ public class TP_MasterXmlFunctionJetRadar
                                     // and arrives dayCount_1 days after it. For example, a depart
                                     // date of 10 Mar with counts 1 and 0 gives leg 0 arriving 11
                                     // Mar and leg 1 on 11 Mar.
-                                    DateTime dvalue = Convert.ToDateTime(DepartDate);
+                                    DateTime departLeg0Date = Convert.ToDateTime(DepartDate);
 
-                                    int davalue = 0;
+                                    int departLeg0DayCount = 0;
                                     if (dtcopy.Rows[price]["d_dayCount_0"].ToString() != "")
-                                        davalue = int.Parse(dtcopy.Rows[price]["d_dayCount_0"].ToString());
+                                        departLeg0DayCount = int.Parse(dtcopy.Rows[price]["d_dayCount_0"].ToString());
 
-                                    DateTime darvalue = dvalue.AddDays(davalue);
-                                    DateTime tdvalue;
-                                    tdvalue = darvalue.AddDays(2);
+                                    DateTime departLeg0ArrDate = departLeg0Date.AddDays(departLeg0DayCount);
 
                                     if (!string.IsNullOrEmpty(dtcopy.Rows[price]["d_airline_0"].ToString()))
                                     {
-                                        flightdetaisStr = flightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["d_airline_0"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["d_airline_0"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["d_flightNumber_0"].ToString() + "</number><departure>" + dtcopy.Rows[price]["d_origin_0"].ToString() + "</departure><departureDate>" + dvalue.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["d_departTime_0"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["d_destination_0"].ToString() + "</arrival><arrivalDate>" + darvalue.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["d_arrivalTime_0"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["d_equipment_0"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
+                                        flightdetaisStr = flightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["d_airline_0"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["d_airline_0"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["d_flightNumber_0"].ToString() + "</number><departure>" + dtcopy.Rows[price]["d_origin_0"].ToString() + "</departure><departureDate>" + departLeg0Date.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["d_departTime_0"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["d_destination_0"].ToString() + "</arrival><arrivalDate>" + departLeg0ArrDate.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["d_arrivalTime_0"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["d_equipment_0"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
                                     }
                                     if (!object.Equals(dtcopy.Rows[price]["d_airline_1"], null))
                                     {
                                         if (dtcopy.Rows[price]["d_airline_1"].ToString() != "")
                                         {
-                                            int ddavalue = 0;
+                                            int departLeg1DayCount = 0;
                                             if (dtcopy.Rows[price]["d_dayCount_1"].ToString() != "")
-                                                ddavalue = int.Parse(dtcopy.Rows[price]["d_dayCount_1"].ToString());
+                                                departLeg1DayCount = int.Parse(dtcopy.Rows[price]["d_dayCount_1"].ToString());
 
-                                            DateTime ddvalue = darvalue;
-                                            DateTime drdarvalue = ddvalue.AddDays(ddavalue);
-                                            tdvalue = drdarvalue.AddDays(2);
+                                            DateTime departLeg1ArrDate = departLeg0ArrDate.AddDays(departLeg1DayCount);
 
-                                            flightdetaisStr = flightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["d_airline_1"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["d_airline_1"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["d_flightNumber_1"].ToString() + "</number><departure>" + dtcopy.Rows[price]["d_origin_1"].ToString() + "</departure><departureDate>" + ddvalue.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["d_departTime_1"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["d_destination_1"].ToString() + "</arrival><arrivalDate>" + drdarvalue.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["d_arrivalTime_1"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["d_equipment_1"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
+                                            flightdetaisStr = flightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["d_airline_1"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["d_airline_1"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["d_flightNumber_1"].ToString() + "</number><departure>" + dtcopy.Rows[price]["d_origin_1"].ToString() + "</departure><departureDate>" + departLeg0ArrDate.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["d_departTime_1"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["d_destination_1"].ToString() + "</arrival><arrivalDate>" + departLeg1ArrDate.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["d_arrivalTime_1"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["d_equipment_1"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight>";
                                         }
                                     }
 
@@ -1929,18 +1927,18 @@ public class TP_MasterXmlFunctionJetRadar
                                     // date, only for journey type "R".
                                     if (journeyType == "R")
                                     {
-                                        int aavalue = 0;
+                                        int returnLeg0DayCount = 0;
 
-                                        DateTime avalue = Convert.ToDateTime(returndate);
+                                        DateTime returnLeg0Date = Convert.ToDateTime(returndate);
 
                                         if (dtcopy.Rows[price]["a_dayCount_0"].ToString() != "")
-                                            aavalue = int.Parse(dtcopy.Rows[price]["a_dayCount_0"].ToString());
+                                            returnLeg0DayCount = int.Parse(dtcopy.Rows[price]["a_dayCount_0"].ToString());
 
-                                        DateTime aravalue = avalue.AddDays(aavalue);
+                                        DateTime returnLeg0ArrDate = returnLeg0Date.AddDays(returnLeg0DayCount);
 
                                         if (!string.IsNullOrEmpty(dtcopy.Rows[price]["a_airline_0"].ToString()))
                                         {
-                                            retflightdetaisStr = retflightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["a_airline_0"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["a_airline_0"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["a_flightNumber_0"].ToString() + "</number><departure>" + dtcopy.Rows[price]["a_origin_0"].ToString() + "</departure><departureDate>" + avalue.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["a_departTime_0"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["a_destination_0"].ToString() + "</arrival><arrivalDate>" + aravalue.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["a_arrivalTime_0"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["a_equipment_0"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight> ";
+                                            retflightdetaisStr = retflightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["a_airline_0"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["a_airline_0"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["a_flightNumber_0"].ToString() + "</number><departure>" + dtcopy.Rows[price]["a_origin_0"].ToString() + "</departure><departureDate>" + returnLeg0Date.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["a_departTime_0"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["a_destination_0"].ToString() + "</arrival><arrivalDate>" + returnLeg0ArrDate.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["a_arrivalTime_0"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["a_equipment_0"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags><baggageRecheck>false</baggageRecheck> <fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight> ";
 
                                         }
                                         if (!object.Equals(dtcopy.Rows[price]["a_airline_1"], null))
@@ -1948,15 +1946,14 @@ public class TP_MasterXmlFunctionJetRadar
                                             if (dtcopy.Rows[price]["a_airline_1"].ToString() != "")
                                             {
 
-                                                int aaavalue = 0;
+                                                int returnLeg1DayCount = 0;
 
-                                                DateTime aaavalu = aravalue;
                                                 if (dtcopy.Rows[price]["a_dayCount_1"].ToString() != "")
-                                                    aaavalue = int.Parse(dtcopy.Rows[price]["a_dayCount_1"].ToString());
+                                                    returnLeg1DayCount = int.Parse(dtcopy.Rows[price]["a_dayCount_1"].ToString());
 
-                                                DateTime aaravalue = aaavalu.AddDays(aaavalue);
+                                                DateTime returnLeg1ArrDate = returnLeg0ArrDate.AddDays(returnLeg1DayCount);
 
-                                                retflightdetaisStr = retflightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["a_airline_1"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["a_airline_1"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["a_flightNumber_1"].ToString() + "</number><departure>" + dtcopy.Rows[price]["a_origin_1"].ToString() + "</departure><departureDate>" + aaavalu.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["a_departTime_1"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["a_destination_1"].ToString() + "</arrival><arrivalDate>" + aaravalue.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["a_arrivalTime_1"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["a_equipment_1"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags> <baggageRecheck>false</baggageRecheck><fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight> ";
+                                                retflightdetaisStr = retflightdetaisStr + "<flight><operatingCarrier>" + dtcopy.Rows[price]["a_airline_1"].ToString() + "</operatingCarrier><marketingCarrier>" + dtcopy.Rows[price]["a_airline_1"].ToString() + "</marketingCarrier><number>" + dtcopy.Rows[price]["a_flightNumber_1"].ToString() + "</number><departure>" + dtcopy.Rows[price]["a_origin_1"].ToString() + "</departure><departureDate>" + returnLeg0ArrDate.ToString("yyyy-MM-dd") + "</departureDate><departureTime>" + dtcopy.Rows[price]["a_departTime_1"].ToString().Trim() + "</departureTime><arrival>" + dtcopy.Rows[price]["a_destination_1"].ToString() + "</arrival><arrivalDate>" + returnLeg1ArrDate.ToString("yyyy-MM-dd") + "</arrivalDate><arrivalTime>" + dtcopy.Rows[price]["a_arrivalTime_1"].ToString().Trim() + "</arrivalTime><equipment>" + dtcopy.Rows[price]["a_equipment_1"].ToString() + "</equipment><cabin>" + cabinCode + "</cabin><baggage></baggage><handbags></handbags> <baggageRecheck>false</baggageRecheck><fareCode></fareCode><isBus>false</isBus><isTrain>false</isTrain><technicalStop><airportCode></airportCode></technicalStop><technicalStop><airportCode></airportCode></technicalStop></flight> ";
                                             }
                                         }
                                     }

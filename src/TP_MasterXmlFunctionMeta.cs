@@ -178,7 +178,7 @@ public class TP_MasterXmlFunctionMeta
         // A live search runs only when there is no cached file and either no offline restriction
         // was asked for or permitted airlines were found. A restricted search that finds no
         // airlines returns null.
-        if ((object.Equals(isonlyPermittedCarrier, null) || !object.Equals(airArr, null)) && !IsOfflineXmlExists)
+        if ((isonlyPermittedCarrier != true || !object.Equals(airArr, null)) && !IsOfflineXmlExists)
         { // it finds in TP search xml
             int callcount = 0;
 
@@ -282,6 +282,7 @@ public class TP_MasterXmlFunctionMeta
     /// </summary>
     private bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        System.Xml.XmlTextWriter objXmlPaxTextWriter = null;
         try
         {
             dataset = new System.Data.DataSet();
@@ -336,7 +337,7 @@ public class TP_MasterXmlFunctionMeta
                 // Replaces the text-typed pricing table with its decimal-typed copy. Every later
                 // read of TotalPrice in the loop depends on this swap.
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
-                System.Xml.XmlTextWriter objXmlPaxTextWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                objXmlPaxTextWriter = new System.Xml.XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 objXmlPaxTextWriter.Formatting = System.Xml.Formatting.Indented;
                 objXmlPaxTextWriter.WriteStartDocument();
                 objXmlPaxTextWriter.WriteStartElement("MasterDetails");
@@ -461,15 +462,11 @@ public class TP_MasterXmlFunctionMeta
                         // Calculate the departure travel time after complete the sum of the DEP Travel time
                         if (depTravelTime > 0)
                         {
-                            // The hours are truncated and the minutes floored. For example, 135
-                            // minutes gives 2.25 hours, so onTC is 2 and onTD is 15.
+                            // The hours are truncated and the minutes are the remainder. For
+                            // example, 135 minutes gives 2.25 hours, so onTC is 2 and onTD is 15.
                             double onlineDuration = depTravelTime / 60.0;
                             onTC = decimal.Parse((Math.Truncate(onlineDuration).ToString()));
-                            // The double goes through ToString before decimal.Parse. This depends
-                            // on the en-GB culture set in the constructor, so the decimal
-                            // separator is a dot.
-                            decimal minus = decimal.Parse(onlineDuration.ToString()) - onTC;
-                            onTD = Math.Floor(minus * 60);
+                            onTD = depTravelTime % 60;
                         }
 
                         depTravelTime = 0;
@@ -478,16 +475,14 @@ public class TP_MasterXmlFunctionMeta
                         {
                             double orDuration = retTravelTime / 60.0;
                             orTC = decimal.Parse((Math.Truncate(orDuration).ToString()));
-                            decimal minus = decimal.Parse(orDuration.ToString()) - orTC;
-                            orTD = Math.Floor(minus * 60);
+                            orTD = retTravelTime % 60;
                         }
                         retTravelTime = 0;
 
-                        // The duration is packed as hours, a dot, then minutes, with no padding on
-                        // the minutes. For example, 125 minutes gives 2 and 5, so the markup
-                        // lookup receives 2.5.
-                        decimal onlineTravelTime = Convert.ToDecimal(onTC.ToString() + "." + onTD.ToString());
-                        decimal orTravelTime = Convert.ToDecimal(orTC.ToString() + "." + orTD.ToString());
+                        // The duration is packed as hours, a dot, then two-digit minutes. For
+                        // example, 125 minutes gives 2 and 5, so the markup lookup receives 2.05.
+                        decimal onlineTravelTime = Convert.ToDecimal(onTC.ToString() + "." + onTD.ToString("00"));
+                        decimal orTravelTime = Convert.ToDecimal(orTC.ToString() + "." + orTD.ToString("00"));
 
                         int depFlInitVal = dtDepartFlight.Rows.Count - 1;
                         int retFlInitVal = dtReturnFlight.Rows.Count - 1;
@@ -810,31 +805,31 @@ public class TP_MasterXmlFunctionMeta
                         string arrivalDt = "";
                         // Consider SUM of travel time
                         depTravelTime = 0;
-                        layOverDepart = dtDepartFlight_Segment.Rows.Count;
+                        layOverDepart = dtDepartFlight.Rows.Count;
                         colorStr = "";
                         depLayOverTime = 0;
                         depLayOverMinutes = 0;
-                        // The loop runs over dtDepartFlight rows but reads the same index from
-                        // dtDepartFlight_Segment. The two tables line up only when each air
-                        // segment has exactly one FlightDetails row.
+                        // The loop runs over dtDepartFlight rows and reads only that table, because
+                        // dtDepartFlight_Segment has one row per FlightDetails, two for a segment
+                        // with a technical stop.
                         for (int i = 0; i < dtDepartFlight.Rows.Count; i++)
                         {
-                            if (!airlineCodeStr.Contains(dtDepartFlight_Segment.Rows[i]["Carrier"].ToString()))
+                            if (!airlineCodeStr.Contains(dtDepartFlight.Rows[i]["Carrier"].ToString()))
                             {
-                                htAirLineName.Add(dtDepartFlight_Segment.Rows[i]["Carrier"].ToString(), commonFunction.GetAirlineCode(dtDepartFlight_Segment.Rows[i]["Carrier"].ToString()));
-                                airlineCodeStr = airlineCodeStr + dtDepartFlight_Segment.Rows[i]["Carrier"].ToString() + ",";
+                                htAirLineName.Add(dtDepartFlight.Rows[i]["Carrier"].ToString(), commonFunction.GetAirlineCode(dtDepartFlight.Rows[i]["Carrier"].ToString()));
+                                airlineCodeStr = airlineCodeStr + dtDepartFlight.Rows[i]["Carrier"].ToString() + ",";
                             }
 
-                            if (!airportCodeStr.Contains(dtDepartFlight_Segment.Rows[i]["Origin"].ToString()))
+                            if (!airportCodeStr.Contains(dtDepartFlight.Rows[i]["Origin"].ToString()))
                             {
-                                htAirportName.Add(dtDepartFlight_Segment.Rows[i]["Origin"].ToString(), commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[i]["Origin"].ToString()));
-                                airportCodeStr = airportCodeStr + dtDepartFlight_Segment.Rows[i]["Origin"].ToString() + ",";
+                                htAirportName.Add(dtDepartFlight.Rows[i]["Origin"].ToString(), commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Origin"].ToString()));
+                                airportCodeStr = airportCodeStr + dtDepartFlight.Rows[i]["Origin"].ToString() + ",";
                             }
 
-                            if (!airportCodeStr.Contains(dtDepartFlight_Segment.Rows[i]["Destination"].ToString()))
+                            if (!airportCodeStr.Contains(dtDepartFlight.Rows[i]["Destination"].ToString()))
                             {
-                                htAirportName.Add(dtDepartFlight_Segment.Rows[i]["Destination"].ToString(), commonFunction.GetAirportName(dtDepartFlight_Segment.Rows[i]["Destination"].ToString()));
-                                airportCodeStr = airportCodeStr + dtDepartFlight_Segment.Rows[i]["Destination"].ToString() + ",";
+                                htAirportName.Add(dtDepartFlight.Rows[i]["Destination"].ToString(), commonFunction.GetAirportName(dtDepartFlight.Rows[i]["Destination"].ToString()));
+                                airportCodeStr = airportCodeStr + dtDepartFlight.Rows[i]["Destination"].ToString() + ",";
                             }
 
 
@@ -844,10 +839,10 @@ public class TP_MasterXmlFunctionMeta
                             objXmlPaxTextWriter.WriteString(dtDepartFlight.Rows[i]["Carrier"].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartAirlineName");
-                            objXmlPaxTextWriter.WriteString(htAirLineName[dtDepartFlight_Segment.Rows[i]["Carrier"].ToString()].ToString());
+                            objXmlPaxTextWriter.WriteString(htAirLineName[dtDepartFlight.Rows[i]["Carrier"].ToString()].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartDepCityName");
-                            objXmlPaxTextWriter.WriteString(htAirportName[dtDepartFlight_Segment.Rows[i]["Origin"].ToString()].ToString());
+                            objXmlPaxTextWriter.WriteString(htAirportName[dtDepartFlight.Rows[i]["Origin"].ToString()].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartDepCityCode");
                             objXmlPaxTextWriter.WriteString(dtDepartFlight.Rows[i]["Origin"].ToString());
@@ -864,7 +859,7 @@ public class TP_MasterXmlFunctionMeta
                             objXmlPaxTextWriter.WriteString(dtDepartFlight.Rows[i]["FlightNumber"].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartArrCityName");
-                            objXmlPaxTextWriter.WriteString(htAirportName[dtDepartFlight_Segment.Rows[i]["Destination"].ToString()].ToString());
+                            objXmlPaxTextWriter.WriteString(htAirportName[dtDepartFlight.Rows[i]["Destination"].ToString()].ToString());
                             objXmlPaxTextWriter.WriteEndElement();
                             objXmlPaxTextWriter.WriteStartElement("DepartArrCityCode");
                             objXmlPaxTextWriter.WriteString(dtDepartFlight.Rows[i]["Destination"].ToString());
@@ -913,8 +908,8 @@ public class TP_MasterXmlFunctionMeta
                             // following segment read Rows[i + 1] and add a layover.
                             if (layOverDepart > 1)
                             {
-                                DateTimeOffset arrivalTime1 = DateTimeOffset.Parse(dtDepartFlight_Segment.Rows[i]["ArrivalTime"].ToString());
-                                DateTimeOffset departureTime1 = DateTimeOffset.Parse(dtDepartFlight_Segment.Rows[i + 1]["DepartureTime"].ToString());
+                                DateTimeOffset arrivalTime1 = DateTimeOffset.Parse(dtDepartFlight.Rows[i]["ArrivalTime"].ToString());
+                                DateTimeOffset departureTime1 = DateTimeOffset.Parse(dtDepartFlight.Rows[i + 1]["DepartureTime"].ToString());
                                 day = 0; hours = 0; minutes = 0;
 
                                 // The gap runs from one segment's arrival to the next segment's
@@ -953,14 +948,14 @@ public class TP_MasterXmlFunctionMeta
                             // adds 1 to depLayOverTime and leaves "10" as the minute text.
                             if (depLayOverMinutes >= 60)
                             {
-                                double OdrMin = depLayOverMinutes / 60.0;
-                                decimal OdrMinDecHr = decimal.Parse(Math.Truncate(OdrMin).ToString());
+                                double layOverInHours = depLayOverMinutes / 60.0;
+                                decimal wholeLayOverHours = decimal.Parse(Math.Truncate(layOverInHours).ToString());
 
-                                decimal Odrminus = decimal.Parse(OdrMin.ToString()) - OdrMinDecHr;
-                                decimal OdrmiMinutes = Math.Floor(Odrminus * 60);
-                                minutesSTr = Math.Round(OdrmiMinutes, 2).ToString();
+                                decimal layOverHourFraction = decimal.Parse(layOverInHours.ToString()) - wholeLayOverHours;
+                                decimal leftLayOverMinutes = Math.Floor(layOverHourFraction * 60);
+                                minutesSTr = Math.Round(leftLayOverMinutes, 2).ToString();
 
-                                depLayOverTime = (int)OdrMinDecHr + depLayOverTime;
+                                depLayOverTime = (int)wholeLayOverHours + depLayOverTime;
                             }
                             else
                             {
@@ -975,9 +970,9 @@ public class TP_MasterXmlFunctionMeta
                                 // add up to 3h and 70 minutes. That carries to 4h and 10 minutes,
                                 // giving 4.10 and colour "2".
                                 decimal oDuration = decimal.Parse(depLayOverTime.ToString() + "." + minutesSTr.ToString());
-                                if (oDuration <= decimal.Parse("4"))
+                                if (oDuration <= 4)
                                     colorStr = "1";
-                                else if (oDuration > decimal.Parse("4") && oDuration <= decimal.Parse("8"))
+                                else if (oDuration > 4 && oDuration <= 8)
                                     colorStr = "2";
                                 else
                                     colorStr = "3";
@@ -1012,8 +1007,7 @@ public class TP_MasterXmlFunctionMeta
                             double dDuration = depTravelTime / 60.0;
                             decimal dDurHr = decimal.Parse((Math.Truncate(dDuration).ToString()));
 
-                            decimal dminus = decimal.Parse(dDuration.ToString()) - dDurHr;
-                            decimal dDurMinutes = Math.Floor(dminus * 60);
+                            decimal dDurMinutes = depTravelTime % 60;
 
                             objXmlPaxTextWriter.WriteStartElement("DepartDuration");
                             objXmlPaxTextWriter.WriteString(dDurHr.ToString() + "h " + dDurMinutes.ToString() + "m");
@@ -1034,7 +1028,7 @@ public class TP_MasterXmlFunctionMeta
                         colorStr = "";
                         retLayOverTime = 0;
                         retLayOverMinutes = 0;
-                        layOverReturn = dtReturnFlight_Segment.Rows.Count;
+                        layOverReturn = dtReturnFlight.Rows.Count;
                         for (int i = 0; i < dtReturnFlight.Rows.Count; i++)
                         {
                             if (!airlineCodeStr.Contains(dtReturnFlight.Rows[i]["Carrier"].ToString()))
@@ -1133,8 +1127,8 @@ public class TP_MasterXmlFunctionMeta
                             // Rows[i + 1] stays in range.
                             if (layOverReturn > 1)
                             {
-                                DateTimeOffset arrivalTime1 = DateTimeOffset.Parse(dtReturnFlight_Segment.Rows[i]["ArrivalTime"].ToString());
-                                DateTimeOffset departureTime1 = DateTimeOffset.Parse(dtReturnFlight_Segment.Rows[i + 1]["DepartureTime"].ToString());
+                                DateTimeOffset arrivalTime1 = DateTimeOffset.Parse(dtReturnFlight.Rows[i]["ArrivalTime"].ToString());
+                                DateTimeOffset departureTime1 = DateTimeOffset.Parse(dtReturnFlight.Rows[i + 1]["DepartureTime"].ToString());
                                 day = 0; hours = 0; minutes = 0;
 
                                 TimeSpan diff = departureTime1.Subtract(arrivalTime1);
@@ -1168,14 +1162,14 @@ public class TP_MasterXmlFunctionMeta
                             // leg.
                             if (retLayOverMinutes >= 60)
                             {
-                                double retMin = retLayOverMinutes / 60.0;
-                                decimal retMinDecHr = decimal.Parse(Math.Truncate(retMin).ToString());
+                                double layOverInHours = retLayOverMinutes / 60.0;
+                                decimal wholeLayOverHours = decimal.Parse(Math.Truncate(layOverInHours).ToString());
 
-                                decimal Retminus = decimal.Parse(retMin.ToString()) - retMinDecHr;
-                                decimal RetmiMinutes = Math.Floor(Retminus * 60);
-                                retMinutes = int.Parse(Math.Round(RetmiMinutes, 2).ToString());
+                                decimal layOverHourFraction = decimal.Parse(layOverInHours.ToString()) - wholeLayOverHours;
+                                decimal leftLayOverMinutes = Math.Floor(layOverHourFraction * 60);
+                                retMinutes = int.Parse(Math.Round(leftLayOverMinutes, 2).ToString());
 
-                                retLayOverTime = (int)retMinDecHr + retLayOverTime;
+                                retLayOverTime = (int)wholeLayOverHours + retLayOverTime;
                             }
                             else
                                 retMinutes = retLayOverMinutes;
@@ -1183,9 +1177,9 @@ public class TP_MasterXmlFunctionMeta
                             if (retLayOverTime != 0)
                             {
                                 decimal rDuration = decimal.Parse(retLayOverTime.ToString() + "." + retMinutes.ToString());
-                                if (rDuration <= decimal.Parse("4"))
+                                if (rDuration <= 4)
                                     colorStr = "1";
-                                else if (rDuration > decimal.Parse("4") && rDuration <= decimal.Parse("8"))
+                                else if (rDuration > 4 && rDuration <= 8)
                                     colorStr = "2";
                                 else
                                     colorStr = "3";
@@ -1242,8 +1236,7 @@ public class TP_MasterXmlFunctionMeta
                                 double retDuration = retTravelTime / 60.0;
                                 decimal retDurHr = decimal.Parse((Math.Truncate(retDuration).ToString()));
 
-                                decimal dminus = decimal.Parse(retDuration.ToString()) - retDurHr;
-                                decimal dDurMinutes = Math.Floor(dminus * 60);
+                                decimal dDurMinutes = retTravelTime % 60;
 
                                 objXmlPaxTextWriter.WriteStartElement("ReturnDuration");
                                 objXmlPaxTextWriter.WriteString(retDurHr.ToString() + "h " + dDurMinutes.ToString() + "m");
@@ -1425,6 +1418,8 @@ public class TP_MasterXmlFunctionMeta
         catch (System.Exception ex)
         {
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
+            if (objXmlPaxTextWriter != null)
+                objXmlPaxTextWriter.Close();
             // The out value must be set before returning, and an empty result tells the caller
             // that the feed failed.
             momondoFinalMaster = "";

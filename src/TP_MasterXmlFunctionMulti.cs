@@ -151,7 +151,7 @@ public class TP_MasterXmlFunctionMulti
 
         // The service is called when no carrier restriction was asked for or a carrier list was
         // found, and no saved response exists.
-        if ((object.Equals(isonlyPermittedCarrier, null) || !object.Equals(listAirlines, null)) && !isRS_Exists)
+        if ((isonlyPermittedCarrier != true || !object.Equals(listAirlines, null)) && !isRS_Exists)
         {
             int count = 0;
             // A null reply or a SOAP fault is retried once. The second failure ends the loop with
@@ -256,6 +256,7 @@ public class TP_MasterXmlFunctionMulti
     /// </summary>
     bool getMasterAirDetailsNew(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter writer = null;
         try
         {
             dataset = new DataSet();
@@ -300,7 +301,7 @@ public class TP_MasterXmlFunctionMulti
 
                 dtAirPricingSolution = dtPricingSolutionClone.DefaultView.ToTable();
 
-                XmlTextWriter writer = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                writer = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 writer.Formatting = System.Xml.Formatting.Indented;
                 writer.WriteStartDocument();
                 writer.WriteStartElement("MasterDetails");
@@ -543,14 +544,14 @@ public class TP_MasterXmlFunctionMulti
                         // becomes 1 more hour and "35".
                         if (depLayOverMinutes >= 60)
                         {
-                            double minuteDepLayOver = depLayOverMinutes / 60.0;
-                            decimal wholeNumDepMinute = decimal.Parse(Math.Truncate(minuteDepLayOver).ToString());
-                            decimal seconds1 = decimal.Parse(minuteDepLayOver.ToString()) - wholeNumDepMinute;
+                            double layOverInHours = depLayOverMinutes / 60.0;
+                            decimal wholeLayOverHours = decimal.Parse(Math.Truncate(layOverInHours).ToString());
+                            decimal layOverHourFraction = decimal.Parse(layOverInHours.ToString()) - wholeLayOverHours;
 
-                            decimal depMinMod = Math.Floor(seconds1 * 60);
-                            minuteStr = Math.Round(depMinMod, 2).ToString();
+                            decimal leftLayOverMinutes = Math.Floor(layOverHourFraction * 60);
+                            minuteStr = Math.Round(leftLayOverMinutes, 2).ToString();
 
-                            depLayOverTime = (int)wholeNumDepMinute + depLayOverTime;
+                            depLayOverTime = (int)wholeLayOverHours + depLayOverTime;
                         }
                         else
                         {
@@ -565,9 +566,9 @@ public class TP_MasterXmlFunctionMulti
                             // reads as tenths, so 4 h 5 m is 4.5.
                             decimal depLayOverNum = decimal.Parse(depLayOverTime.ToString() + "." + minuteStr.ToString());
 
-                            if (depLayOverNum <= decimal.Parse("4"))
+                            if (depLayOverNum <= 4)
                                 colorStr = "1";
-                            else if (depLayOverNum > decimal.Parse("4") && depLayOverNum <= decimal.Parse("8"))
+                            else if (depLayOverNum > 4 && depLayOverNum <= 8)
                                 colorStr = "2";
                             else
                                 colorStr = "3";
@@ -597,8 +598,7 @@ public class TP_MasterXmlFunctionMulti
                     {
                         double travelhoursDeptTime = depTravelTime / 60.0;
                         decimal wholeNumDeptTimeHrs = decimal.Parse(Math.Truncate(travelhoursDeptTime).ToString());
-                        decimal deptTimeSeconds2 = decimal.Parse(travelhoursDeptTime.ToString()) - wholeNumDeptTimeHrs;
-                        decimal depTimeSecMod = Math.Floor(deptTimeSeconds2 * 60);
+                        decimal depTimeSecMod = depTravelTime % 60;
 
                         writer.WriteStartElement("DepartDuration");
                         writer.WriteString(wholeNumDeptTimeHrs.ToString() + "h " + depTimeSecMod.ToString() + "m");
@@ -630,9 +630,9 @@ public class TP_MasterXmlFunctionMulti
                         writer.WriteString(retAirlineStr);
                         writer.WriteEndElement();
 
-                        string retDestinationStr = commonFunction.GetAirportName(dtReturnFlight_Segment.Rows[rSegCount]["Origin"].ToString());
+                        string retCityOriginNameStr = commonFunction.GetAirportName(dtReturnFlight_Segment.Rows[rSegCount]["Origin"].ToString());
                         writer.WriteStartElement("ReturnDepCityName");
-                        writer.WriteString(retDestinationStr);
+                        writer.WriteString(retCityOriginNameStr);
                         writer.WriteEndElement();
 
                         writer.WriteStartElement("ReturnDepCityCode");
@@ -716,14 +716,14 @@ public class TP_MasterXmlFunctionMulti
                         string minuteStr;
                         if (retLayOverMinutes >= 60)
                         {
-                            double minuteDepLayOver = retLayOverMinutes / 60.0;
-                            decimal wholeNumDepMinute = decimal.Parse(Math.Truncate(minuteDepLayOver).ToString());
-                            decimal seconds1 = decimal.Parse(minuteDepLayOver.ToString()) - wholeNumDepMinute;
+                            double layOverInHours = retLayOverMinutes / 60.0;
+                            decimal wholeLayOverHours = decimal.Parse(Math.Truncate(layOverInHours).ToString());
+                            decimal layOverHourFraction = decimal.Parse(layOverInHours.ToString()) - wholeLayOverHours;
 
-                            decimal depMinMod = Math.Floor(seconds1 * 60);
-                            minuteStr = Math.Round(depMinMod, 2).ToString();
+                            decimal leftLayOverMinutes = Math.Floor(layOverHourFraction * 60);
+                            minuteStr = Math.Round(leftLayOverMinutes, 2).ToString();
 
-                            retLayOverTime = (int)wholeNumDepMinute + retLayOverTime;
+                            retLayOverTime = (int)wholeLayOverHours + retLayOverTime;
                         }
                         else
                             minuteStr = retLayOverMinutes.ToString();
@@ -732,9 +732,9 @@ public class TP_MasterXmlFunctionMulti
                         {
                             decimal retLayOverNum = decimal.Parse(retLayOverTime.ToString() + "." + minuteStr.ToString());
 
-                            if (retLayOverNum <= decimal.Parse("4"))
+                            if (retLayOverNum <= 4)
                                 colorStr = "1";
-                            else if (retLayOverNum > decimal.Parse("4") && retLayOverNum <= decimal.Parse("8"))
+                            else if (retLayOverNum > 4 && retLayOverNum <= 8)
                                 colorStr = "2";
                             else
                                 colorStr = "3";
@@ -753,8 +753,7 @@ public class TP_MasterXmlFunctionMulti
                         {
                             double travelhoursRetTime = retTravelTime / 60.0;
                             decimal wholeNumRetTimeHrs = decimal.Parse(Math.Truncate(travelhoursRetTime).ToString());
-                            decimal retTimeSeconds2 = decimal.Parse(travelhoursRetTime.ToString()) - wholeNumRetTimeHrs;
-                            decimal retTimeSecMod = Math.Floor(retTimeSeconds2 * 60);
+                            decimal retTimeSecMod = retTravelTime % 60;
 
                             writer.WriteStartElement("ReturnDuration");
                             writer.WriteString(wholeNumRetTimeHrs.ToString() + "h " + retTimeSecMod.ToString() + "m");
@@ -979,6 +978,8 @@ public class TP_MasterXmlFunctionMulti
         catch (Exception ex)
         {
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
+            if (writer != null)
+                writer.Close();
 
             momondoFinalMaster = "";
             return false;
@@ -1003,6 +1004,7 @@ public class TP_MasterXmlFunctionMulti
     /// </summary>
     bool getMasterAirDetails(string Adt, string Chd, string Inf, string jType, string xmlPath, out string momondoFinalMaster, string marketingMediaMasterXmlGet, string accountNo)
     {
+        XmlTextWriter writer = null;
         try
         {
             dataset = new DataSet();
@@ -1054,7 +1056,7 @@ public class TP_MasterXmlFunctionMulti
 
                 // The master file is rewritten on every call, once for each name suffix. Normal
                 // and permitted-carrier searches therefore write separate files.
-                XmlTextWriter writer = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
+                writer = new XmlTextWriter(xmlPath + "/MasterAirDetails_TP" + xmlNameSuffix + ".xml", null);
                 writer.Formatting = System.Xml.Formatting.Indented;
                 writer.WriteStartDocument();
                 writer.WriteStartElement("MasterDetails");
@@ -1173,8 +1175,7 @@ public class TP_MasterXmlFunctionMulti
                         // are split apart, so 150 gives 2 and 30.
                         double durationHour = depTravelTime / 60.0;
                         durationD = decimal.Parse(Math.Truncate(durationHour).ToString());
-                        decimal durationSeconds = decimal.Parse(durationHour.ToString()) - durationD;
-                        durationM = Math.Floor(durationSeconds * 60);
+                        durationM = depTravelTime % 60;
                     }
 
                     depTravelTime = 0;
@@ -1198,16 +1199,15 @@ public class TP_MasterXmlFunctionMulti
                     {
                         double durationHour = retTravelTime / 60.0;
                         timeDecimalHr = decimal.Parse(Math.Truncate(durationHour).ToString());
-                        decimal durationSeconds = decimal.Parse(durationHour.ToString()) - timeDecimalHr;
-                        timeDecimalMn = Math.Floor(durationSeconds * 60);
+                        timeDecimalMn = retTravelTime % 60;
                     }
                     retTravelTime = 0;
 
                     // Duration is passed on as hours.minutes written as a decimal, not as a
-                    // fraction of an hour. For example, 125 minutes gives 2.5 (2 h 5 m), and 150
+                    // fraction of an hour. For example, 125 minutes gives 2.05 (2 h 5 m), and 150
                     // minutes gives 2.30.
-                    decimal duration = Convert.ToDecimal(durationD.ToString() + "." + durationM.ToString());
-                    decimal returnDuration = Convert.ToDecimal(timeDecimalHr.ToString() + "." + timeDecimalMn.ToString());
+                    decimal duration = Convert.ToDecimal(durationD.ToString() + "." + durationM.ToString("00"));
+                    decimal returnDuration = Convert.ToDecimal(timeDecimalHr.ToString() + "." + timeDecimalMn.ToString("00"));
 
                     // The segment counts passed to the markup lookup are stops, that is segments
                     // minus one. A missing return gives -1.
@@ -1834,6 +1834,8 @@ public class TP_MasterXmlFunctionMulti
         catch (Exception ex)
         {
             exceptionHandler.WriteApplicationError(userHitStr + "\n" + ex.StackTrace);
+            if (writer != null)
+                writer.Close();
 
             momondoFinalMaster = "";
             return false;

@@ -106,7 +106,8 @@ public class Vibe_MasterXmlFunction
         DepartXmlDoc.Load(xmlPath + "/01_VB_LowFareSearchReq_" + journeyType + "W_Rq.xml");
         string writetext = decompress_result.postXMLData("search/flight", DepartXmlDoc.OuterXml);
         // A reply containing a fault string or an empty reply skips processing. The method then
-        // returns flightBookingRes unchanged from any earlier call on this instance.
+        // returns the fault message.
+        flightBookingRes = "<faultError>Server error!!</faultError>";
         if (!writetext.ToString().Contains("<faultstring>"))
         {
             if (writetext != "")
@@ -144,6 +145,7 @@ public class Vibe_MasterXmlFunction
     {
         // This empty value is what the caller tests to decide on the server error reply.
         momondoFinalMaster = "";
+        XmlTextWriter xtw = null;
         try
         {
             //loading the dataset for result
@@ -170,7 +172,7 @@ public class Vibe_MasterXmlFunction
                     int result_count = Int32.Parse(ConfigurationManager.AppSettings["MaxSolutions"].ToString()) < dataset.Tables["Flight"].Rows.Count ? Int32.Parse(ConfigurationManager.AppSettings["MaxSolutions"].ToString()) : dataset.Tables["Flight"].Rows.Count;
                     // A null encoding makes XmlTextWriter write UTF-8. The file is overwritten on
                     // every search in the same folder.
-                    XmlTextWriter xtw = new XmlTextWriter(xmlPath + "/MasterAirDetailsPre_VB.xml", null);
+                    xtw = new XmlTextWriter(xmlPath + "/MasterAirDetailsPre_VB.xml", null);
                     xtw.Formatting = Formatting.Indented;
                     xtw.WriteStartDocument();
                     xtw.WriteStartElement("MasterDetails");
@@ -259,9 +261,8 @@ public class Vibe_MasterXmlFunction
                         // Stops are counted as legs minus one, so a direct flight reports 0.
                         xtw.WriteStartElement("DepartStopCount"); xtw.WriteString((dtDepartFlight.Rows.Count - 1).ToString()); xtw.WriteEndElement();
                         xtw.WriteStartElement("DepartDepCityCode"); xtw.WriteString(dtDepartFlight.Rows[0]["DepartureAirportCode"].ToString()); xtw.WriteEndElement();
-                        // The arrival city field is filled from the last leg's airport name, not
-                        // its code.
-                        xtw.WriteStartElement("DepartArrCityCode"); xtw.WriteString((dtDepartFlight.Rows[dtDepartFlight.Rows.Count - 1]["DestinationAirportName"].ToString())); xtw.WriteEndElement();
+                        // The arrival city field is filled from the last leg's airport code.
+                        xtw.WriteStartElement("DepartArrCityCode"); xtw.WriteString((dtDepartFlight.Rows[dtDepartFlight.Rows.Count - 1]["DestinationAirportCode"].ToString())); xtw.WriteEndElement();
                         xtw.WriteStartElement("DepartDepDate"); xtw.WriteString(dtDepartFlight.Rows[0]["DepartureTime"].ToString()); xtw.WriteEndElement();
                         xtw.WriteStartElement("DepartArrDate"); xtw.WriteString(dtDepartFlight.Rows[dtDepartFlight.Rows.Count - 1]["ArrivalTime"].ToString()); xtw.WriteEndElement();
                         xtw.WriteStartElement("Equipment"); xtw.WriteEndElement();
@@ -381,27 +382,22 @@ public class Vibe_MasterXmlFunction
                         day = diff1.Days;
                         if (day > 0) { hours = (day * 24) + diff1.Hours; }
                         else { hours = diff1.Hours; }
-                        // The total departure duration adds the elapsed hours from the first
-                        // departure to the last arrival and the layover hours accumulated in
-                        // depLayOverTime. Minutes are handled the same way, by adding the elapsed
-                        // minutes onto depLayOverMinutes.
-                        int departTotalDuration = hours + depLayOverTime;
+                        // The total departure duration is the elapsed time from the first
+                        // departure to the last arrival, which already includes the layovers.
+                        int departTotalDuration = hours;
                         minutes = diff1.Minutes;
-                        depLayOverMinutes = minutes + depLayOverMinutes;
+                        depLayOverMinutes = minutes;
                         string departTotalMin = "";
-                        // This repeats the minute-to-hour carry. Here departTotalDuration is
-                        // replaced with the carried hours plus depLayOverTime, not added to the
-                        // elapsed hours. With elapsed 10 h 50 m and 20 layover minutes, the
-                        // minutes reach 70. That gives 1 hour plus depLayOverTime, with "10" as
-                        // the minute text.
+                        // This repeats the minute-to-hour carry. Any carried hours are added to
+                        // departTotalDuration.
                         if (depLayOverMinutes >= 60)
                         {
-                            double placeholderMinsToHourskk = Convert.ToDouble(depLayOverMinutes) / 60;
-                            decimal SaveHourskk = decimal.Parse(Math.Truncate(placeholderMinsToHourskk).ToString());
-                            decimal StoreMinsLeftkk = decimal.Parse(placeholderMinsToHourskk.ToString()) - SaveHourskk;
-                            decimal StoreMinsValuekk = Math.Floor(StoreMinsLeftkk * 60);
-                            departTotalMin = System.Math.Round(StoreMinsValuekk, 2).ToString();
-                            departTotalDuration = (int)(SaveHourskk + depLayOverTime);
+                            double totalMinsToHours = Convert.ToDouble(depLayOverMinutes) / 60;
+                            decimal totalSaveHours = decimal.Parse(Math.Truncate(totalMinsToHours).ToString());
+                            decimal totalMinsLeft = decimal.Parse(totalMinsToHours.ToString()) - totalSaveHours;
+                            decimal totalMinsValue = Math.Floor(totalMinsLeft * 60);
+                            departTotalMin = System.Math.Round(totalMinsValue, 2).ToString();
+                            departTotalDuration = (int)totalSaveHours + departTotalDuration;
                         }
                         else
                         {
@@ -493,9 +489,8 @@ public class Vibe_MasterXmlFunction
                             //Journey duration calculaltion starts here
                             int returnTotalDuration = 0;
                             string returnTotalMin = "";
-                            // Only the minute counter is cleared before the return duration.
-                            // depLayOverTime still holds the return layover hours, including any
-                            // carried hour, and those are added into returnTotalDuration below.
+                            // The return duration is the elapsed time from the first return
+                            // departure to the last arrival, which already includes the layovers.
                             depLayOverMinutes = 0;
                             DateTimeOffset ReturnJourneyDepDate = DateTimeOffset.Parse(dtReturnFlight.Rows[0]["DepartureDate"].ToString() + "T" + dtReturnFlight.Rows[0]["DepartureTime"].ToString());
                             DateTimeOffset ReturnJourneyArrivalDate = DateTimeOffset.Parse(dtReturnFlight.Rows[dtReturnFlight.Rows.Count - 1]["ArrivalDate"].ToString() + "T" + dtReturnFlight.Rows[dtReturnFlight.Rows.Count - 1]["ArrivalTime"].ToString());
@@ -504,17 +499,17 @@ public class Vibe_MasterXmlFunction
                             day = diff2.Days;
                             if (day > 0) { hours = (day * 24) + diff2.Hours; }
                             else { hours = diff2.Hours; }
-                            returnTotalDuration = hours + depLayOverTime;
+                            returnTotalDuration = hours;
                             minutes = diff2.Minutes;
                             depLayOverMinutes = minutes + depLayOverMinutes;
                             if (depLayOverMinutes >= 60)
                             {
-                                double placeholderMinsToHourskk = Convert.ToDouble(depLayOverMinutes) / 60;
-                                decimal SaveHourskk = decimal.Parse(Math.Truncate(placeholderMinsToHourskk).ToString());
-                                decimal StoreMinsLeftkk = decimal.Parse(placeholderMinsToHourskk.ToString()) - SaveHourskk;
-                                decimal StoreMinsValuekk = Math.Floor(StoreMinsLeftkk * 60);
-                                returnTotalMin = System.Math.Round(StoreMinsValuekk, 2).ToString();
-                                returnTotalDuration = (int)(SaveHourskk + depLayOverTime);
+                                double totalMinsToHours = Convert.ToDouble(depLayOverMinutes) / 60;
+                                decimal totalSaveHours = decimal.Parse(Math.Truncate(totalMinsToHours).ToString());
+                                decimal totalMinsLeft = decimal.Parse(totalMinsToHours.ToString()) - totalSaveHours;
+                                decimal totalMinsValue = Math.Floor(totalMinsLeft * 60);
+                                returnTotalMin = System.Math.Round(totalMinsValue, 2).ToString();
+                                returnTotalDuration = (int)totalSaveHours + returnTotalDuration;
                             }
                             else
                             {
@@ -552,14 +547,17 @@ public class Vibe_MasterXmlFunction
                     xtw.WriteEndElement();
                     xtw.WriteEndDocument();
                     xtw.Close();
+                    momondoFinalMaster = File.ReadAllText(xmlPath + "/MasterAirDetailsPre_VB.xml");
                 }
             }
         }
         catch (Exception)
         {
+            if (xtw != null)
+                xtw.Close();
+            return false;
         }
-        // The method returns true even when an exception was swallowed above. In that case
-        // momondoFinalMaster stays empty.
+        // The method returns true when no exception was raised above.
         return true;
     }
 

@@ -91,10 +91,19 @@ namespace zenvoTo
                 }
 
 
-                // The stored-fare table is fetched once per session. Afterwards either the cached
-                // table is reused, or the "IsOfflineDBfare" flag marks that the database returned
-                // no rows. In the flagged case the session table is null, so the whole stored-fare
-                // block is skipped and the live fare wins.
+                // The stored-fare table is fetched once per session and search values. Afterwards
+                // either the cached table is reused, or the "IsOfflineDBfare" flag marks that the
+                // database returned no rows. In the flagged case the session table is null, so the
+                // whole stored-fare block is skipped and the live fare wins. Other search values
+                // drop what the session holds.
+                string offlineFareKey = depCode + "|" + retCode + "|" + departDt + "|" + cabinCode + "|" + adt + "|" + chd + "|" + inf + "|" + accountNo;
+                if (!object.Equals(HttpContext.Current.Session["dtofflineDBfareKey"], offlineFareKey))
+                {
+                    HttpContext.Current.Session.Remove("dtofflineDBfare");
+                    HttpContext.Current.Session.Remove("IsOfflineDBfare");
+                    HttpContext.Current.Session.Remove("dtGDSReturnData");
+                    HttpContext.Current.Session["dtofflineDBfareKey"] = offlineFareKey;
+                }
                 if (object.Equals(HttpContext.Current.Session["dtofflineDBfare"], null) && HttpContext.Current.Session["IsOfflineDBfare"] == null)
                 {
                     departCode = depCode;
@@ -501,12 +510,12 @@ namespace zenvoTo
 
                                     var result = row.FirstOrDefault();
 
-                                    // The live solution total is compared with one adult, one
-                                    // child and one infant stored fare summed. For example, stored
-                                    // 300 + 200 + 50 = 550 against a live total of 520 switches to
-                                    // the live per-type fares. Either way isOnlineFare becomes
-                                    // false.
-                                    if (decimal.Parse(result["totAmount"].ToString()) < (adtfare + chdFare + infFare))
+                                    // The live solution total is compared with the stored fares
+                                    // multiplied by the passenger counts and summed. For example,
+                                    // one of each type stored 300 + 200 + 50 = 550 against a live
+                                    // total of 520 switches to the live per-type fares. Either way
+                                    // isOnlineFare becomes false.
+                                    if (decimal.Parse(result["totAmount"].ToString()) < (adtfare * int.Parse(adt) + chdFare * int.Parse(chd) + infFare * int.Parse(inf)))
                                     {
                                         adtfare = decimal.Parse(result["AdtFare"].ToString());
                                         chdFare = decimal.Parse(result["ChdFare"].ToString());

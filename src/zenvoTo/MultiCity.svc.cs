@@ -382,10 +382,10 @@ namespace zenvoTo
                     textWritterPaxInfo.WriteString(hashSearchDetails["adults"].ToString());
                     textWritterPaxInfo.WriteEndElement();
                     textWritterPaxInfo.WriteStartElement("ChdCount");
-                    textWritterPaxInfo.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    textWritterPaxInfo.WriteString(ChdCount == "0" ? "" : ChdCount);
                     textWritterPaxInfo.WriteEndElement();
                     textWritterPaxInfo.WriteStartElement("InfCount");
-                    textWritterPaxInfo.WriteString(hashSearchDetails["infants"].ToString() == "0" ? "" : hashSearchDetails["infants"].ToString());
+                    textWritterPaxInfo.WriteString(Infcount == "0" ? "" : Infcount);
                     textWritterPaxInfo.WriteEndElement();
                     textWritterPaxInfo.WriteEndElement();
                     textWritterPaxInfo.WriteEndDocument();
@@ -501,10 +501,7 @@ namespace zenvoTo
             string address = "";
             try
             {
-                string hostName = "";
-                hostName = System.Net.Dns.GetHostName();
-                IPHostEntry ip = System.Net.Dns.GetHostEntry(hostName);
-                address = System.Convert.ToString(ip.AddressList[1]);
+                address = System.Convert.ToString(HttpContext.Current.Request.UserHostAddress);
             }
             catch (Exception)
             {

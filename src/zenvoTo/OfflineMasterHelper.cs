@@ -13,8 +13,7 @@ namespace zenvoTo
         DatabaseOffline dataBaseOffline;
         Database dataBase;
         /// <summary>
-        /// Holds the result between calls. When a query throws, the method returns this field as it
-        /// stands, which may be an earlier call's table or null.
+        /// Holds the result between calls. When a query throws, the method returns null.
         /// </summary>
         DataTable datatable;
         /// <summary>
@@ -77,6 +76,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -109,6 +109,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -142,6 +143,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -172,6 +174,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -196,6 +199,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {
@@ -220,6 +224,7 @@ namespace zenvoTo
             catch (System.Exception ex)
             {
                 this.exceptionHandler.WriteDBError(ex.StackTrace);
+                datatable = null;
             }
             finally
             {

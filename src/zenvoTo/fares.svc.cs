@@ -600,10 +600,10 @@ namespace zenvoTo
                     xmltxtWriter.WriteString(hashSearchDetails["adults"].ToString());
                     xmltxtWriter.WriteEndElement();
                     xmltxtWriter.WriteStartElement("ChdCount");
-                    xmltxtWriter.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    xmltxtWriter.WriteString(ChdCount == "0" ? "" : ChdCount);
                     xmltxtWriter.WriteEndElement();
                     xmltxtWriter.WriteStartElement("InfCount");
-                    xmltxtWriter.WriteString(hashSearchDetails["Infants"].ToString() == "0" ? "" : hashSearchDetails["Infants"].ToString());
+                    xmltxtWriter.WriteString(Infcount == "0" ? "" : Infcount);
                     xmltxtWriter.WriteEndElement();
                     xmltxtWriter.WriteEndElement();
                     xmltxtWriter.WriteEndDocument();
@@ -799,10 +799,7 @@ namespace zenvoTo
             string ip = "";
             try
             {
-                string hostname = "";
-                hostname = System.Net.Dns.GetHostName();
-                System.Net.IPHostEntry myIPHost = System.Net.Dns.GetHostEntry(hostname);
-                ip = (System.Convert.ToString(myIPHost.AddressList[1]));
+                ip = System.Convert.ToString(HttpContext.Current.Request.UserHostAddress);
             }
             catch (Exception ex)
             {

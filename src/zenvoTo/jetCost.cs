@@ -811,10 +811,10 @@ namespace zenvoTo
                     writerOffline.WriteString(hashSearchDetails["adults"].ToString());
                     writerOffline.WriteEndElement();
                     writerOffline.WriteStartElement("ChdCount");
-                    writerOffline.WriteString(hashSearchDetails["children"].ToString() == "0" ? "" : hashSearchDetails["children"].ToString());
+                    writerOffline.WriteString(ChdCount == "0" ? "" : ChdCount);
                     writerOffline.WriteEndElement();
                     writerOffline.WriteStartElement("InfCount");
-                    writerOffline.WriteString(hashSearchDetails["Infants"].ToString() == "0" ? "" : hashSearchDetails["Infants"].ToString());
+                    writerOffline.WriteString(Infcount == "0" ? "" : Infcount);
                     writerOffline.WriteEndElement();
                     writerOffline.WriteEndElement();
                     writerOffline.WriteEndDocument();
@@ -1040,14 +1040,11 @@ namespace zenvoTo
         }
         private string GetIP()
         {
-            string IP, strHostName;
+            string IP;
             IP = "";
             try
             {
-                strHostName = System.Net.Dns.GetHostName();
-                IPHostEntry ipEntry = System.Net.Dns.GetHostEntry(strHostName);
-
-                IP = Convert.ToString(ipEntry.AddressList[1]);
+                IP = Convert.ToString(HttpContext.Current.Request.UserHostAddress);
             }
             catch (Exception ex)
             {
