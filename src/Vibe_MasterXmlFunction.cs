@@ -386,23 +386,7 @@ public class Vibe_MasterXmlFunction
                         // departure to the last arrival, which already includes the layovers.
                         int departTotalDuration = hours;
                         minutes = diff1.Minutes;
-                        depLayOverMinutes = minutes;
-                        string departTotalMin = "";
-                        // This repeats the minute-to-hour carry. Any carried hours are added to
-                        // departTotalDuration.
-                        if (depLayOverMinutes >= 60)
-                        {
-                            double totalMinsToHours = Convert.ToDouble(depLayOverMinutes) / 60;
-                            decimal totalSaveHours = decimal.Parse(Math.Truncate(totalMinsToHours).ToString());
-                            decimal totalMinsLeft = decimal.Parse(totalMinsToHours.ToString()) - totalSaveHours;
-                            decimal totalMinsValue = Math.Floor(totalMinsLeft * 60);
-                            departTotalMin = System.Math.Round(totalMinsValue, 2).ToString();
-                            departTotalDuration = (int)totalSaveHours + departTotalDuration;
-                        }
-                        else
-                        {
-                            departTotalMin = depLayOverMinutes.ToString();
-                        }
+                        string departTotalMin = minutes.ToString();
                         xtw.WriteStartElement("DepartDuration"); xtw.WriteString(departTotalDuration.ToString() + "h " + departTotalMin.ToString() + "m"); xtw.WriteEndElement();
                         //Journey duration calculaltion ends here
 
@@ -491,7 +475,6 @@ public class Vibe_MasterXmlFunction
                             string returnTotalMin = "";
                             // The return duration is the elapsed time from the first return
                             // departure to the last arrival, which already includes the layovers.
-                            depLayOverMinutes = 0;
                             DateTimeOffset ReturnJourneyDepDate = DateTimeOffset.Parse(dtReturnFlight.Rows[0]["DepartureDate"].ToString() + "T" + dtReturnFlight.Rows[0]["DepartureTime"].ToString());
                             DateTimeOffset ReturnJourneyArrivalDate = DateTimeOffset.Parse(dtReturnFlight.Rows[dtReturnFlight.Rows.Count - 1]["ArrivalDate"].ToString() + "T" + dtReturnFlight.Rows[dtReturnFlight.Rows.Count - 1]["ArrivalTime"].ToString());
                             day = 0; hours = 0; minutes = 0;
@@ -501,20 +484,7 @@ public class Vibe_MasterXmlFunction
                             else { hours = diff2.Hours; }
                             returnTotalDuration = hours;
                             minutes = diff2.Minutes;
-                            depLayOverMinutes = minutes + depLayOverMinutes;
-                            if (depLayOverMinutes >= 60)
-                            {
-                                double totalMinsToHours = Convert.ToDouble(depLayOverMinutes) / 60;
-                                decimal totalSaveHours = decimal.Parse(Math.Truncate(totalMinsToHours).ToString());
-                                decimal totalMinsLeft = decimal.Parse(totalMinsToHours.ToString()) - totalSaveHours;
-                                decimal totalMinsValue = Math.Floor(totalMinsLeft * 60);
-                                returnTotalMin = System.Math.Round(totalMinsValue, 2).ToString();
-                                returnTotalDuration = (int)totalSaveHours + returnTotalDuration;
-                            }
-                            else
-                            {
-                                returnTotalMin = depLayOverMinutes.ToString();
-                            }
+                            returnTotalMin = minutes.ToString();
                             xtw.WriteStartElement("ReturnDuration"); xtw.WriteString(returnTotalDuration.ToString() + "h " + returnTotalMin.ToString() + "m"); xtw.WriteEndElement();
                             //Journey duration calculaltion ends here
                         }
