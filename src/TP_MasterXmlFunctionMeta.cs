@@ -1621,7 +1621,7 @@ public class TP_MasterXmlFunctionMeta
                                 {
                                     for (int k = 0; k < dtAirlineCodeShare.Rows.Count; k++)
                                     {
-                                        if (dtAirlineCodeShare.Rows[k]["airlineCode"].ToString().Equals(dtDepartFlight.Rows[i]["Carrier"].ToString()) && dtAirlineCodeShare.Rows[k]["airlineCode"].ToString().Contains(dtBookingCodeInfo.Rows[j]["OperatingCarrier"].ToString()))
+                                        if (dtAirlineCodeShare.Rows[k]["airlineCode"].ToString().Equals(dtDepartFlight.Rows[i]["Carrier"].ToString()) && dtAirlineCodeShare.Rows[k]["airlineCode_codeShare"].ToString().Contains(dtBookingCodeInfo.Rows[j]["OperatingCarrier"].ToString()))
                                         {
                                             if (dtBookingCodeInfo.Rows[j]["AirSegment_Id"].ToString() == dtDepartFlight.Rows[i]["AirSegment_Id"].ToString() && dtBookingCodeInfo.Rows[j]["OperatingCarrier"].ToString() != dtDepartFlight.Rows[i]["Carrier"].ToString())  // Client_TP(FD,FDC,EP,TP) <> Fare_Type(EP) and Codeshare Is Disable(False)
                                             {
@@ -1668,7 +1668,7 @@ public class TP_MasterXmlFunctionMeta
                                 {
                                     for (int k = 0; k < dtAirlineCodeShare.Rows.Count; k++)
                                     {
-                                        if (dtAirlineCodeShare.Rows[k]["airlineCode"].ToString().Equals(dtReturnFlight.Rows[i]["Carrier"].ToString()) && dtAirlineCodeShare.Rows[k]["airlineCode"].ToString().Contains(dtBookingCodeInfo.Rows[j]["OperatingCarrier"].ToString()))
+                                        if (dtAirlineCodeShare.Rows[k]["airlineCode"].ToString().Equals(dtReturnFlight.Rows[i]["Carrier"].ToString()) && dtAirlineCodeShare.Rows[k]["airlineCode_codeShare"].ToString().Contains(dtBookingCodeInfo.Rows[j]["OperatingCarrier"].ToString()))
                                         {
                                             if (dtBookingCodeInfo.Rows[j]["AirSegment_Id"].ToString() == dtReturnFlight.Rows[i]["AirSegment_Id"].ToString() && dtBookingCodeInfo.Rows[j]["OperatingCarrier"].ToString() != dtReturnFlight.Rows[i]["Carrier"].ToString())  // Client_TP(FD,FDC,EP,TP) <> Fare_Type(EP) and Codeshare Is Disable(False)
                                             {
@@ -2143,7 +2143,7 @@ public class TP_MasterXmlFunctionMeta
             if (dtofflineDBfare_Itinerary.Rows[i]["jType"].ToString().Equals("R"))
             {
                 int rCount = 0;
-                DateTime retFrom = System.Convert.ToDateTime(r1);
+                DateTime retFrom = System.Convert.ToDateTime(returndate);
                 if (dtofflineDBfare_Itinerary.Rows[i]["a_dayCount_0"].ToString() != "")
                     rCount = int.Parse(dtofflineDBfare_Itinerary.Rows[i]["a_dayCount_0"].ToString());
 
