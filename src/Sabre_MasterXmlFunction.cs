@@ -577,8 +577,8 @@ public class Sabre_MasterXmlFunction
                             masterWriter.WriteElementString("AirlineCode", momondoAirlineCode);
                             string momondoDepSegmentStr = "";
 
-                            // A failure inside this block is swallowed. Elements already opened
-                            // stay open, and later writes nest inside them.
+                            // A failure inside this block is passed on, so getMasterXml
+                            // returns false instead of writing later elements into open ones.
                             try
                             {
                                 if (!Object.Equals(dsDepartItinerary, null))
@@ -693,8 +693,7 @@ public class Sabre_MasterXmlFunction
                                         masterWriter.WriteEndElement();
 
                                         // ElapsedTime is summed as whole minutes. A non-integer
-                                        // value throws, and the enclosing empty catch drops the
-                                        // rest of the departure block for this itinerary.
+                                        // value throws, and getMasterXml returns false.
                                         travelDuration += int.Parse(dsDepartItinerary.Tables["FlightSegment"].Rows[index]["ElapsedTime"].ToString());
 
                                         // Each segment is also appended as a feed leg. Table rows
@@ -748,6 +747,7 @@ public class Sabre_MasterXmlFunction
                             }
                             catch (Exception)
                             {
+                                throw;
                             }
                             string momondoRetSegmentStr = "";
                             if (jType == "R")
@@ -910,6 +910,7 @@ public class Sabre_MasterXmlFunction
                                 }
                                 catch (Exception)
                                 {
+                                    throw;
                                 }
                             }
 
