@@ -99,8 +99,8 @@ public class SunsineAPI_MasterXmlFunction
                     // The base fare is read from the net price column and the total from the sell
                     // price column, both per person; AdtTaxFees stays "0" instead of being their
                     // difference.
-                    string TaxFarePP = Dr_Offer["fltnetpricepp"]?.ToString() ?? "0";
-                    string Totalfare = Dr_Offer["fltSellpricepp"]?.ToString() ?? "0";
+                    string TaxFarePP = (Dt_Offer.Columns.Contains("fltnetpricepp") ? Dr_Offer["fltnetpricepp"] as string : null) ?? "0";
+                    string Totalfare = (Dt_Offer.Columns.Contains("fltSellpricepp") ? Dr_Offer["fltSellpricepp"] as string : null) ?? "0";
 
                     // decimal.Parse uses the en-GB culture set in the constructor, so "1234.50"
                     // parses as 1234.50; an empty or non-numeric price throws and the method

@@ -208,13 +208,11 @@ public class SG_Result
                     decimal adtFare1 = 0;
                     decimal adtTax = 0;
 
-                    // If the column exists but the value is DBNull, ToString gives "", not null,
-                    // so the "0" fallback does not apply and decimal.Parse throws, failing the
-                    // whole run.
-                    string adtFare = row["fltnetpricepp"]?.ToString() ?? "0";
+                    // An offer without the attribute (no column, or DBNull) falls back to "0".
+                    string adtFare = (dtOffers.Columns.Contains("fltnetpricepp") ? row["fltnetpricepp"] as string : null) ?? "0";
                     // Despite the variable name, this is the per-person sell price and it becomes
                     // TotAmount; taxes are always written as "0".
-                    string adtTotTaxes = row["fltSellpricepp"]?.ToString() ?? "0";
+                    string adtTotTaxes = (dtOffers.Columns.Contains("fltSellpricepp") ? row["fltSellpricepp"] as string : null) ?? "0";
 
                     adtFare1 = decimal.Parse(adtFare);
                     totAmt = decimal.Parse(adtTotTaxes);
