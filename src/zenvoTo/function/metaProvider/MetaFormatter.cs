@@ -25,7 +25,7 @@ namespace zenvoTo.function.metaProvider
         string wgPriceStr = "", depSegmentStr = "", retSegmentStr = "";
         /// <summary>
         /// Returns the feed text for the provider, or an empty string when the file is outside the
-        /// xmlfiles folder. Any exception is swallowed and returns whatever finalStr held by then.
+        /// xmlfiles folder. Any exception gives an empty string, not the part built by then.
         /// </summary>
         public string GetProviderFormatString(string provider, string accountNo,string userHit,string cabinClass, string Jtype = null, string apiTypeStr = null)
         {
@@ -232,6 +232,7 @@ namespace zenvoTo.function.metaProvider
             }
             catch (Exception)
             {
+                finalStr = "";
             }
 
             return finalStr;
