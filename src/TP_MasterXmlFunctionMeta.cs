@@ -1885,7 +1885,7 @@ public class TP_MasterXmlFunctionMeta
     /// </summary>
     private void getMasterOffline_ItineraryXML(System.Data.DataTable dtofflineDBfare_Itinerary, string DepartDate, string returndate, string Adt, string Chd, string Inf, string xmlpathStr)
     {
-        DateTime d1 = new System.DateTime(), r1 = new DateTime(), dD1 = new DateTime();
+        DateTime d1 = new System.DateTime(), dD1 = new DateTime();
         System.Xml.XmlTextWriter objXmlPaxTextWriter = new System.Xml.XmlTextWriter(xmlpathStr + "/MasterAirDetails_DB_OFF.xml", null);
         objXmlPaxTextWriter.Formatting = System.Xml.Formatting.Indented;
         objXmlPaxTextWriter.WriteStartDocument();
@@ -2184,7 +2184,6 @@ public class TP_MasterXmlFunctionMeta
                     objXmlPaxTextWriter.WriteStartElement("ReturnArrTime");
                     objXmlPaxTextWriter.WriteString(dtofflineDBfare_Itinerary.Rows[i]["a_arrivalTime_0"].ToString());
                     objXmlPaxTextWriter.WriteEndElement();
-                    r1 = System.Convert.ToDateTime(r1).AddDays(1);
                     objXmlPaxTextWriter.WriteStartElement("ReturnArrDate");
                     objXmlPaxTextWriter.WriteString(string.Format("{0:ddd,dd MMM yyyy}", System.Convert.ToDateTime(retTo)));
                     objXmlPaxTextWriter.WriteEndElement();
@@ -2238,7 +2237,6 @@ public class TP_MasterXmlFunctionMeta
                     objXmlPaxTextWriter.WriteStartElement("ReturnArrTime");
                     objXmlPaxTextWriter.WriteString(dtofflineDBfare_Itinerary.Rows[i]["a_arrivalTime_1"].ToString());
                     objXmlPaxTextWriter.WriteEndElement();
-                    r1 = System.Convert.ToDateTime(r1).AddDays(1);
                     objXmlPaxTextWriter.WriteStartElement("ReturnArrDate");
                     objXmlPaxTextWriter.WriteString(string.Format("{0:ddd,dd MMM yyyy}", System.Convert.ToDateTime(retTo1)));
                     objXmlPaxTextWriter.WriteEndElement();
